@@ -1,0 +1,6 @@
+namespace MegaMudManager.Core;
+
+/// <summary>
+/// Record equality compares Windows by list reference, not by contents.
+/// </summary>
+public sealed record LayoutPreset(string Name, IReadOnlyList<PlacedWindow> Windows);
