@@ -790,6 +790,8 @@ public sealed class MainForm : Form
             item.ToolTipText = cmd.Description;
             menu.DropDownItems.Add(item);
         }
+        menu.DropDownItems.Add(new ToolStripSeparator());
+        menu.DropDownItems.Add(new ToolStripMenuItem("&Dashboard...", null, (_, _) => ShowMudqolDashboard()));
         burger.DropDownItems.Add(menu);
     }
 

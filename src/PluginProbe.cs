@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using MegaMudManager.Core;
 using MegaMudManager.Native;
 
 namespace MegaMudManager;

@@ -425,7 +425,7 @@ internal static class Probe
 
             var entry = SessionHistory.EntryFor(stats, "ProbeCharacter", "Omniverse",
                 stamp.AddHours(i + 1), mm, null, i % 2 == 0 ? "Deep Halls" : "Misty Bog", sheet);
-            SessionHistory.Append(entry, settings: null);
+            SessionHistory.Append(entry, path: null);
         }
 
         // --- something that happened along the way -------------------------
@@ -441,7 +441,7 @@ internal static class Probe
                 "You have been killed!",
             },
         };
-        EventLog.Append(death, settings: null);
+        EventLog.Append(death, path: null);
 
         var escape = new LoggedEvent
         {
@@ -450,7 +450,7 @@ internal static class Probe
             Kind = "escape",
             Reason = "hung up at 18% health",
         };
-        EventLog.Append(escape, settings: null);
+        EventLog.Append(escape, path: null);
 
         var outage = new LoggedEvent
         {
@@ -460,7 +460,7 @@ internal static class Probe
             Reason = "dropped off the BBS",
             HealthBefore = 62,
         };
-        EventLog.Append(outage, settings: null);
+        EventLog.Append(outage, path: null);
 
         // The four events fall between the first and third past sessions, in time order: death,
         // escape, disconnect, reconnect.
@@ -470,7 +470,7 @@ internal static class Probe
             Character = "ProbeCharacter",
             Kind = "reconnected",
             Reason = "came back",
-        }, settings: null);
+        }, path: null);
 
         // Two sessions for the same name, on different boards.
         var running = new HistoryEntry

@@ -203,12 +203,12 @@ internal static class Program
     {
         Probe.AttachConsoleIfNeeded();
 
-        // Any result other than Installed or UpToDate gives exit code 1, so scripts can detect a
+        // Any result other than Deployed or UpToDate gives exit code 1, so scripts can detect a
         // failed deploy.
         var outcome = PluginDeploy.EnsureMmpBridge(megaMudExe);
         Console.WriteLine($"Session plugin: {outcome}");
 
-        return outcome is PluginDeploy.Result.Installed or PluginDeploy.Result.UpToDate ? 0 : 1;
+        return outcome is PluginDeploy.Result.Deployed or PluginDeploy.Result.UpToDate ? 0 : 1;
     }
 
     /// <summary>
@@ -310,10 +310,10 @@ internal static class Program
 
     private static void Respond(FaultSource source, string reason, Exception? ex = null)
     {
-        // A response other than None or ReleaseEverything does nothing.
+        // A response other than ReportAndKeepSessions or ReleaseEverything does nothing.
         switch (SafetyPolicy.For(source))
         {
-            case SafetyResponse.None:
+            case SafetyResponse.ReportAndKeepSessions:
                 ReportButKeepSessions(reason, ex);
                 break;
 

@@ -77,7 +77,7 @@ public static class ToggleProbe
             Console.WriteLine("closing Player statistics in MegaMUD's View menu");
             Console.WriteLine($"  before: {State(session)}");
 
-            MegaMudMenu.Set(session, "Player statistics", open: false);
+            MegaMudMenu.Set(session, "Player statistics", showing: false);
             Thread.Sleep(6000);
             Console.WriteLine($"  after close: {State(session)}");
 

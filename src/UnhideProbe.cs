@@ -60,7 +60,7 @@ public static class UnhideProbe
             // open them all first, through the View menu
             foreach (var name in FigureWindows.Wanted)
             {
-                MegaMudMenu.Set(session, name, open: true);
+                MegaMudMenu.Set(session, name, showing: true);
                 // Each menu command gets 900 ms to open its window before the next one is sent.
                 Thread.Sleep(900);
             }

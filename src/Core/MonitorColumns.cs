@@ -1,5 +1,7 @@
 namespace MegaMudManager.Core;
 
+using MegaMudManager.Native;
+
 using System.Linq;
 using System.Text.Json.Serialization;
 

@@ -605,10 +605,10 @@ public sealed class PluginFeed
 
         {
 
-            case PluginProtocol.Event.RecvText:
+            case PluginProtocol.Event.Line:
 
             // Sent text is parsed the same way as received text, so it enters the same stats.
-            case PluginProtocol.Event.Send:
+            case PluginProtocol.Event.Data:
 
                 // Latin 1 keeps every byte; the parsing works on single bytes.
 
@@ -622,7 +622,7 @@ public sealed class PluginFeed
                 // means connected.
                 if (frame.Data.Length >= 1)
 
-                    ConnectionState = frame.Data[0] != 0 ? SessionState.Connected : SessionState.Disconnected;
+                    ConnectionState = frame.Data[0] != 0 ? SessionState.Online : SessionState.Offline;
 
                 break;
 

@@ -9,7 +9,7 @@ namespace MegaMudManager.Core;
 public static class SafetyPolicy
 {
     public static SafetyResponse For(FaultSource source)
-        => source == FaultSource.OurProcess
+        => source == FaultSource.UiThread
             ? SafetyResponse.ReportAndKeepSessions
             : SafetyResponse.ReleaseEverything;
 }

@@ -82,6 +82,11 @@ public sealed class PlayerRecord
     [JsonPropertyName("cps")] public int? CharacterPoints { get; set; }
     [JsonPropertyName("maxHp")] public int? MaxHealth { get; set; }
     [JsonPropertyName("maxMana")] public int? MaxMana { get; set; }
+
+    /// <summary>Whether any figure was read at all, so an empty record is not written or shown.</summary>
+    [JsonIgnore] public bool HasAnything =>
+        Level is not null || Experience is not null || Lives is not null ||
+        CharacterPoints is not null || MaxHealth is not null || MaxMana is not null;
 }
 
 /// <summary>

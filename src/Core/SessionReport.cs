@@ -173,7 +173,7 @@ public sealed class SessionReport
             Loop = Figure.FromMegaMud(entry.Loop),
             Config = Figure.FromMegaMud(entry.Config),
             Level = Figure.FromMegaMud(entry.Player?.Level is { } level ? level.ToString() : null),
-            Source = string.IsNullOrWhiteSpace(entry.Source) ? Figure.Unknown : new(entry.Source, entry.Source == "Status Bar" ? FigureSource.Mm : FigureSource.Relay),
+            Source = string.IsNullOrWhiteSpace(entry.Source) ? Figure.Unknown : new(entry.Source, entry.Source == "Status Bar" ? FigureSource.MegaMud : FigureSource.Relay),
             Running = running,
             Happened = entry.KeptBeforeReset ? Join("kept before a reset", Summarise(during)) : Summarise(during),
             Events = during,

@@ -75,8 +75,8 @@ public static class Updater
             using var resp = await Http.GetAsync(m.Url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
             var total = resp.Content.Headers.ContentLength;
-            await using var net = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
-            await using var file = File.Create(temp);
+            using var net = await resp.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+            using var file = File.Create(temp);
             var buffer = new byte[81920];
             long read = 0; int n;
             while ((n = await net.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)

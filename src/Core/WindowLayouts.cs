@@ -2,17 +2,6 @@ using System.Text.Json;
 
 namespace MegaMudManager.Core;
 
-/// <summary>Where a character's game window should rest.</summary>
-/// <param name="Character">The character name, which is how a window is matched back up.</param>
-/// <param name="X">Screen x of the window's top-left corner.</param>
-/// <param name="Y">Screen y of the window's top-left corner.</param>
-public sealed record PlacedWindow(string Character, int X, int Y);
-
-/// <summary>A named arrangement of game windows, saveable and recallable.</summary>
-/// <param name="Name">The name the user gave it.</param>
-/// <param name="Windows">Where each window goes.</param>
-public sealed record LayoutPreset(string Name, List<PlacedWindow> Windows);
-
 /// <summary>Loads and saves the layout presets.</summary>
 public static class WindowLayouts
 {

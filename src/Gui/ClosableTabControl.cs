@@ -144,7 +144,7 @@ public sealed class ClosableTabControl : TabControl
         base.OnInvalidated(e);
         // Nothing is counted unless debug logging is on, so the stack capture costs nothing in
         // normal runs.
-        if (Log.MinimumLevel > Log.Level.Debug)
+        if (Log.MinimumLevel > LogLevel.Debug)
         {
             return;
         }
@@ -153,7 +153,7 @@ public sealed class ClosableTabControl : TabControl
         if (_stacksLogged < 5)
         {
             _stacksLogged++;
-            Log.Debug("tab strip invalidated by:\n" + Environment.StackTrace, category: "paint");
+            Log.Debug("tab strip invalidated by:\n" + Environment.StackTrace, scope: "paint");
         }
         var now = Environment.TickCount;
         // A zero start time means no window has begun yet. The first invalidation only starts the
@@ -167,7 +167,7 @@ public sealed class ClosableTabControl : TabControl
         // when TickCount wraps past int.MaxValue.
         if ((uint)unchecked(now - _reportedAt) >= 5000u)
         {
-            Log.Info($"tab strip: {_invalidations} invalidations in the last {(now - _reportedAt) / 1000.0:F1}s", category: "paint");
+            Log.Info($"tab strip: {_invalidations} invalidations in the last {(now - _reportedAt) / 1000.0:F1}s", scope: "paint");
             _invalidations = 0;
             _reportedAt = now;
         }

@@ -157,7 +157,7 @@ public sealed class HistoryPanel : UserControl
     {
         // First, because one of its numbers can stand in for a column the scan
         // missed - and have to, before the table below is built to show it.
-        _allEvents = EventLog.For(_character, _config);
+        _allEvents = Core.EventLog.For(_character, _config);
         // Running sessions come from the host and are marked running. Finished ones come from the
         // stored history, both sharing the same event list.
         var reports = (Running?.Invoke(_character) ?? Array.Empty<HistoryEntry>())
@@ -518,7 +518,7 @@ public sealed class HistoryPanel : UserControl
     {
         // Both folders together, including records from before sessions were
         // told apart, which are shown for each of the matching sessions.
-        var files = HistoryStore.Everything(SessionHistory.Folder, EventLog.Folder, _character, _config)
+        var files = HistoryStore.Everything(SessionHistory.Folder, Core.EventLog.Folder, _character, _config)
                                .Where(File.Exists).ToArray();
         if (files.Length == 0)
         {

@@ -762,18 +762,18 @@ public sealed class SessionOverview : UserControl
 
             list.Add(new SessionFacts(
                 ProcessId: s.ProcessId, WindowHandle: s.WindowHandle,
-                Name: name, ClassName: t.ClassName, BbsName: BbsFor(t.Config, s.ExePath),
+                Name: name, ClassName: t.ClassName, Bbs: BbsFor(t.Config, s.ExePath),
                 State: bridge == null ? status.State : MmpBridge.MergeState(status.State, bridge.Connected),
                 Rate: RateFrom(status, stats),
-                Action: status.Action == null ? StripStatePrefix(status.StatusText) : $"{status.Action} - {StripStatePrefix(status.StatusText)}",
-                HealthPercent: bridge?.HealthPercent ?? MegaMudWindows.HealthOf(s.WindowHandle),
-                SpeedStatus: status.Parts.Count > 1 && status.Parts[1].Length > 0 ? status.Parts[1] : null,
-                WillLevelIn: stats.WillLevelIn,
+                Doing: status.Action == null ? StripStatePrefix(status.StatusText) : $"{status.Action} - {StripStatePrefix(status.StatusText)}",
+                Health: bridge?.HealthPercent ?? MegaMudWindows.HealthOf(s.WindowHandle),
+                Loop: status.Parts.Count > 1 && status.Parts[1].Length > 0 ? status.Parts[1] : null,
+                ToLevel: stats.WillLevelIn,
                 Satellites: string.Join(", ", satellites),
                 IsDocked: isDocked,
                 Tooltip: Describe(s, t, status, isDocked, name, satellites, mmp),
                 PluginFed: PluginFedProvider?.Invoke(s.ProcessId) == true,
-                Bridge: mmp));
+                Mmp: mmp));
         }
         _scanned = sessions;
         return list;

@@ -1,0 +1,49 @@
+using System.IO.Pipes;
+
+namespace MegaMudManager;
+
+/// <summary>
+/// The few newer framework members the code is written against that .NET Framework 4.8 lacks and
+/// no package supplies. Each does what the newer framework's member does, so the calling lines
+/// stay as they were written.
+/// </summary>
+internal static class Compat
+{
+    extension(nint)
+    {
+        /// <summary>The null handle.</summary>
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(nint value)
+    {
+        public long ToInt64() => ((IntPtr)value).ToInt64();
+        public int ToInt32() => ((IntPtr)value).ToInt32();
+    }
+
+    extension(TimeSpan)
+    {
+        public static TimeSpan operator /(TimeSpan span, int divisor) => TimeSpan.FromTicks(span.Ticks / divisor);
+    }
+
+    extension(PipeOptions)
+    {
+        /// <summary>
+        /// The framework has no such flag and refuses unknown ones; its default pipe security
+        /// already keeps other users' processes from connecting.
+        /// </summary>
+        public static PipeOptions CurrentUserOnly => PipeOptions.None;
+    }
+
+    extension(string)
+    {
+        public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
+    }
+
+    extension(string text)
+    {
+        /// <summary>Every caller asks for an ordinal replacement, which is what the framework's own
+        /// two-argument form does.</summary>
+        public string Replace(string oldValue, string? newValue, StringComparison comparison) => text.Replace(oldValue, newValue);
+    }
+}
