@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Net.Sockets;
 
 namespace MegaMudManager;
 
@@ -35,6 +36,19 @@ internal static class Compat
         public static PipeOptions CurrentUserOnly => PipeOptions.None;
     }
 
+    extension(TcpListener listener)
+    {
+        /// <summary>An accept that a token can abandon: stopping the listener ends the wait.</summary>
+        public async Task<TcpClient> AcceptTcpClientAsync(CancellationToken cancel)
+        {
+            using (cancel.Register(listener.Stop))
+            {
+                try { return await listener.AcceptTcpClientAsync().ConfigureAwait(false); }
+                catch (Exception) when (cancel.IsCancellationRequested) { throw new OperationCanceledException(cancel); }
+            }
+        }
+    }
+
     extension(string)
     {
         public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
@@ -46,4 +60,15 @@ internal static class Compat
         /// two-argument form does.</summary>
         public string Replace(string oldValue, string? newValue, StringComparison comparison) => text.Replace(oldValue, newValue);
     }
+}
+
+/// <summary>
+/// What Mono's Windows Forms lacks. It draws at 96 DPI and never scales, so a logical unit is a
+/// device unit there. Only a build against Mono's own Windows Forms (off Windows) binds to these;
+/// on Windows the framework's <c>Control</c> members are used.
+/// </summary>
+internal static class MonoForms
+{
+    public static int LogicalToDeviceUnits(int value) => value;
+    public static Size LogicalToDeviceUnits(Size value) => value;
 }

@@ -93,7 +93,7 @@ internal static class MenuBarProbe
         // MegaMUD's first paint lands on its own schedule; let it settle before measuring anything.
         Thread.Sleep(3000);
         // Bigger than 640x400, so nothing below is a layout artefact of a cramped window.
-        Win32.SetWindowPos(hwnd, new nint(-1), 60, 60, 1000, 700, 0x0040u);
+        Win32.SetWindowPos(hwnd, (nint)(-1), 60, 60, 1000, 700, 0x0040u);
         Thread.Sleep(800);
 
         // Captured once before any step runs; every step builds from these values and the restore

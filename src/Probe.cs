@@ -342,7 +342,7 @@ internal static class Probe
         {
             list.Add(new SessionFacts(
                 1000 + n,
-                new nint(0x1000 + n),
+                (nint)(0x1000 + n),
                 c.Name,
                 c.Cls,
                 c.Where,

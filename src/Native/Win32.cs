@@ -259,7 +259,7 @@ public static class Win32
     // -----------------------------------------------------------------
 
     [DllImport("user32.dll")]
-    public static extern nint GetMenu(nint hWnd);
+    public static extern IntPtr GetMenu(nint hWnd);
 
     [DllImport("user32.dll")]
     public static extern bool SetMenu(nint hWnd, nint menu);

@@ -1,0 +1,94 @@
+using MegaMudManager.Core;
+using Xunit;
+
+namespace MegaMudManager.Tests;
+
+public class StatsParserTests
+{
+    [Fact]
+    public void FightTranscriptBecomesSessionTotals()
+    {
+        var stats = new SessionStats();
+
+        var counted = StatsParser.Apply(stats,
+            "You hit the troll for 12 damage.\r\nThe troll hits you for 8 damage.\r\n" +
+            "The troll is dead!\r\nYou gain 150 experience.\r\nYou are healed for 5.\r\n");
+
+        Assert.True(counted);
+        Assert.Equal("dealt 12, taken 8 [troll:8], healed 5, xp 150, kills [troll:1], other []", Totals(stats));
+    }
+
+    /// <summary>
+    /// The lines <c>--parsebench</c> cycles through. The bench reports that its substring gate
+    /// "rejects the same lines" the patterns would: that only holds while no pattern counts one.
+    /// </summary>
+    [Fact]
+    public void ParseBenchLinesAreOnesNoPatternCounts()
+    {
+        string[] sample =
+        [
+            "Obvious exits: north, south, east, west",
+            "You are in the front rank of your group.",
+            "Also here: Aytheos, amazon, male slave.",
+            "[HP=1021/MA=522]:",
+            "Thermiak walks into the room from the southwest.",
+            "Market Street",
+            "You notice 12 silver nobles here.",
+            ">> Macho has just logged on, 88 users on-line.",
+        ];
+
+        Assert.DoesNotContain(sample, s => StatsParser.Xp.IsMatch(s) || StatsParser.Heal.IsMatch(s)
+            || StatsParser.MonsterHit.IsMatch(s) || StatsParser.Damage.IsMatch(s)
+            || StatsParser.OtherDamage.IsMatch(s) || StatsParser.OverTime.IsMatch(s));
+        Assert.False(StatsParser.Apply(new SessionStats(), string.Join("\r\n", sample)));
+    }
+
+    /// <summary>Whose damage a line is, and what survives colour codes and the stats prompt.</summary>
+    [Theory]
+    [InlineData("\u001b[1;31m[HP=91/MA=20]:You hit the orc for 7 damage.\u001b[0m",
+                "dealt 7, taken 0 [], healed 0, xp 0, kills [], other []")]
+    [InlineData("The goblin takes 7 damage from poison.",           // over time: to its source
+                "dealt 0, taken 0 [], healed 0, xp 0, kills [], other [poison:7]")]
+    [InlineData("Aytheos slashes the big orc for 9 damage.",        // someone else's hit
+                "dealt 0, taken 0 [], healed 0, xp 0, kills [], other [Aytheos:9]")]
+    [InlineData("The nasty orc, king of pigs, hits you for 4 damage.",
+                "dealt 0, taken 4 [orc:4], healed 0, xp 0, kills [], other []")]
+    [InlineData("You gain 10 experience.",                          // no death line before it
+                "dealt 0, taken 0 [], healed 0, xp 10, kills [unknown:1], other []")]
+    public void LinesAreCreditedToWhoeverDealtThem(string text, string totals)
+    {
+        var stats = new SessionStats();
+        StatsParser.Apply(stats, text);
+        Assert.Equal(totals, Totals(stats));
+    }
+
+    [Fact]
+    public void OverlongLineIsCutBeforeItIsMatched()
+    {
+        var stats = new SessionStats();
+
+        Assert.False(StatsParser.Apply(stats, "You hit the " + new string('x', 600) + " for 12 damage."));
+        Assert.Equal(0, stats.DamageTotal);
+    }
+
+    /// <summary>A session's own message catalogue is consulted before the stock wording.</summary>
+    [Fact]
+    public void SessionCatalogueWinsOverStockWording()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            File.WriteAllText(file, "[Other]\r\nVenom=You are stung for %d damage by venom\r\n");
+            var stats = new SessionStats { OwnCatalogue = MegaMudMessages.Load([file]) };
+
+            Assert.True(StatsParser.Apply(stats, "You are stung for 6 damage by venom."));
+            Assert.Equal("dealt 0, taken 0 [], healed 0, xp 0, kills [], other [Venom:6]", Totals(stats));
+        }
+        finally { File.Delete(file); }
+    }
+
+    private static string Totals(SessionStats s) =>
+        $"dealt {s.DamageTotal}, taken {s.TakenTotal} [{string.Join(",", s.MonsterHits.Select(m => $"{m.Key}:{m.Value.Total}"))}], " +
+        $"healed {s.HealingTotal}, xp {s.XpTotal}, kills [{string.Join(",", s.Kills.Select(k => $"{k.Key}:{k.Value}"))}], " +
+        $"other [{string.Join(",", s.OtherDamage.Select(o => $"{o.Key}:{o.Value.Total}"))}]";
+}
