@@ -22,6 +22,16 @@ internal static class Compat
         public int ToInt32() => ((IntPtr)value).ToInt32();
     }
 
+    extension(Environment)
+    {
+        /// <summary>
+        /// This program's own executable, which the program starts again for its watchdog and
+        /// probes. Under Mono the process's executable is the runtime itself, which does not take
+        /// the program's switches; the entry assembly is what starts this program on both.
+        /// </summary>
+        public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
+    }
+
     extension(TimeSpan)
     {
         public static TimeSpan operator /(TimeSpan span, int divisor) => TimeSpan.FromTicks(span.Ticks / divisor);

@@ -9,16 +9,15 @@ namespace MegaMudManager.Gui;
 /// </summary>
 public sealed class FigureList : BufferedListView
 {
-    /// <param name="wanted">Width, in pixels, the names want.</param>
-    /// <param name="pointWidth">Width, in pixels, of the value beside each name.</param>
+    /// <param name="wanted">Width, in logical pixels, the names want.</param>
+    /// <param name="pointWidth">Width, in logical pixels, of the value beside each name.</param>
     public FigureList(int wanted, int pointWidth)
     {
         View = View.Details;
         FullRowSelect = true;
         HeaderStyle = ColumnHeaderStyle.None;
-        // Taken as given: Mono, which the manager runs under, has no LogicalToDeviceUnits.
-        Columns.Add("Figure", wanted);
-        Columns.Add("Value", pointWidth);
+        Columns.Add("Figure", LogicalToDeviceUnits(wanted));
+        Columns.Add("Value", LogicalToDeviceUnits(pointWidth));
     }
 
     /// <summary>Show these sections, in their order, in place of whatever was shown.</summary>
