@@ -51,6 +51,9 @@ internal static class ReleaseProbe
         // probe.
         var exit = 1;
         SessionTab? tab = null;
+        // Disposing the tab disposes its Process object as well, so the process is afterwards
+        // found again by its id.
+        var pid = 0;
 
         var form = new Form { Text = "Release Probe", ClientSize = new Size(900, 640),
             StartPosition = FormStartPosition.CenterScreen };
@@ -62,6 +65,7 @@ internal static class ReleaseProbe
         form.Shown += (_, _) =>
         {
             tab = new SessionTab(exePath, charIni, "probe");
+            pid = tab.Host.Process?.Id ?? 0;
             tabs.TabPages.Add(tab);
             tab.Host.BringForward(form.Handle);
 
@@ -85,7 +89,7 @@ internal static class ReleaseProbe
         {
             // If release worked, the process is still running here, so the probe kills it itself
             // rather than leaving it behind.
-            var p = tab?.Host.Process;
+            using var p = pid == 0 ? null : Process.GetProcesses().FirstOrDefault(q => q.Id == pid);
             if (p is { HasExited: false }) { p.Kill(); p.WaitForExit(5_000); }
         }
         catch (Exception ex) { Console.WriteLine($"(cleanup: {ex.Message})"); }
@@ -131,6 +135,7 @@ internal static class ReleaseProbe
     {
         var p = tab.Host.Process;
         var hwnd = tab.Host.WindowHandle;
+        var pid = p?.Id ?? 0;
         if (p is null || hwnd == IntPtr.Zero)
         {
             Console.WriteLine("  [FAIL] the session never started or never embedded");
@@ -157,8 +162,7 @@ internal static class ReleaseProbe
         // A launched session becomes owned the moment it docks, so the
         // interesting check isn't the flag - it's that releasing flipped it
         // off rather than killing the process.
-        p.Refresh();
-        if (p.HasExited) failures.Add("PROCESS KILLED BY RELEASE");
+        if (Process.GetProcesses().All(q => q.Id != pid)) failures.Add("PROCESS KILLED BY RELEASE");
 
         if (!Win32.IsWindow(hwnd)) failures.Add("window destroyed");
         else

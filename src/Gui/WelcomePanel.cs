@@ -120,15 +120,14 @@ public sealed class WelcomePanel : Panel
     /// </summary>
     public void ShowCounts(int charactersFound, int sessionsRunning)
     {
-        // The patterns are checked in order, so the zero cases must come before the general case;
-        // the last arm always says "characters" because c is never 0 there.
+        // The patterns are checked in order, so the zero cases must come before the general case.
         _hint.Text =
             (charactersFound, sessionsRunning) switch
             {
                 (0, 0) => "No characters found yet. Open Character will ask where MegaMUD is.",
                 (var c, 0) => $"{c} character{(c == 1 ? "" : "s")} ready to open.",
                 (0, var r) => $"{r} MegaMUD session{(r == 1 ? "" : "s")} already running - import them to take them over.",
-                (var c, var r) => $"{c} characters ready to open, and {r} " +
+                (var c, var r) => $"{c} character{(c == 1 ? "" : "s")} ready to open, and {r} " +
                                   $"session{(r == 1 ? "" : "s")} already running you can import.",
             };
     }

@@ -20,6 +20,13 @@ public sealed class WindowDragWatcher : IDisposable
     private readonly Win32.WinEventProc _callback;
     private nint _hook;
 
+    /// <summary>
+    /// Off Windows the Windows API is the stand-in in stubs/win32, which hands a hook its events
+    /// when the hooking thread next calls it rather than through the message loop; this timer,
+    /// ticking in that loop, makes the call.
+    /// </summary>
+    private System.Windows.Forms.Timer? _nudge;
+
     public event EventHandler<WindowDragEventArgs>? DragStarted;
     public event EventHandler<WindowDragEventArgs>? DragEnded;
 
@@ -30,6 +37,12 @@ public sealed class WindowDragWatcher : IDisposable
     {
         _hook = Win32.SetWinEventHook(Win32.EVENT_SYSTEM_MOVESIZESTART, Win32.EVENT_SYSTEM_MOVESIZEEND,
             IntPtr.Zero, _callback, 0, 0, Win32.WINEVENT_OUTOFCONTEXT);
+        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        {
+            _nudge = new System.Windows.Forms.Timer { Interval = 50 };
+            _nudge.Tick += (_, _) => Win32.GetForegroundWindow();
+            _nudge.Start();
+        }
         if (_hook == IntPtr.Zero)
             Log.Warn("Could not hook window moves; dragging a MegaMUD window onto the manager will not dock it", "drag");
     }
@@ -51,6 +64,7 @@ public sealed class WindowDragWatcher : IDisposable
 
     public void Dispose()
     {
+        _nudge?.Dispose();
         if (_hook == IntPtr.Zero) return;
         Win32.UnhookWinEvent(_hook);
         _hook = IntPtr.Zero;
