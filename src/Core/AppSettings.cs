@@ -72,6 +72,13 @@ public sealed class AppSettings
     public bool MmpBridge { get; set; } = true;
 
     /// <summary>
+    /// Where the update check asks for the latest release; the published feed unless a copy of
+    /// the manager is pointed at another, such as one served on this machine for a try.
+    /// </summary>
+    [JsonPropertyName("releasesUrl")]
+    public string ReleasesUrl { get; set; } = Updater.ReleasesUrl;
+
+    /// <summary>
     /// Null values such as an unset MegaMudPath are left out of the file instead of written as
     /// null.
     /// </summary>

@@ -55,7 +55,7 @@ public static class Updater
     {
         try
         {
-            var json = await Http.GetStringAsync(ReleasesUrl, ct).ConfigureAwait(false);
+            var json = await Http.GetStringAsync(AppSettings.Load().ReleasesUrl, ct).ConfigureAwait(false);
             var m = NewerThan(json, Current);
             return new CheckResult(m is null ? CheckStatus.UpToDate : CheckStatus.UpdateAvailable, m);
         }
