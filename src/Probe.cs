@@ -633,6 +633,22 @@ internal static class Probe
         return failures.Count == 0 ? 0 : 1;
     }
 
+    private static void DrawChildren(Control parent, Bitmap bmp, Point origin)
+    {
+        // The last child in the collection is the bottom of the z-order, so it is drawn first.
+        foreach (var child in parent.Controls.Cast<Control>().Reverse().Where(c => c.Visible))
+        {
+            var at = new Point(origin.X + child.Left, origin.Y + child.Top);
+            using (var part = new Bitmap(Math.Max(1, child.Width), Math.Max(1, child.Height)))
+            {
+                child.DrawToBitmap(part, new Rectangle(Point.Empty, part.Size));
+                using var g = Graphics.FromImage(bmp);
+                g.DrawImage(part, at);
+            }
+            DrawChildren(child, bmp, at);
+        }
+    }
+
     private static IEnumerable<Control> AllControls(Control root)
     {
         // Depth-first pre-order: each control comes before its children; the root itself is not
@@ -654,8 +670,11 @@ internal static class Probe
             // the image.
             using var bmp = new Bitmap(size.Width, size.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
-            // DrawToBitmap renders the form including child windows hosted in-process.
+            // DrawToBitmap renders the form including child windows hosted in-process. Mono's
+            // renders only the control it is asked for, so there each child is drawn over its
+            // parent in turn.
             form.DrawToBitmap(bmp, new Rectangle(Point.Empty, size));
+            if (Type.GetType("Mono.Runtime") is not null) DrawChildren(form, bmp, Point.Empty);
             bmp.Save(outPng, System.Drawing.Imaging.ImageFormat.Png);
             Console.WriteLine($"\nScreenshot -> {outPng}  ({size.Width}x{size.Height})");
         }
