@@ -136,7 +136,18 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
     /// <summary>Every client a test started is killed, docked or not, before the data folder goes.</summary>
     void IDisposable.Dispose()
     {
-        foreach (var pid in _started)
+        Kill(_started);
+        base.Dispose();
+    }
+
+    /// <summary>
+    /// A folder laid out as the client is installed: its build output beside a character file
+    /// for Bob, whose empty BBS keeps him offline.
+    /// </summary>
+    /// <summary>Kills the given clients, docked or not; one already gone is passed over.</summary>
+    internal static void Kill(IEnumerable<int> started)
+    {
+        foreach (var pid in started)
         {
             try
             {
@@ -146,13 +157,8 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
             }
             catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { /* already gone */ }
         }
-        base.Dispose();
     }
 
-    /// <summary>
-    /// A folder laid out as the client is installed: its build output beside a character file
-    /// for Bob, whose empty BBS keeps him offline.
-    /// </summary>
     public sealed class TryFolder : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "mmm-standin-" + Guid.NewGuid().ToString("N"));

@@ -141,16 +141,7 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
 
     void IDisposable.Dispose()
     {
-        foreach (var pid in _started)
-        {
-            try
-            {
-                using var process = Process.GetProcessById(pid);
-                process.Kill();
-                process.WaitForExit(3000);
-            }
-            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { /* already gone */ }
-        }
+        StandInClientTests.Kill(_started);
         base.Dispose();
     }
 }
