@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Net.Sockets;
 
@@ -81,4 +82,25 @@ internal static class MonoForms
 {
     public static int LogicalToDeviceUnits(int value) => value;
     public static Size LogicalToDeviceUnits(Size value) => value;
+}
+
+/// <summary>
+/// Mono's WaitForExit returns at once, unfinished, for a process this one did not start (the
+/// manager a watchdog watches, a session it adopted), while HasExited stays true to it. So the
+/// wait polls HasExited, which works on both runtimes.
+/// </summary>
+internal static class ProcessWait
+{
+    /// <summary>True once <paramref name="process"/> has ended, false after the bound
+    /// (<see cref="Timeout.Infinite"/> for none).</summary>
+    public static bool ForExit(Process process, int milliseconds = Timeout.Infinite)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!process.HasExited)
+        {
+            if (milliseconds != Timeout.Infinite && clock.ElapsedMilliseconds >= milliseconds) return false;
+            Thread.Sleep(50);
+        }
+        return true;
+    }
 }

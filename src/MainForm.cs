@@ -1058,8 +1058,14 @@ public sealed class MainForm : Form
     /// </summary>
     private void ShowHistory()
     {
-        ShowHistoryFor(ActiveTab?.Text.TrimStart('*', ' ') ?? "", config: ConfigOf(ActiveTab?.Host.WindowHandle ?? IntPtr.Zero));
+        ShowHistoryFor(ActiveTab is { } tab ? NameOf(tab) : "", config: ConfigOf(ActiveTab?.Host.WindowHandle ?? IntPtr.Zero));
     }
+
+    /// <summary>
+    /// The name a tab's history and events are kept under: the watch's name, as every other
+    /// writer and the running-session lookup use, or the tab's text before the watch has seen it.
+    /// </summary>
+    private string NameOf(SessionTab tab) => SeenOf(tab.Host.WindowHandle)?.Name ?? tab.Text.TrimStart('*', ' ');
 
     /// <summary>
     /// Which configuration the session behind a window is running - the name of its character
@@ -1211,7 +1217,7 @@ public sealed class MainForm : Form
     {
         try
         {
-            SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, tab.Text.TrimStart('*', ' '),
+            SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, NameOf(tab),
                 tab.Profile?.Host, DateTime.UtcNow,
                 MegaMudStatsReader.LastKnown(tab.Host.WindowHandle),
                 SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc,
@@ -1241,7 +1247,7 @@ public sealed class MainForm : Form
         {
             try
             {
-                SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, tab.Text.TrimStart('*', ' '),
+                SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, NameOf(tab),
                     tab.Profile?.Host, DateTime.UtcNow,
                     MegaMudStatsReader.LastKnown(tab.Host.WindowHandle),
                     SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc, SeenOf(tab.Host.WindowHandle)?.Loop,
@@ -1692,7 +1698,7 @@ public sealed class MainForm : Form
             // showing.
             for (int waited = 0; waited < 20000; waited += 250)
             {
-                if (process.WaitForExit(250)) return true;
+                if (ProcessWait.ForExit(process, 250)) return true;
                 // MegaMUD asks before closing while connected; that prompt is answered.
                 AnswerExitConfirmation((uint)instance.ProcessId);
             }

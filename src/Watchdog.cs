@@ -51,7 +51,7 @@ internal static class Watchdog
             {
                 // Blocks with no timeout, so the watchdog lives exactly as long as the manager
                 // does.
-                manager.WaitForExit();
+                ProcessWait.ForExit(manager);
             }
 
             // Both exit paths return the result of Recover, and any exception returns 1.

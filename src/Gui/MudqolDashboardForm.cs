@@ -24,7 +24,6 @@ public sealed class MudqolDashboardForm : Form
         Dock = DockStyle.Fill,
         Multiline = true,
         ReadOnly = true,
-        ScrollBars = ScrollBars.Both,
         WordWrap = false,
         Font = new Font(FontFamily.GenericMonospace, 9f),
     };
@@ -74,6 +73,9 @@ public sealed class MudqolDashboardForm : Form
         Controls.Add(bottom);
         // Set once laid out: the splitter's distance is clamped to the width it has at the time.
         Load += (_, _) => split.SplitterDistance = 250;
+        // Given once on screen: Mono's text box moves its scroll bars while its handle is made,
+        // and inside the manager that waits on the X server for good.
+        Shown += (_, _) => _answer.ScrollBars = ScrollBars.Both;
 
         MudqolBoard.TilesChanged += OnTilesChanged;
         _tick.Tick += (_, _) => Tick();

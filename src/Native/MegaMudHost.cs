@@ -1016,7 +1016,7 @@ public sealed class MegaMudHost : Panel
             Win32.PostMessage(WindowHandle, Win32.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
         }
 
-        if (!Process.WaitForExit(timeoutMs))
+        if (!ProcessWait.ForExit(Process, timeoutMs))
         {
             // After the timeout the whole process tree is killed, with two more seconds allowed
             // for it to end.

@@ -85,6 +85,8 @@ internal sealed class Client
     private int _connects, _online, _attacking, _resting, _moving, _killed, _attacked, _ran, _lowHealth;
     private long _hitMin = long.MaxValue, _hitMax, _hitSum;
     private int _health = 100;
+    /// <summary>Seconds spent logging off at the hang-up line.</summary>
+    private int _loggingOff;
     private bool _fighting;
     private DateTime? _dragEndsAt;
 
@@ -304,7 +306,19 @@ internal sealed class Client
             // A second in which text arrived is a second of fighting, which costs health; a quiet
             // one rests it back, or, at full health, moves on.
             _online++;
-            if (arrived > 0)
+            if (_hpLogoff > 0 && _health <= _hpLogoff)
+            {
+                // At its hang-up line the client stops fighting and logs off, which takes it
+                // longer than one of the manager's looks at it, so the last look sees the health.
+                action = "";
+                if (++_loggingOff >= 6)
+                {
+                    _loggingOff = 0;
+                    _lowHealth++;
+                    DropLine("OFFLINE: Health low, hung up");
+                }
+            }
+            else if (arrived > 0)
             {
                 action = "Attacking";
                 _attacking++;
@@ -323,12 +337,6 @@ internal sealed class Client
                 action = _health < 100 ? "Resting" : "Moving";
                 if (_health < 100) _resting++; else _moving++;
                 _health = Math.Min(100, _health + 5);
-            }
-            if (_health < _hpLogoff)
-            {
-                _lowHealth++;
-                DropLine("OFFLINE: Health low, hung up");
-                action = "";
             }
         }
         else _health = Math.Min(100, _health + 5);
