@@ -104,6 +104,28 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
         Assert.Equal((0, "PASS: keyboard hook installed and will be removed on dispose."), Verdict(Run("--hotkeyprobe")));
     }
 
+    /// <summary>
+    /// The watchdog waits as long as the manager it watches runs, though it did not start that
+    /// manager, and only then puts back the frame of the window the manager left docked.
+    /// </summary>
+    [Fact]
+    public void WatchdogWaitsForTheManagerThenRestoresItsWindows()
+    {
+        var (_, window) = Start();
+        var style = Win32.GetWindowStyle(window, Win32.GWL_STYLE);
+        // A manager this process did not start: a shell's background job, left running on its own.
+        using var shell = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"sleep 3 & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
+        var manager = int.Parse(shell.StandardOutput.ReadLine()!);
+        DockedState.ReplaceEverything([new DockedWindow { OwnerProcessId = manager, Handle = window, OriginalStyle = style, X = 10, Y = 20, Width = 640, Height = 480, Label = "Bob" }]);
+        Win32.SetWindowStyle(window, Win32.GWL_STYLE, style & ~0x00C00000L);
+
+        var watchdog = Task.Run(() => Run("--watchdog", manager.ToString()));
+
+        Assert.False(watchdog.Wait(1500));
+        Assert.True(watchdog.Wait(10_000));
+        Assert.Equal(style, Win32.GetWindowStyle(window, Win32.GWL_STYLE));
+    }
+
     /// <summary>Runs the program's Main on these arguments plus this test's --datadir, capturing what it prints.</summary>
     private (int Code, string Output) Run(params string[] args)
     {

@@ -1,0 +1,394 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using MegaMudManager.Core;
+using MegaMudManager.Gui;
+using MegaMudManager.Native;
+using Xunit;
+
+namespace MegaMudManager.Tests;
+
+/// <summary>
+/// The main window's jobs as a person does them, on stand-in clients: its own menu items, keys and
+/// methods, with a dialog answerer standing in for the person's clicks on Yes, OK or a name.
+/// </summary>
+[Collection(DataFolderCollection.Name)]
+public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClientTests.TryFolder>, IDisposable
+{
+    private const uint ConnectCommand = 201;
+    private readonly StandInClientTests.TryFolder _try;
+    private readonly List<int> _started = [];
+    private readonly List<MainForm> _forms = [];
+    /// <summary>The BBS listeners and dialog answerers, stopped after each test.</summary>
+    private readonly List<IDisposable> _servers = [];
+    /// <summary>The captions of the dialogs answered, in order.</summary>
+    private readonly List<string> _asked = [];
+
+    public MainFormTests(StandInClientTests.TryFolder folder)
+    {
+        _try = folder;
+        // No update check leaves this machine, and no plugin is deployed into the try folder.
+        Write("settings.json", "{ \"releasesUrl\": \"http://127.0.0.1:9/\", \"mmpBridge\": false }");
+    }
+
+    [Fact]
+    public void RestartReadoptsRunningSessionsAndRelaunchesClosedOnes()
+    {
+        var first = Open();
+        var bob = Launch(first, "Bob").Host.Process.Id;
+        var cat = Launch(first, "Cat").Host.Process.Id;
+        first.Close();
+        // Closing ends the hotkey thread's loop, which Mono's X11 driver hands to this thread
+        // too as a quit message, and a dialog's loop that meets it returns at once.
+        Pump(500);
+        StandInClientTests.Kill([cat]);
+
+        Answer(DialogResult.Yes);
+        var second = Open();
+
+        var tabs = Until(() => Tabs(second) is { Count: 2 } t && t.All(x => x.Host.IsEmbedded) ? t : null);
+        Assert.Equal(new[] { "Bob (Warrior)", "Cat (Thief)" }, tabs.Select(t => t.Text));
+        Assert.Equal((bob, true, false), (tabs[0].Host.Process.Id, tabs[0].IsAdopted, tabs[1].IsAdopted));
+        Assert.Equal("Restore Previous Session", Assert.Single(_asked));
+    }
+
+    [Fact]
+    public void ReleaseAllRemembersTheSessionsAndRecentlyClosedDocksOneAgain()
+    {
+        var form = Open();
+        var bob = Launch(form, "Bob");
+        var window = bob.Host.WindowHandle;
+
+        Answer(DialogResult.Yes);
+        Menu(form, "Release All to &Desktop");
+        Until(() => Tabs(form).Count == 0);
+        Assert.Equal(0, Win32.GetWindowStyle(window, Win32.GWLP_HWNDPARENT));
+
+        var previous = Submenu(form, "Previous &Sessions").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToList();
+        Assert.Equal("Recently closed", previous[previous.IndexOf("Bob   · running") - 1]);
+        Menu(form, "Previous &Sessions", "Bob   · running");
+        Assert.Equal(window, Until(() => Tabs(form).SingleOrDefault()?.Host.WindowHandle ?? 0));
+    }
+
+    [Fact]
+    public void TabKeysSelectAndMoveTheTabs()
+    {
+        var form = Open();
+        Launch(form, "Bob");
+        Launch(form, "Cat");
+
+        Key(form, Keys.Control | Keys.D1);
+        Assert.Equal(0, TabControl(form).SelectedIndex);
+        Key(form, Keys.Control | Keys.Shift | Keys.PageDown);
+
+        Assert.Equal(new[] { "Cat (Thief)", "Bob (Warrior)" }, Tabs(form).Select(t => t.Text));
+        Assert.Equal(1, TabControl(form).SelectedIndex);
+        Key(form, Keys.Control | Keys.Tab);
+        Assert.Equal(0, TabControl(form).SelectedIndex);
+    }
+
+    /// <summary>A connected client asks before it exits; quitting answers Yes for the person.</summary>
+    [Fact]
+    public void QuitSessionAnswersTheClientsExitQuestion()
+    {
+        Bbs("Quiet", lines: false);
+        var form = Open();
+        var dan = Launch(form, "Dan", "Quiet");
+        var process = Process.GetProcessById(dan.Host.Process.Id);
+        Connect(dan);
+
+        Answer(DialogResult.Yes);
+        Menu(form, "&Quit Session");
+
+        Until(() => process.HasExited && Tabs(form).Count == 0);
+        Assert.Equal("Quit Session", Assert.Single(_asked));
+    }
+
+    /// <summary>
+    /// A session that falls to its character's HpLogoff% and hangs up is recorded as an escape,
+    /// under the character and the configuration its command line names.
+    /// </summary>
+    [Fact]
+    public void AHangUpAtTheCharactersLineIsRecordedAsAnEscape()
+    {
+        Bbs("Fight", lines: true);
+        var form = Open();
+        Connect(Launch(form, "Dan", "Fight"));
+
+        var escape = Until(() => Core.EventLog.For("Dan", "Dan").FirstOrDefault(e => e.Kind == Core.EventLog.Escape), seconds: 60);
+
+        Assert.Equal("MegaMUD hung up at 30% health (logs off below 30%)", escape.Reason);
+    }
+
+    [Fact]
+    public void ADraggedWindowIsDockedAndADockedOneIsRefused()
+    {
+        var form = Open();
+        var window = StartUndocked("Bob");
+        var centre = form.PointToScreen(new Point(form.ClientSize.Width / 2, form.ClientSize.Height / 2));
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(_try.Exe)!, "drag.now"), $"{centre.X} {centre.Y}");
+
+        Assert.Equal(window, Until(() => Tabs(form).SingleOrDefault()?.Host.WindowHandle ?? 0));
+
+        var instance = MegaMudDiscovery.FindAll().Single(i => i.WindowHandle == window);
+        Call(form, "Adopt", instance, null);
+        Assert.Single(Tabs(form));
+        Assert.EndsWith("is already open in a tab.", Status(form));
+    }
+
+    [Fact]
+    public void WindowLayoutTilesSavesAndAppliesDesktopSessions()
+    {
+        var form = Open();
+        var bob = StartUndocked("Bob");
+        var cat = StartUndocked("Cat");
+
+        Menu(form, "&Window Layout", "&Tile Desktop Sessions");
+        var tiled = (Bounds(bob), Bounds(cat));
+        Assert.NotEqual(tiled.Item1.Location, tiled.Item2.Location);
+        Answer(DialogResult.OK, "Pair");
+        Menu(form, "&Window Layout", "&Save Current Layout...");
+        Menu(form, "&Window Layout", "&Cascade Desktop Sessions");
+        Assert.NotEqual(tiled, (Bounds(bob), Bounds(cat)));
+
+        Menu(form, "&Window Layout", "Pair");
+
+        Assert.Equal(tiled, (Bounds(bob), Bounds(cat)));
+        Assert.Equal("Applied 'Pair' to 2 sessions.", Status(form));
+    }
+
+    /// <summary>History with no session chosen, and a layout given no name, only say so.</summary>
+    [Fact]
+    public void HarmlessMistakesChangeNothing()
+    {
+        var form = Open();
+        StartUndocked("Bob");
+
+        Answer(DialogResult.OK);
+        Menu(form, "Session &History");
+        Answer(DialogResult.OK, "");
+        Menu(form, "&Window Layout", "&Save Current Layout...");
+
+        Assert.Equal(new[] { "Session History", "Save Layout" }, _asked);
+        Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is StatsForm);
+        Assert.False(File.Exists(Path.Combine(Root, "layouts.json")));
+    }
+
+    /// <summary>The selected tab's history lists its session running now, under the name its
+    /// events and finished sessions are kept by.</summary>
+    [Fact]
+    public void SessionHistoryOfTheSelectedTabShowsItsRunningSession()
+    {
+        var form = Open();
+        Launch(form, "Bob");
+        // The watch names the session on its next pass.
+        Until(() => Call(form, "SeenOf", Tabs(form)[0].Host.WindowHandle) is not null);
+
+        Menu(form, "Session &History");
+
+        var window = Assert.Single(Application.OpenForms.Cast<Form>().OfType<StatsForm>());
+        var sessions = All(window).OfType<ListView>().First();
+        Assert.Equal(("History - Bob", "running now"), (window.Text, sessions.Items[0].Text));
+        window.Close();
+    }
+
+    [Fact]
+    public void MudqolDashboardOpensAndCommandsSayThereIsNoBridge()
+    {
+        var form = Open();
+        Launch(form, "Bob");
+
+        Menu(form, "MUD&QOL", "&Dashboard...");
+        var dashboard = Until(() => Application.OpenForms.OfType<MudqolDashboardForm>().FirstOrDefault(f => f.Visible));
+        Answer(DialogResult.OK);
+        Menu(form, "MUD&QOL", "INSIGHT");
+
+        Assert.Equal("MUDQOL", Assert.Single(_asked));
+        dashboard.Close();
+    }
+
+    // ---- the person's side ----
+
+    private MainForm Open()
+    {
+        var form = new MainForm(_try.Exe);
+        _forms.Add(form);
+        form.Show();
+        Pump(500);
+        return form;
+    }
+
+    /// <summary>Opens a character as the launcher does, and waits for its tab to dock.</summary>
+    private SessionTab Launch(MainForm form, string name, string? bbs = null)
+    {
+        var ini = Character(name, bbs);
+        Call(form, "StartCharacter", ini, name);
+        var tab = Until(() => Tabs(form).LastOrDefault(t => t.Host.IsEmbedded && t.Text.StartsWith(name, StringComparison.Ordinal)));
+        _started.Add(tab.Host.Process.Id);
+        return tab;
+    }
+
+    /// <summary>Starts a client on its own, left on the desktop, and returns its main window.</summary>
+    private nint StartUndocked(string name)
+    {
+        var ini = Character(name);
+        using var process = Process.Start(new ProcessStartInfo(_try.Exe, $"\"{ini}\"") { UseShellExecute = false })!;
+        _started.Add(process.Id);
+        var window = Until(() => MegaMudHost.FindMainWindow(process.Id));
+        Until(() => Win32.TitleOf(window).StartsWith(name, StringComparison.Ordinal));
+        return window;
+    }
+
+    /// <summary>A character file beside the client; Dan logs off at 30% health.</summary>
+    private string Character(string name, string? bbs = null)
+    {
+        var classes = new Dictionary<string, string> { ["Bob"] = "Warrior", ["Cat"] = "Thief", ["Dan"] = "Priest" };
+        var ini = Path.Combine(Path.GetDirectoryName(_try.Exe)!, "Chars", name + ".ini");
+        File.WriteAllText(ini, $"[Player]\r\nName={name}\r\nClass={classes[name]}\r\n[BBS]\r\nBbsName={bbs}\r\n[Health]\r\nHpLogoff%=30\r\n");
+        return ini;
+    }
+
+    /// <summary>A BBS on this machine that takes every caller and, when told to, sends a line
+    /// every fifth of a second.</summary>
+    private void Bbs(string name, bool lines)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _servers.Add(new Stopper(listener.Stop));
+        var folder = Path.Combine(Path.GetDirectoryName(_try.Exe)!, "BBS", name);
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "BBS.INI"),
+            $"[{name}]\r\nTelnetAddr=127.0.0.1\r\nTelnetPort={((IPEndPoint)listener.LocalEndpoint).Port}\r\n");
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                var caller = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(async () =>
+                {
+                    using var stream = caller.GetStream();
+                    while (lines)
+                    {
+                        await stream.WriteAsync("The orc hits you!\r\n"u8.ToArray(), 0, 19);
+                        await Task.Delay(200);
+                    }
+                    await Task.Delay(Timeout.Infinite);
+                });
+            }
+        });
+    }
+
+    private static void Connect(SessionTab tab)
+    {
+        Win32.PostMessage(tab.Host.WindowHandle, Win32.WM_COMMAND, (nint)ConnectCommand, 0);
+        Until(() => StatusBarReader.Read(tab.Host.WindowHandle).State == SessionState.Online);
+    }
+
+    /// <summary>Answers the next modal dialog the way a person would: typing the text, if given,
+    /// into its input box, then choosing <paramref name="result"/>.</summary>
+    private void Answer(DialogResult result, string? text = null)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        _servers.Add(timer);
+        timer.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
+            timer.Dispose();
+            _asked.Add(dialog.Text);
+            if (text is not null) All(dialog).OfType<TextBox>().Single().Text = text;
+            dialog.DialogResult = result;
+        };
+        timer.Start();
+    }
+
+    /// <summary>Clicks an item of the manager's menu, opening each submenu on the way as a
+    /// person's pointer does.</summary>
+    private static void Menu(MainForm form, params string[] path)
+    {
+        var item = path.Length == 1 ? Find(form, path[0]) : Submenu(form, path[0]).DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == path[1]);
+        item.PerformClick();
+        Pump(300);
+        form.MainMenuStrip!.Items.OfType<ToolStripMenuItem>().Single().HideDropDown();
+    }
+
+    /// <summary>Opens a submenu, which is what fills the ones built on demand.</summary>
+    private static ToolStripMenuItem Submenu(MainForm form, string text)
+    {
+        // Mono places a submenu beside its parent's, so the parent opens first.
+        ((ToolStripMenuItem)form.MainMenuStrip!.Items[0]).ShowDropDown();
+        var item = Find(form, text);
+        item.ShowDropDown();
+        Pump(100);
+        return item;
+    }
+
+    private static ToolStripMenuItem Find(MainForm form, string text) =>
+        ((ToolStripMenuItem)form.MainMenuStrip!.Items[0]).DropDownItems.OfType<ToolStripMenuItem>().First(m => m.Text == text);
+
+    private static void Key(MainForm form, Keys keys)
+    {
+        var message = new Message { HWnd = form.Handle };
+        typeof(MainForm).GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(form, [message, keys]);
+        Pump(300);
+    }
+
+    private static object? Call(MainForm form, string method, params object?[] args) =>
+        typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
+
+    private static ClosableTabControl TabControl(MainForm form) => All(form).OfType<ClosableTabControl>().Single();
+
+    private static List<SessionTab> Tabs(MainForm form) => TabControl(form).TabPages.OfType<SessionTab>().ToList();
+
+    private static string Status(MainForm form) => All(form).OfType<StatusStrip>().Single().Items[0].Text;
+
+    private static Rectangle Bounds(nint window)
+    {
+        Win32.GetWindowRect(window, out var rect);
+        return Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
+    }
+
+    private static IEnumerable<Control> All(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static void Pump(int milliseconds)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.ElapsedMilliseconds < milliseconds)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+    }
+
+    private static void Until(Func<bool> done, int seconds = 20) => Until(() => done() ? (object)true : null, seconds);
+
+    private static nint Until(Func<nint> find) => (nint)Until(() => find() is var found && found != 0 ? (object)found : null);
+
+    /// <summary>Pumps this thread's messages until <paramref name="find"/> gives an answer.</summary>
+    private static T Until<T>(Func<T?> find, int seconds = 20) where T : class
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(seconds))
+        {
+            Application.DoEvents();
+            if (find() is { } found) return found;
+            Thread.Sleep(50);
+        }
+        throw new TimeoutException($"Not there within {seconds} seconds.");
+    }
+
+    private sealed class Stopper(Action stop) : IDisposable
+    {
+        public void Dispose() => stop();
+    }
+
+    void IDisposable.Dispose()
+    {
+        foreach (var form in _forms.Where(f => !f.IsDisposed)) form.Close();
+        foreach (var server in _servers) server.Dispose();
+        StandInClientTests.Kill(_started.Concat(MegaMudDiscovery.FindAll().Select(i => i.ProcessId)).Distinct());
+        base.Dispose();
+    }
+}
