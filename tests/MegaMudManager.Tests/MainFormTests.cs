@@ -121,6 +121,23 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.Equal("MegaMUD hung up at 30% health (logs off below 30%)", escape.Reason);
     }
 
+    /// <summary>The monitor's live row for a docked session: its character, state and the BBS
+    /// its character file names, found beside the client's own program file.</summary>
+    [Fact]
+    public void SessionMonitorListsTheSessionWithItsBbs()
+    {
+        Bbs("Quiet", lines: false);
+        var form = Open();
+        Launch(form, "Dan", "Quiet");
+
+        var list = All(Application.OpenForms.OfType<SessionMonitorForm>().Single()).OfType<ListView>().Single();
+        var headers = list.Columns.Cast<ColumnHeader>().Select(c => c.Text).ToList();
+        var row = Until(() => list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems[headers.IndexOf("BBS")].Text.StartsWith("Quiet", StringComparison.Ordinal)));
+
+        Assert.Equal(("Dan", "Priest"), (row.Text.TrimStart('■', ' '), row.SubItems[headers.IndexOf("Class")].Text));
+        Assert.StartsWith("Quiet (127.0.0.1:", row.SubItems[headers.IndexOf("BBS")].Text);
+    }
+
     [Fact]
     public void ADraggedWindowIsDockedAndADockedOneIsRefused()
     {
