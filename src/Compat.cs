@@ -104,3 +104,21 @@ internal static class ProcessWait
         return true;
     }
 }
+
+/// <summary>
+/// A process's own program file. Under Mono the main module of a managed program is the runtime
+/// (mono-sgen), and the program's .exe is the first one the runtime mapped into it.
+/// </summary>
+internal static class ProgramFile
+{
+    public static string Of(Process process)
+    {
+        var main = process.MainModule?.FileName ?? "";
+        if (Type.GetType("Mono.Runtime") is null || !File.Exists($"/proc/{process.Id}/maps")) return main;
+        return File.ReadLines($"/proc/{process.Id}/maps")
+            .Select(line => line.Split([' '], 6, StringSplitOptions.RemoveEmptyEntries))
+            .Where(fields => fields.Length == 6)
+            .Select(fields => fields[5])
+            .FirstOrDefault(file => file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? main;
+    }
+}

@@ -90,7 +90,7 @@ public static class MegaMudDiscovery
 
         var path = "";
         // A failed read caches an empty path, so that pid is not retried until it is trimmed.
-        try { using var p = Process.GetProcessById(pid); path = p.MainModule?.FileName ?? ""; }
+        try { using var p = Process.GetProcessById(pid); path = ProgramFile.Of(p); }
         catch (Exception ex) { Log.Debug($"Could not read module path for PID {pid}: {ex.Message}", "discovery"); }
 
         lock (ExeGate)

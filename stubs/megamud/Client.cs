@@ -64,9 +64,7 @@ internal sealed class Client
         new("Quick Tools", "#32770", null),
     ];
 
-    /// <summary>The folder of the program file: bundled into a native program, the assemblies
-    /// have no folder of their own.</summary>
-    private readonly string _exeDir = Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule!.FileName)!;
+    private readonly string _exeDir = AppDomain.CurrentDomain.BaseDirectory;
     private readonly string? _ini;
     private readonly Dictionary<string, Dictionary<string, string>> _character;
     private readonly string? _name, _class;

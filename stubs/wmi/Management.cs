@@ -1,7 +1,7 @@
 // A stand-in for System.Management, for running the manager on Linux: it answers the two
 // Win32_Process queries the manager makes from /proc, with each process's command line put back
 // together the way Windows shows one (arguments with spaces in quotes), and its Name the file
-// name of its executable.
+// name of its program.
 //   SELECT <properties> FROM Win32_Process WHERE ProcessId = <pid>
 //   SELECT <properties> FROM Win32_Process WHERE Name = '<file name>'
 using System.Collections;
@@ -47,9 +47,13 @@ public sealed class ManagementObjectSearcher : IDisposable
         {
             var args = File.ReadAllText($"/proc/{pid}/cmdline").Split('\0');
             var commandLine = string.Join(" ", args.Take(args.Length - 1).Select(a => a.Contains(' ') ? $"\"{a}\"" : a));
-            // The same file name the process's main module gives its caller.
+            // Windows names a process by its program file; for a managed program Mono runs, that is
+            // the .exe the runtime was given rather than the runtime.
             using var process = System.Diagnostics.Process.GetProcessById(pid);
             var exe = Path.GetFileName(process.MainModule?.FileName ?? "");
+            if (exe.StartsWith("mono", StringComparison.Ordinal)
+                && args.Skip(1).FirstOrDefault(a => a.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) is { } program)
+                exe = Path.GetFileName(program);
             return new ManagementBaseObject(new Dictionary<string, object?>
             {
                 ["ProcessId"] = (uint)pid,

@@ -121,20 +121,22 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.Equal("MegaMUD hung up at 30% health (logs off below 30%)", escape.Reason);
     }
 
-    /// <summary>The monitor's live row for a docked session: its character, state and the BBS
-    /// its character file names, found beside the client's own program file.</summary>
+    /// <summary>The monitor's live row for a docked session: its character, class and the BBS its
+    /// character file names, found beside the client's own program file. (A character of its own:
+    /// the monitor keeps each configuration's BBS for the run.)</summary>
     [Fact]
     public void SessionMonitorListsTheSessionWithItsBbs()
     {
         Bbs("Quiet", lines: false);
         var form = Open();
-        Launch(form, "Dan", "Quiet");
+        Launch(form, "Eve", "Quiet");
 
-        var list = All(Application.OpenForms.OfType<SessionMonitorForm>().Single()).OfType<ListView>().Single();
+        var monitor = (SessionMonitorForm)typeof(MainForm).GetField("_monitor", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
+        var list = All(monitor).OfType<ListView>().Single();
         var headers = list.Columns.Cast<ColumnHeader>().Select(c => c.Text).ToList();
         var row = Until(() => list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems[headers.IndexOf("BBS")].Text.StartsWith("Quiet", StringComparison.Ordinal)));
 
-        Assert.Equal(("Dan", "Priest"), (row.Text.TrimStart('■', ' '), row.SubItems[headers.IndexOf("Class")].Text));
+        Assert.Equal(("Eve", "Mage"), (row.Text.TrimStart('■', ' '), row.SubItems[headers.IndexOf("Class")].Text));
         Assert.StartsWith("Quiet (127.0.0.1:", row.SubItems[headers.IndexOf("BBS")].Text);
     }
 
@@ -260,7 +262,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     /// <summary>A character file beside the client; Dan logs off at 30% health.</summary>
     private string Character(string name, string? bbs = null)
     {
-        var classes = new Dictionary<string, string> { ["Bob"] = "Warrior", ["Cat"] = "Thief", ["Dan"] = "Priest" };
+        var classes = new Dictionary<string, string> { ["Bob"] = "Warrior", ["Cat"] = "Thief", ["Dan"] = "Priest", ["Eve"] = "Mage" };
         var ini = Path.Combine(Path.GetDirectoryName(_try.Exe)!, "Chars", name + ".ini");
         File.WriteAllText(ini, $"[Player]\r\nName={name}\r\nClass={classes[name]}\r\n[BBS]\r\nBbsName={bbs}\r\n[Health]\r\nHpLogoff%=30\r\n");
         return ini;
