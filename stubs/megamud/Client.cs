@@ -311,7 +311,7 @@ internal sealed class Client
                 // At its hang-up line the client stops fighting and logs off, which takes it
                 // longer than one of the manager's looks at it, so the last look sees the health.
                 action = "";
-                if (++_loggingOff >= 6)
+                if (++_loggingOff >= 8)
                 {
                     _loggingOff = 0;
                     _lowHealth++;
