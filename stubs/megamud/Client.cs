@@ -9,6 +9,10 @@
 // megamud.exe, optionally holding "x y", the screen point to let go at. One running copy takes the
 // file, raises the start of a drag of its main window, moves the pretend cursor to x,y and half a
 // second later raises the end of the drag, e.g.  echo "400 300" > drag.now
+//
+// Its File menu's Connect and Hangup, which nothing draws for a person to click: create the file
+// connect.now or hangup.now beside megamud.exe, holding the name of a character file (Bob for
+// Chars/Bob.ini) or nothing for any one running copy, e.g.  echo Bob > connect.now
 using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
@@ -383,6 +387,7 @@ internal sealed class Client
         SetPart(1, action);
         SetPart(2, $"{rate:N0} exp/hr");
         Drag();
+        Dial();
     }
 
     /// <summary>A pretend title-bar drag, asked for through drag.now (see the top of this file).</summary>
@@ -405,6 +410,28 @@ internal sealed class Client
         if (point.Length == 2 && int.TryParse(point[0], out var x) && int.TryParse(point[1], out var y))
             stub_set_cursor(x, y);
         _dragEndsAt = DateTime.UtcNow.AddMilliseconds(500);
+    }
+
+    /// <summary>Connect or Hangup as if chosen in the File menu, asked for through connect.now or
+    /// hangup.now (see the top of this file).</summary>
+    private void Dial()
+    {
+        foreach (var (file, connect) in new[] { ("connect.now", true), ("hangup.now", false) })
+        {
+            var request = Path.Combine(_exeDir, file);
+            if (!File.Exists(request)) continue;
+            string wanted;
+            try { wanted = File.ReadAllText(request).Trim(); }
+            catch (IOException) { continue; }
+            if (wanted.Length > 0 && !string.Equals(wanted, Path.GetFileNameWithoutExtension(_ini), StringComparison.OrdinalIgnoreCase)) continue;
+            // Renamed first, so only one running copy takes it.
+            var taken = request + "." + Environment.TickCount;
+            try { File.Move(request, taken); }
+            catch (IOException) { continue; }
+            File.Delete(taken);
+            if (connect) Connect();
+            else DropLine("OFFLINE: Hung up");
+        }
     }
 
     private string Caption(Panel p) => p.ClassName switch
