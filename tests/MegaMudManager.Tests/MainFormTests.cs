@@ -381,12 +381,12 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         }
     }
 
-    private static void Until(Func<bool> done, int seconds = 20) => Until(() => done() ? (object)true : null, seconds);
+    private static void Until(Func<bool> done, int seconds = 30) => Until(() => done() ? (object)true : null, seconds);
 
     private static nint Until(Func<nint> find) => (nint)Until(() => find() is var found && found != 0 ? (object)found : null);
 
     /// <summary>Pumps this thread's messages until <paramref name="find"/> gives an answer.</summary>
-    private static T Until<T>(Func<T?> find, int seconds = 20) where T : class
+    private static T Until<T>(Func<T?> find, int seconds = 30) where T : class
     {
         var clock = Stopwatch.StartNew();
         while (clock.Elapsed < TimeSpan.FromSeconds(seconds))

@@ -109,7 +109,7 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
     /// manager, and only then puts back the frame of the window the manager left docked.
     /// </summary>
     [Fact]
-    public void WatchdogWaitsForTheManagerThenRestoresItsWindows()
+    public async Task WatchdogWaitsForTheManagerThenRestoresItsWindows()
     {
         var (_, window) = Start();
         var style = Win32.GetWindowStyle(window, Win32.GWL_STYLE);
@@ -121,8 +121,8 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
 
         var watchdog = Task.Run(() => Run("--watchdog", manager.ToString()));
 
-        Assert.False(watchdog.Wait(1500));
-        Assert.True(watchdog.Wait(10_000));
+        Assert.NotSame(watchdog, await Task.WhenAny(watchdog, Task.Delay(1500)));
+        Assert.Same(watchdog, await Task.WhenAny(watchdog, Task.Delay(10_000)));
         Assert.Equal(style, Win32.GetWindowStyle(window, Win32.GWL_STYLE));
     }
 
