@@ -208,7 +208,8 @@ public class GuiTests : DataFolderScope
 
     private static Button ButtonIn(string text, Control root) => All(root).OfType<Button>().Single(b => b.Text == text);
 
-    private static IEnumerable<Control> All(Control root) =>
+    /// <summary>Every control under <paramref name="root"/>, depth first.</summary>
+    internal static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     /// <summary>The overview fills its rows from a worker, posted back through the message queue.</summary>

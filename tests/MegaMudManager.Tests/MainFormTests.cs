@@ -132,7 +132,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Launch(form, "Eve", "Quiet");
 
         var monitor = (SessionMonitorForm)typeof(MainForm).GetField("_monitor", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!;
-        var list = All(monitor).OfType<ListView>().Single();
+        var list = GuiTests.All(monitor).OfType<ListView>().Single();
         var headers = list.Columns.Cast<ColumnHeader>().Select(c => c.Text).ToList();
         var row = Until(() => list.Items.Cast<ListViewItem>().FirstOrDefault(i => i.SubItems[headers.IndexOf("BBS")].Text.StartsWith("Quiet", StringComparison.Ordinal)));
 
@@ -207,7 +207,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Menu(form, "Session &History");
 
         var window = Assert.Single(Application.OpenForms.Cast<Form>().OfType<StatsForm>());
-        var sessions = All(window).OfType<ListView>().First();
+        var sessions = GuiTests.All(window).OfType<ListView>().First();
         Assert.Equal(("History - Bob", "running now"), (window.Text, sessions.Items[0].Text));
         window.Close();
     }
@@ -251,12 +251,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     /// <summary>Starts a client on its own, left on the desktop, and returns its main window.</summary>
     private nint StartUndocked(string name)
     {
-        var ini = Character(name);
-        using var process = Process.Start(new ProcessStartInfo(_try.Exe, $"\"{ini}\"") { UseShellExecute = false })!;
-        _started.Add(process.Id);
-        var window = Until(() => MegaMudHost.FindMainWindow(process.Id));
-        Until(() => Win32.TitleOf(window).StartsWith(name, StringComparison.Ordinal));
-        return window;
+        return StandInClientTests.StartClient(_try.Exe, Character(name), title => title.StartsWith(name, StringComparison.Ordinal), _started).Window;
     }
 
     /// <summary>A character file beside the client; Dan logs off at 30% health.</summary>
@@ -315,7 +310,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
             if (Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
             timer.Dispose();
             _asked.Add(dialog.Text);
-            if (text is not null) All(dialog).OfType<TextBox>().Single().Text = text;
+            if (text is not null) GuiTests.All(dialog).OfType<TextBox>().Single().Text = text;
             dialog.DialogResult = result;
         };
         timer.Start();
@@ -356,20 +351,17 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     private static object? Call(MainForm form, string method, params object?[] args) =>
         typeof(MainForm).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
 
-    private static ClosableTabControl TabControl(MainForm form) => All(form).OfType<ClosableTabControl>().Single();
+    private static ClosableTabControl TabControl(MainForm form) => GuiTests.All(form).OfType<ClosableTabControl>().Single();
 
     private static List<SessionTab> Tabs(MainForm form) => TabControl(form).TabPages.OfType<SessionTab>().ToList();
 
-    private static string Status(MainForm form) => All(form).OfType<StatusStrip>().Single().Items[0].Text;
+    private static string Status(MainForm form) => GuiTests.All(form).OfType<StatusStrip>().Single().Items[0].Text;
 
     private static Rectangle Bounds(nint window)
     {
         Win32.GetWindowRect(window, out var rect);
         return Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom);
     }
-
-    private static IEnumerable<Control> All(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static void Pump(int milliseconds)
     {

@@ -93,14 +93,7 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
     }
 
     /// <summary>Starts the client on Bob's file and waits for its main window.</summary>
-    private nint Start()
-    {
-        using var process = Process.Start(new ProcessStartInfo(_try.Exe, $"\"{_try.Ini}\"") { UseShellExecute = false })!;
-        _started.Add(process.Id);
-        var window = Until(() => MegaMudHost.FindMainWindow(process.Id), pump: false);
-        Until(() => Win32.TitleOf(window) == Title, pump: false);
-        return window;
-    }
+    private nint Start() => StartClient(_try.Exe, _try.Ini, title => title == Title, _started).Window;
 
     private static Form Form()
     {
@@ -157,6 +150,22 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
             }
             catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { /* already gone */ }
         }
+    }
+
+    /// <summary>Starts the client on a character file, left on the desktop, noting its pid in
+    /// <paramref name="started"/>, and waits up to 20 seconds for its main window to be titled.</summary>
+    internal static (int Pid, nint Window) StartClient(string exe, string ini, Func<string, bool> titled, List<int> started)
+    {
+        using var process = Process.Start(new ProcessStartInfo(exe, $"\"{ini}\"") { UseShellExecute = false })!;
+        started.Add(process.Id);
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(20))
+        {
+            var window = MegaMudHost.FindMainWindow(process.Id);
+            if (window != 0 && titled(Win32.TitleOf(window))) return (process.Id, window);
+            Thread.Sleep(50);
+        }
+        throw new TimeoutException("The stand-in client did not show its window within 20 seconds.");
     }
 
     public sealed class TryFolder : IDisposable

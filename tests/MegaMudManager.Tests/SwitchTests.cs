@@ -147,19 +147,8 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
         (run.Code, run.Output.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Last().Trim());
 
     /// <summary>Starts the stand-in client on Bob's file and waits for its titled main window.</summary>
-    private (int Pid, nint Window) Start()
-    {
-        using var process = Process.Start(new ProcessStartInfo(_try.Exe, $"\"{_try.Ini}\"") { UseShellExecute = false })!;
-        _started.Add(process.Id);
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(20))
-        {
-            var window = MegaMudHost.FindMainWindow(process.Id);
-            if (window != 0 && Win32.TitleOf(window) == "Bob (Warrior) [Bob] - MegaMUD") return (process.Id, window);
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException("The stand-in client did not show its window within 20 seconds.");
-    }
+    private (int Pid, nint Window) Start() =>
+        StandInClientTests.StartClient(_try.Exe, _try.Ini, title => title == "Bob (Warrior) [Bob] - MegaMUD", _started);
 
     void IDisposable.Dispose()
     {
