@@ -1026,32 +1026,7 @@ public sealed class MainForm : Form
     }
 
     /// <summary>A minimal single-line input box; empty when cancelled.</summary>
-    private string Prompt(string question, string title)
-    {
-        using var box = new Form();
-        box.Text = title;
-        box.ClientSize = LogicalToDeviceUnits(new Size(360, 110));
-        box.FormBorderStyle = FormBorderStyle.FixedDialog;
-        box.StartPosition = FormStartPosition.CenterParent;
-        box.MinimizeBox = box.MaximizeBox = false;
-
-        var label = new Label { Text = question, Dock = DockStyle.Top, Height = 24, Padding = new Padding(8, 6, 0, 0) };
-        var input = new TextBox { Dock = DockStyle.Top, Margin = new Padding(8) };
-        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Right, Width = 80 };
-        var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Right, Width = 80 };
-        var buttons = new Panel { Dock = DockStyle.Bottom, Height = 36, Padding = new Padding(8, 4, 8, 4) };
-        buttons.Controls.Add(ok);
-        buttons.Controls.Add(cancel);
-        box.Controls.Add(input);
-        box.Controls.Add(label);
-        box.Controls.Add(buttons);
-        box.AcceptButton = ok;
-        box.CancelButton = cancel;
-
-        Theme.Apply(box);
-        // Cancelling returns an empty string, which callers treat the same as a blank name.
-        return box.ShowDialog(this) == DialogResult.OK ? input.Text : "";
-    }
+    private string Prompt(string question, string title) => TextPrompt.Ask(this, title, question) ?? "";
 
     /// <summary>
     /// Opens the history window for the character of the active tab.
