@@ -82,6 +82,16 @@ internal static class MonoForms
 {
     public static int LogicalToDeviceUnits(int value) => value;
     public static Size LogicalToDeviceUnits(Size value) => value;
+
+    /// <summary>ShowWindow for one of this process's forms under Mono: SW_HIDE hides it, any other
+    /// command shows it. Null on Windows or for any other window.</summary>
+    public static bool? ShowWindow(nint hWnd, int cmdShow)
+    {
+        if (Type.GetType("Mono.Runtime") is null || Control.FromHandle(hWnd) is not Form form) return null;
+        var was = form.Visible;
+        form.Visible = cmdShow != 0;
+        return was;
+    }
 }
 
 /// <summary>

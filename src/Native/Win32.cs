@@ -218,8 +218,12 @@ public static class Win32
     [DllImport("user32.dll")]
     public static extern bool SetWindowPos(nint hWnd, nint insertAfter, int x, int y, int cx, int cy, uint flags);
 
-    [DllImport("user32.dll")]
-    public static extern bool ShowWindow(nint hWnd, int cmdShow);
+    [DllImport("user32.dll", EntryPoint = "ShowWindow")]
+    private static extern bool ShowWindowCall(nint hWnd, int cmdShow);
+
+    /// <summary>Shows or hides a window. Under Mono this process's own forms are X windows that the
+    /// Windows stand-in only records, so they are shown or hidden through Mono instead.</summary>
+    public static bool ShowWindow(nint hWnd, int cmdShow) => MonoForms.ShowWindow(hWnd, cmdShow) ?? ShowWindowCall(hWnd, cmdShow);
 
     [DllImport("gdi32.dll")]
     private static extern nint CreateRectRgn(int left, int top, int right, int bottom);

@@ -72,7 +72,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     }
 
     [Fact]
-    public void TabKeysSelectAndMoveTheTabs()
+    public void TabKeysSelectAndMoveTheTabsAndAHoverShowsTheTip()
     {
         var form = Open();
         Launch(form, "Bob");
@@ -86,6 +86,13 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.Equal(1, TabControl(form).SelectedIndex);
         Key(form, Keys.Control | Keys.Tab);
         Assert.Equal(0, TabControl(form).SelectedIndex);
+
+        var strip = TabControl(form);
+        var over = strip.GetTabRect(1);
+        typeof(Control).GetMethod("OnMouseMove", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(strip, [new MouseEventArgs(MouseButtons.None, 0, over.Left + 4, over.Top + over.Height / 2, 0)]);
+        var tip = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "TipWindow" && f.Visible));
+        Assert.StartsWith("Bob (Warrior)", tip.Controls[0].Text);
     }
 
     /// <summary>A connected client asks before it exits; quitting answers Yes for the person.</summary>
