@@ -1466,10 +1466,13 @@ H SetWinEventHook(DWORD eventMin, DWORD eventMax, H module, WINEVENTPROC proc, D
 BOOL UnhookWinEvent(H hook) { return remove_hook(1, hook); }
 
 /* A keyboard hook installs; with no keyboard here nothing ever calls it. */
+/* Keys typed here go to X, never through this library, so a keyboard hook would never be
+ * called: it is refused, and the manager takes its tab keys only while it has the keyboard. */
 H SetWindowsHookExW(int id, void *proc, H module, DWORD tid)
 {
-    (void)module;
-    return add_hook(0, (DWORD)id, (DWORD)id, proc, 0, tid, 0);
+    (void)id, (void)proc, (void)module, (void)tid;
+    enter();
+    return 0;
 }
 
 BOOL UnhookWindowsHookEx(H hook) { return remove_hook(0, hook); }

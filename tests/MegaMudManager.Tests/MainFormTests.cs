@@ -39,9 +39,6 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         var bob = Launch(first, "Bob").Host.Process.Id;
         var cat = Launch(first, "Cat").Host.Process.Id;
         first.Close();
-        // Closing ends the hotkey thread's loop, which Mono's X11 driver hands to this thread
-        // too as a quit message, and a dialog's loop that meets it returns at once.
-        Pump(500);
         StandInClientTests.Kill([cat]);
 
         Answer(DialogResult.Yes);

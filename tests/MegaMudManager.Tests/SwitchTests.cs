@@ -98,10 +98,11 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
         Assert.EndsWith($"rejects the same {1000:N0} lines.", Verdict((code, output)).Item2);
     }
 
+    /// <summary>The Windows stand-in has no keyboard to hook, and the probe says so.</summary>
     [Fact]
-    public void HotkeyProbeFindsTheHookInstalled()
+    public void HotkeyProbeReportsTheHookRefused()
     {
-        Assert.Equal((0, "PASS: keyboard hook installed and will be removed on dispose."), Verdict(Run("--hotkeyprobe")));
+        Assert.Equal((1, "FAIL: keyboard hook did not install."), Verdict(Run("--hotkeyprobe")));
     }
 
     /// <summary>
