@@ -1198,7 +1198,7 @@ public sealed class MainForm : Form
                 SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc,
                 SeenOf(tab.Host.WindowHandle)?.Loop,
                 MegaMudSettings.Player(SeenOf(tab.Host.WindowHandle)?.CharacterFile, SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc ?? DateTime.UtcNow),
-                null,
+                SeenOf(tab.Host.WindowHandle)?.CharacterFile,
                 tab.FinalSource,
                 tab.FinalDeaths));
         }

@@ -92,21 +92,25 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.StartsWith("Bob (Warrior)", tip.Controls[0].Text);
     }
 
-    /// <summary>A connected client asks before it exits; quitting answers Yes for the person.</summary>
+    /// <summary>A connected client asks before it exits; quitting answers Yes for the person, and
+    /// the session's history is kept under the configuration it ran.</summary>
     [Fact]
-    public void QuitSessionAnswersTheClientsExitQuestion()
+    public void QuitSessionAnswersTheClientsExitQuestionAndKeepsItsHistory()
     {
         Bbs("Quiet", lines: false);
         var form = Open();
         var dan = Launch(form, "Dan", "Quiet");
         var process = Process.GetProcessById(dan.Host.Process.Id);
         Connect(dan);
+        // The watch has found the session and its character file.
+        Until(() => Call(form, "SeenOf", dan.Host.WindowHandle));
 
         Answer(DialogResult.Yes);
         Menu(form, "&Quit Session");
 
         Until(() => process.HasExited && Tabs(form).Count == 0);
         Assert.Equal("Quit Session", Assert.Single(_asked));
+        Assert.Equal("Dan", Until(() => Core.SessionHistory.ReadFor("Dan", "Dan").SingleOrDefault()).Config);
     }
 
     /// <summary>
