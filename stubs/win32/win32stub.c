@@ -118,7 +118,7 @@ struct win {
 struct item { UINT flags, id; H sub; WCHAR text[64]; };
 struct menu { H h; int pid, n; struct item items[MAX_ITEMS]; };
 struct msg { uint64_t seq; int pid; H hwnd; UINT message; WPARAM wp; LPARAM lp; DWORD time; };
-struct hook { H h; int pid, tid, winevent; DWORD min, max, fpid, ftid, flags; uint64_t proc; };
+struct hook { H h; int pid, tid; DWORD min, max, fpid, ftid, flags; uint64_t proc; };
 struct event { uint64_t seq; int pid, tid; H hook; DWORD event; H hwnd; DWORD thread, time; };
 struct buf { uint64_t addr; int pid; unsigned char data[BUF_BYTES]; };
 struct thread { int pid, tid, attached; H focus, active; };
@@ -547,7 +547,7 @@ static void raise_event(DWORD event, H hwnd)
     struct win *w = win(hwnd);
     for (int i = 0; w && i < MAX_HOOKS; i++) {
         struct hook *k = &S->hooks[i];
-        if (!k->h || !k->winevent || event < k->min || event > k->max) continue;
+        if (!k->h || event < k->min || event > k->max) continue;
         if ((k->fpid && k->fpid != (DWORD)w->pid) || (k->ftid && k->ftid != (DWORD)w->tid)) continue;
         if ((k->flags & WINEVENT_SKIPOWNPROCESS) && k->pid == w->pid) continue;
         if ((k->flags & WINEVENT_SKIPOWNTHREAD) && k->tid == w->tid) continue;
@@ -1425,8 +1425,9 @@ BOOL GetCursorPos(POINT *pt)
 
 /* ================================================================== user32: hooks */
 
-static H add_hook(int winevent, DWORD min, DWORD max, void *proc, DWORD pid, DWORD tid, DWORD flags)
+H SetWinEventHook(DWORD eventMin, DWORD eventMax, H module, WINEVENTPROC proc, DWORD pid, DWORD tid, DWORD flags)
 {
+    (void)module;
     H h = 0;
     enter();
     if (!proc) return 0;
@@ -1434,38 +1435,29 @@ static H add_hook(int winevent, DWORD min, DWORD max, void *proc, DWORD pid, DWO
     for (int pass = 0; pass < 2 && !h; pass++) {
         for (int i = 0; i < MAX_HOOKS && !h; i++)
             if (!S->hooks[i].h) {
-                struct hook k = { HOOK_BASE + 4 * ++S->hook_serial, getpid(), tid_now(), winevent,
-                                  min, max, pid, tid, flags, (uint64_t)(uintptr_t)proc };
+                struct hook k = { HOOK_BASE + 4 * ++S->hook_serial, getpid(), tid_now(),
+                                  eventMin, eventMax, pid, tid, flags, (uint64_t)(uintptr_t)proc };
                 S->hooks[i] = k;
                 h = k.h;
             }
         if (!h) sweep();
     }
     unlock();
-    if (h && winevent) hooks_here = 1;
+    if (h) hooks_here = 1;
     return h;
 }
 
-static BOOL remove_hook(int winevent, H h)
+BOOL UnhookWinEvent(H hook)
 {
     BOOL ok = 0;
     enter();
     lock();
     for (int i = 0; i < MAX_HOOKS; i++)
-        if (h && S->hooks[i].h == h && S->hooks[i].winevent == winevent) S->hooks[i].h = 0, ok = 1;
+        if (hook && S->hooks[i].h == hook) S->hooks[i].h = 0, ok = 1;
     unlock();
     return ok;
 }
 
-H SetWinEventHook(DWORD eventMin, DWORD eventMax, H module, WINEVENTPROC proc, DWORD pid, DWORD tid, DWORD flags)
-{
-    (void)module;
-    return add_hook(1, eventMin, eventMax, (void *)proc, pid, tid, flags);
-}
-
-BOOL UnhookWinEvent(H hook) { return remove_hook(1, hook); }
-
-/* A keyboard hook installs; with no keyboard here nothing ever calls it. */
 /* Keys typed here go to X, never through this library, so a keyboard hook would never be
  * called: it is refused, and the manager takes its tab keys only while it has the keyboard. */
 H SetWindowsHookExW(int id, void *proc, H module, DWORD tid)
@@ -1475,7 +1467,7 @@ H SetWindowsHookExW(int id, void *proc, H module, DWORD tid)
     return 0;
 }
 
-BOOL UnhookWindowsHookEx(H hook) { return remove_hook(0, hook); }
+BOOL UnhookWindowsHookEx(H hook) { (void)hook; enter(); return 0; }
 
 LRESULT CallNextHookEx(H hook, int code, WPARAM wParam, LPARAM lParam)
 {
