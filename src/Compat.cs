@@ -73,6 +73,12 @@ internal static class Compat
     }
 }
 
+/// <summary>Whether this process runs on Mono, looked up once.</summary>
+internal static class MonoRuntime
+{
+    public static readonly bool Present = Type.GetType("Mono.Runtime") is not null;
+}
+
 /// <summary>
 /// What Mono's Windows Forms lacks. It draws at 96 DPI and never scales, so a logical unit is a
 /// device unit there. Only a build against Mono's own Windows Forms (off Windows) binds to these;
@@ -87,7 +93,7 @@ internal static class MonoForms
     /// command shows it. Null on Windows or for any other window.</summary>
     public static bool? ShowWindow(nint hWnd, int cmdShow)
     {
-        if (Type.GetType("Mono.Runtime") is null || Control.FromHandle(hWnd) is not Form form) return null;
+        if (!MonoRuntime.Present || Control.FromHandle(hWnd) is not Form form) return null;
         var was = form.Visible;
         form.Visible = cmdShow != 0;
         return was;
@@ -124,7 +130,7 @@ internal static class ProgramFile
     public static string Of(Process process)
     {
         var main = process.MainModule?.FileName ?? "";
-        if (Type.GetType("Mono.Runtime") is null || !File.Exists($"/proc/{process.Id}/maps")) return main;
+        if (!MonoRuntime.Present || !File.Exists($"/proc/{process.Id}/maps")) return main;
         return File.ReadLines($"/proc/{process.Id}/maps")
             .Select(line => line.Split([' '], 6, StringSplitOptions.RemoveEmptyEntries))
             .Where(fields => fields.Length == 6)

@@ -674,7 +674,7 @@ internal static class Probe
             // renders only the control it is asked for, so there each child is drawn over its
             // parent in turn.
             form.DrawToBitmap(bmp, new Rectangle(Point.Empty, size));
-            if (Type.GetType("Mono.Runtime") is not null) DrawChildren(form, bmp, Point.Empty);
+            if (MonoRuntime.Present) DrawChildren(form, bmp, Point.Empty);
             bmp.Save(outPng, System.Drawing.Imaging.ImageFormat.Png);
             Console.WriteLine($"\nScreenshot -> {outPng}  ({size.Width}x{size.Height})");
         }
