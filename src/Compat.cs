@@ -138,3 +138,15 @@ internal static class ProgramFile
             .FirstOrDefault(file => file.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? main;
     }
 }
+
+/// <summary>
+/// How a folder is opened for a person to look at. On Windows the shell opens it; Mono 6.8's shell
+/// start finds its opener (xdg-open) and then fails before running it, so under Mono the folder
+/// goes to explorer.exe, the program Windows' shell runs for a folder.
+/// </summary>
+internal static class FolderWindow
+{
+    public static ProcessStartInfo For(string folder) => MonoRuntime.Present
+        ? new ProcessStartInfo("explorer.exe") { ArgumentList = { folder }, UseShellExecute = true }
+        : new ProcessStartInfo(folder) { UseShellExecute = true };
+}

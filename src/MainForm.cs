@@ -2776,7 +2776,7 @@ public sealed class MainForm : Form
         {
             string? dir = Path.GetDirectoryName(Log.Path);
             Directory.CreateDirectory(dir!);
-            Process.Start(new ProcessStartInfo(dir!) { UseShellExecute = true });
+            Process.Start(FolderWindow.For(dir!));
         }
         catch (Exception ex) { Log.Error("Could not open log folder", ex, "main"); }
     }

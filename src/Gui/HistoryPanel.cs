@@ -508,7 +508,7 @@ public sealed class HistoryPanel : UserControl
             // The folder is created first so the shell has something to open even before anything
             // has been recorded.
             Directory.CreateDirectory(folder);
-            Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
+            Process.Start(FolderWindow.For(folder));
         }
         catch (Exception e) { Log.Warn("Could not open the history folder: " + e.Message, "history"); }
     }

@@ -185,6 +185,25 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.Equal("Applied 'Pair' to 2 sessions.", Status(form));
     }
 
+    /// <summary>Open Log Folder hands the log folder to what shows folders: under Mono, an
+    /// explorer.exe on the PATH, here one that notes what it was given.</summary>
+    [Fact]
+    public void OpenLogFolderShowsTheLogFolder()
+    {
+        var opened = Path.Combine(Root, "opened");
+        var explorer = Write(Path.Combine("bin", "explorer.exe"), $"#!/bin/sh\necho \"$1\" > '{opened}'\n");
+        Process.Start("chmod", $"+x \"{explorer}\"")!.WaitForExit();
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(explorer) + ":" + path);
+        try
+        {
+            Menu(Open(), "Open Log &Folder");
+            Until(() => File.Exists(opened) && File.ReadAllText(opened).Length > 0);
+            Assert.Equal(Path.GetDirectoryName(Log.Path), File.ReadAllText(opened).Trim());
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
     /// <summary>History with no session chosen, and a layout given no name, only say so.</summary>
     [Fact]
     public void HarmlessMistakesChangeNothing()
