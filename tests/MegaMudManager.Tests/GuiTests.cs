@@ -66,7 +66,8 @@ public class GuiTests : DataFolderScope
         form.Show();
 
         var list = All(overview).OfType<ListView>().Single();
-        PumpUntil(() => list.Items.Count > 0);
+        // The overview fills its rows from a worker, posted back through the message queue.
+        Until(() => list.Items.Count > 0 ? list : null, 5);
 
         Assert.Equal(new[] { "■ Brannoc", "Aldric", "Cadfael" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
         Assert.Equal(Theme.Offline, list.Items[0].ForeColor);
@@ -212,14 +213,17 @@ public class GuiTests : DataFolderScope
     internal static IEnumerable<Control> All(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-    /// <summary>The overview fills its rows from a worker, posted back through the message queue.</summary>
-    private static void PumpUntil(Func<bool> done)
+    /// <summary>Polls until <paramref name="find"/> gives an answer, pumping this thread's messages
+    /// unless told not to; fails after <paramref name="seconds"/>.</summary>
+    internal static T Until<T>(Func<T?> find, int seconds, bool pump = true) where T : class
     {
-        var until = DateTime.UtcNow.AddSeconds(5);
-        while (!done() && DateTime.UtcNow < until)
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (clock.Elapsed < TimeSpan.FromSeconds(seconds))
         {
-            Application.DoEvents();
-            Thread.Sleep(10);
+            if (pump) Application.DoEvents();
+            if (find() is { } found) return found;
+            Thread.Sleep(50);
         }
+        throw new TimeoutException($"Not there within {seconds} seconds.");
     }
 }

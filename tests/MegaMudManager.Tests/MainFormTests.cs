@@ -404,18 +404,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
 
     private static nint Until(Func<nint> find) => (nint)Until(() => find() is var found && found != 0 ? (object)found : null);
 
-    /// <summary>Pumps this thread's messages until <paramref name="find"/> gives an answer.</summary>
-    private static T Until<T>(Func<T?> find, int seconds = 30) where T : class
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(seconds))
-        {
-            Application.DoEvents();
-            if (find() is { } found) return found;
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException($"Not there within {seconds} seconds.");
-    }
+    private static T Until<T>(Func<T?> find, int seconds = 30) where T : class => GuiTests.Until(find, seconds);
 
     private sealed class Stopper(Action stop) : IDisposable
     {

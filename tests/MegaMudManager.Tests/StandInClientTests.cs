@@ -110,21 +110,11 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
         return host;
     }
 
-    private static void Until(Func<bool> done, bool pump = true) => Until(() => done() ? 1 : 0, pump);
+    private static void Until(Func<bool> done) => GuiTests.Until(() => done() ? (object)true : null, 20);
 
-    /// <summary>Polls until <paramref name="find"/> gives a non-zero answer, pumping this thread's
-    /// messages unless told not to; fails after 20 seconds.</summary>
-    private static nint Until(Func<nint> find, bool pump = true)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(20))
-        {
-            if (pump) Application.DoEvents();
-            if (find() is var found && found != 0) return found;
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException("The stand-in client did not get there within 20 seconds.");
-    }
+    /// <summary>Polls until <paramref name="find"/> gives a non-zero answer; fails after 20 seconds.</summary>
+    private static nint Until(Func<nint> find, bool pump = true) =>
+        (nint)GuiTests.Until(() => find() is var found && found != 0 ? (object)found : null, 20, pump);
 
     /// <summary>Every client a test started is killed, docked or not, before the data folder goes.</summary>
     void IDisposable.Dispose()
@@ -158,14 +148,9 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
     {
         using var process = Process.Start(new ProcessStartInfo(exe, $"\"{ini}\"") { UseShellExecute = false })!;
         started.Add(process.Id);
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed < TimeSpan.FromSeconds(20))
-        {
-            var window = MegaMudHost.FindMainWindow(process.Id);
-            if (window != 0 && titled(Win32.TitleOf(window))) return (process.Id, window);
-            Thread.Sleep(50);
-        }
-        throw new TimeoutException("The stand-in client did not show its window within 20 seconds.");
+        var window = GuiTests.Until(() => MegaMudHost.FindMainWindow(process.Id) is var found && found != 0
+            && titled(Win32.TitleOf(found)) ? (object)found : null, 20, pump: false);
+        return (process.Id, (nint)window);
     }
 
     public sealed class TryFolder : IDisposable
