@@ -1306,9 +1306,7 @@ public sealed class MainForm : Form
         if (name.Length == 0) name = tab.Text.Trim();
 
         string? statistics = DescribeMegaMud(tab);
-        string close = tab.IsAdopted
-            ? "Close ✕ releases the window; MegaMUD keeps running"
-            : "Close ✕ quits MegaMUD";
+        string close = "Close ✕ releases the window; MegaMUD keeps running";
         return statistics is null ? name + "\n\n" + close : $"{name}\n\n{statistics}\n\n{close}";
     }
 

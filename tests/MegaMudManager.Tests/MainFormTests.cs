@@ -90,6 +90,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
             .Invoke(strip, [new MouseEventArgs(MouseButtons.None, 0, over.Left + 4, over.Top + over.Height / 2, 0)]);
         var tip = Until(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "TipWindow" && f.Visible));
         Assert.StartsWith("Bob (Warrior)", tip.Controls[0].Text);
+        Assert.EndsWith("Close ✕ releases the window; MegaMUD keeps running", tip.Controls[0].Text);
     }
 
     /// <summary>A connected client asks before it exits; quitting answers Yes for the person, and
