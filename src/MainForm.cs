@@ -1589,7 +1589,8 @@ public sealed class MainForm : Form
     {
         using var dialog = new ImportSessionDialog();
         if (dialog.ShowDialog(this) != DialogResult.OK) return;
-        foreach (RunningInstance instance in dialog.Selected) Adopt(instance);
+        if (dialog.Picked != IntPtr.Zero) AdoptByHandle(dialog.Picked);
+        else foreach (RunningInstance instance in dialog.Selected) Adopt(instance);
     }
 
     private void AdoptByHandle(IntPtr hwnd)

@@ -32,6 +32,10 @@ public sealed class ImportSessionDialog : Form
     public IReadOnlyList<RunningInstance> Selected =>
         _list.CheckedItems.Cast<ListViewItem>().Select(i => (RunningInstance)i.Tag!).ToList();
 
+    /// <summary>The window taken with Grab Session, which closes the dialog in place of the
+    /// ticked list; zero when none was.</summary>
+    public nint Picked { get; private set; }
+
     public ImportSessionDialog()
     {
         Text = "Import Running Sessions";
@@ -50,10 +54,17 @@ public sealed class ImportSessionDialog : Form
         Button refresh = new() { Text = "&Refresh", Dock = DockStyle.Left, Width = 96 };
         refresh.Click += (_, _) => Fill();
         Button cancel = new() { Text = "Cancel", DialogResult = DialogResult.Cancel, Dock = DockStyle.Right, Width = 96 };
+        WindowPickerButton grab = new() { Dock = DockStyle.Left };
+        grab.WindowPicked += (_, window) =>
+        {
+            Picked = window;
+            DialogResult = DialogResult.OK;
+        };
         Panel buttons = new() { Dock = DockStyle.Bottom, Height = 44, Padding = new Padding(8) };
         // The control added last is docked first, so Cancel ends up outermost on the right.
         buttons.Controls.Add(_import);
         buttons.Controls.Add(cancel);
+        buttons.Controls.Add(grab);
         buttons.Controls.Add(refresh);
 
         Controls.Add(_list);
