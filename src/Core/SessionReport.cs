@@ -385,6 +385,14 @@ public sealed class SessionReport
             return span.TotalSeconds;
         }
 
+        // The report's own "1h 12m" or "12m" (Describe) reads as seconds as well, so a Ran column
+        // that mixes it with MegaMud's clock sorts in one unit.
+        if (System.Text.RegularExpressions.Regex.Match(figure.Text, @"^(?:(\d+)h )?(\d+)m$") is { Success: true } ran)
+        {
+            return ((ran.Groups[1].Success ? int.Parse(ran.Groups[1].Value, CultureInfo.InvariantCulture) : 0) * 60
+                + int.Parse(ran.Groups[2].Value, CultureInfo.InvariantCulture)) * 60d;
+        }
+
         // Only the leading digits, commas and points count, so "1,234 left" gives 1234. Text that
         // starts with anything else gives null.
         var number = new string(figure.Text.TakeWhile(c => char.IsDigit(c) || c is ',' or '.').ToArray());
