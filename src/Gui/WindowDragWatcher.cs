@@ -21,9 +21,9 @@ public sealed class WindowDragWatcher : IDisposable
     private nint _hook;
 
     /// <summary>
-    /// Off Windows the Windows API is the stand-in in stubs/win32, which hands a hook its events
-    /// when the hooking thread next calls it rather than through the message loop; this timer,
-    /// ticking in that loop, makes the call.
+    /// Under Mono the Windows API is the stand-in in stubs/win32, whose message queue Mono's own
+    /// message loop never looks at; this timer, ticking in that loop, looks at it (without taking
+    /// a message), which is when a hook is handed its events.
     /// </summary>
     private System.Windows.Forms.Timer? _nudge;
 
@@ -37,10 +37,10 @@ public sealed class WindowDragWatcher : IDisposable
     {
         _hook = Win32.SetWinEventHook(Win32.EVENT_SYSTEM_MOVESIZESTART, Win32.EVENT_SYSTEM_MOVESIZEEND,
             IntPtr.Zero, _callback, 0, 0, Win32.WINEVENT_OUTOFCONTEXT);
-        if (Environment.OSVersion.Platform == PlatformID.Unix)
+        if (MonoRuntime.Present)
         {
             _nudge = new System.Windows.Forms.Timer { Interval = 50 };
-            _nudge.Tick += (_, _) => Win32.GetForegroundWindow();
+            _nudge.Tick += (_, _) => Win32.PeekMessage(out _, 0, 0, 0, 0); // PM_NOREMOVE
             _nudge.Start();
         }
         if (_hook == IntPtr.Zero)

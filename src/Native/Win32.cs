@@ -395,6 +395,22 @@ public static class Win32
     [DllImport("user32.dll")]
     public static extern bool UnhookWinEvent(nint hook);
 
+    /// <summary>The native MSG that PeekMessage fills.</summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MSG
+    {
+        public nint hwnd;
+        public uint message;
+        public nint wParam, lParam;
+        public uint time;
+        public Point pt;
+    }
+
+    /// <summary>A look at this thread's messages: a thread hands its out-of-context win event
+    /// hooks their events only while it takes its messages.</summary>
+    [DllImport("user32.dll", EntryPoint = "PeekMessageW", ExactSpelling = true)]
+    public static extern bool PeekMessage(out MSG msg, nint hWnd, uint filterMin, uint filterMax, uint remove);
+
     [DllImport("user32.dll", EntryPoint = "SetWindowsHookExW", ExactSpelling = true)]
     public static extern nint SetWindowsHookEx(int idHook, LowLevelKeyboardProc callback, nint module, uint threadId);
 

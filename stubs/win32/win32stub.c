@@ -21,7 +21,8 @@
  *
  * A window whose process has exited no longer exists: it is dropped the next time it is looked
  * up or windows are enumerated. Callbacks (enumeration, hooks) run with the lock released.
- * Win events are delivered to the hooking thread on its next call into this library.
+ * Win events are delivered to the hooking thread when it next looks at its messages (PeekMessageW),
+ * as Windows delivers them only while a thread takes its messages.
  */
 #define _GNU_SOURCE
 #include <errno.h>
@@ -508,13 +509,15 @@ static void sweep(void)
 
 static void init(void) { map_state(); }
 
+/* Every exported function starts here. */
+static void enter(void) { pthread_once(&once, init); }
+
 /*
- * Every exported function starts here. A thread that hooked win events gets the events waiting
- * for it now, one at a time, each callback run with the lock released.
+ * A thread that hooked win events gets the events waiting for it, one at a time, each callback
+ * run with the lock released.
  */
-static void enter(void)
+static void deliver(void)
 {
-    pthread_once(&once, init);
     if (!hooks_here || delivering || !__atomic_load_n(&S->pending, __ATOMIC_RELAXED)) return;
     delivering = 1;
     int pid = getpid(), tid = tid_now();
@@ -1203,6 +1206,7 @@ BOOL PostMessageW(H hwnd, UINT message, WPARAM wParam, LPARAM lParam)
 BOOL PeekMessageW(MSG *out, H hwnd, UINT min, UINT max, UINT remove)
 {
     enter();
+    deliver();
     lock();
     struct msg *best = NULL;
     int pid = getpid();
