@@ -41,8 +41,8 @@ internal static class Compat
     extension(PipeOptions)
     {
         /// <summary>
-        /// The framework has no such flag and refuses unknown ones; its default pipe security
-        /// already keeps other users' processes from connecting.
+        /// The framework has no such flag and refuses unknown ones, so it maps to no option: the
+        /// pipe keeps the framework's default security, which does not shut out other users.
         /// </summary>
         public static PipeOptions CurrentUserOnly => PipeOptions.None;
     }

@@ -1,7 +1,8 @@
 // A stand-in for the game client (megamud.exe), for trying the manager on Linux. It makes the
-// windows the manager looks for (see shared/reference/host-contract.md sections 2, 3 and 5) through
-// the Windows API stand-in, connects to the BBS its character names, and fills its status bar and
-// statistics windows from its own running time and the bytes it receives. It draws nothing.
+// windows the manager looks for (the MMMAIN main window with its File and View menus, terminal and
+// status bar, and the statistics and tool windows it owns) through the Windows API stand-in,
+// connects to the BBS its character names, and fills its status bar and statistics windows from
+// its own running time and the bytes it receives. It draws nothing.
 //
 // Usage: megamud.exe [--plugins] [<character.ini>]   (--plugins is accepted and ignored)
 //
