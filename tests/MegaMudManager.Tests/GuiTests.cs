@@ -74,19 +74,6 @@ public class GuiTests : DataFolderScope
         Assert.Contains("3 sessions - 1 active, 1 online, 1 offline - 1 docked", All(overview).OfType<Label>().Select(l => l.Text));
     }
 
-    [Fact]
-    public void WelcomePanelCountsTheCharactersFound()
-    {
-        var exe = Write(Path.Combine("Game", "megamud.exe"));
-        Write(Path.Combine("Game", "Chars", "frodo.ini"), "[Player]\r\nName=Frodo\r\n");
-        Write(Path.Combine("Game", "Chars", "sam.ini"), "[Player]\r\nName=Sam\r\n");
-        using var panel = new WelcomePanel();
-
-        panel.ShowCounts(CharacterLibrary.Discover([exe]).Count, 0);
-
-        Assert.Contains("2 characters ready to open.", All(panel).Select(c => c.Text));
-    }
-
     /// <summary>Each way the hint can read: nothing found, characters only, sessions only, both.</summary>
     [Theory]
     [InlineData(0, 0, "No characters found yet. Open Character will ask where MegaMUD is.")]

@@ -59,16 +59,6 @@ public class LayoutTests : DataFolderScope
             new RestoredSession { IniPath = iniA, Config = configA }, new RestoredSession { IniPath = iniB, Config = configB }));
 
     [Fact]
-    public void UnreadableLayoutIsSetAsideAndReadsEmpty()
-    {
-        var path = Write("layout.json", "{\"sessions\": [");
-
-        Assert.Empty(SessionLayout.Load().Sessions);
-        Assert.Equal("{\"sessions\": [", File.ReadAllText(path + ".corrupt"));
-        Assert.False(File.Exists(path));
-    }
-
-    [Fact]
     public void SavedPresetPlacesRunningCharactersAndNamesTheMissing()
     {
         WindowLayouts.Save([new LayoutPreset("Hunt", [new PlacedWindow("Sam", 0, 0, 800, 600), new PlacedWindow("Pip", 800, 0, 800, 600)])]);

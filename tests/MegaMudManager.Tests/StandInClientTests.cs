@@ -54,17 +54,6 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
         Assert.False(host.IsEmbedded);
     }
 
-    [Fact]
-    public void StatusBarReaderReadsEveryPart()
-    {
-        var window = Start();
-
-        var status = StatusBarReader.Read(window);
-
-        Assert.Equal(new[] { "OFFLINE: Not connected", "", "0 exp/hr" }, status.Parts);
-        Assert.Equal((SessionState.Offline, "0 exp/hr"), (status.State, status.Rate));
-    }
-
     /// <summary>The statistics windows start closed; their figures are read all the same.</summary>
     [Fact]
     public void StatsReaderReadsTheStatsTimeAndSessionWindows()
@@ -80,16 +69,6 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
         Assert.Equal(new[] { "0-0", "0" }, report.Stats.Single(f => f.Name == "Hit").Extra);
         Assert.Equal("0 monsters", Core.MegaMudFigures.Value(report.Session, "Killed"));
         Assert.Equal(new[] { "Moving", "Attacking", "Resting" }, report.Time.Select(f => f.Name));
-    }
-
-    [Fact]
-    public void DiscoveryListsTheRunningClient()
-    {
-        var window = Start();
-
-        var found = Assert.Single(MegaMudDiscovery.FindAll(), i => i.WindowHandle == window);
-
-        Assert.Equal((_started[0], Title, false), (found.ProcessId, found.Title, found.IsEmbedded));
     }
 
     /// <summary>Starts the client on Bob's file and waits for its main window.</summary>

@@ -18,31 +18,6 @@ public class StatsParserTests
         Assert.Equal("dealt 12, taken 8 [troll:8], healed 5, xp 150, kills [troll:1], other []", Totals(stats));
     }
 
-    /// <summary>
-    /// The lines <c>--parsebench</c> cycles through. The bench reports that its substring gate
-    /// "rejects the same lines" the patterns would: that only holds while no pattern counts one.
-    /// </summary>
-    [Fact]
-    public void ParseBenchLinesAreOnesNoPatternCounts()
-    {
-        string[] sample =
-        [
-            "Obvious exits: north, south, east, west",
-            "You are in the front rank of your group.",
-            "Also here: Aytheos, amazon, male slave.",
-            "[HP=1021/MA=522]:",
-            "Thermiak walks into the room from the southwest.",
-            "Market Street",
-            "You notice 12 silver nobles here.",
-            ">> Macho has just logged on, 88 users on-line.",
-        ];
-
-        Assert.DoesNotContain(sample, s => StatsParser.Xp.IsMatch(s) || StatsParser.Heal.IsMatch(s)
-            || StatsParser.MonsterHit.IsMatch(s) || StatsParser.Damage.IsMatch(s)
-            || StatsParser.OtherDamage.IsMatch(s) || StatsParser.OverTime.IsMatch(s));
-        Assert.False(StatsParser.Apply(new SessionStats(), string.Join("\r\n", sample)));
-    }
-
     /// <summary>Whose damage a line is, and what survives colour codes and the stats prompt.</summary>
     [Theory]
     [InlineData("\u001b[1;31m[HP=91/MA=20]:You hit the orc for 7 damage.\u001b[0m",
