@@ -165,6 +165,30 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.EndsWith("is already open in a tab.", Status(form));
     }
 
+    /// <summary>Grab Session in the import dialog: held, let go over a MegaMUD window on the
+    /// desktop, which is docked.</summary>
+    [Fact]
+    public void GrabSessionDocksTheWindowLetGoOver()
+    {
+        var form = Open();
+        var window = StartUndocked("Bob");
+        var over = Bounds(window);
+        Answer(dialog =>
+        {
+            var grab = GuiTests.All(dialog).OfType<WindowPickerButton>().Single();
+            void Mouse(string what) => typeof(Control).GetMethod(what, BindingFlags.Instance | BindingFlags.NonPublic)!
+                .Invoke(grab, [new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)]);
+            Mouse("OnMouseDown");
+            Cursor.Position = new Point(over.Left + over.Width / 2, over.Top + over.Height / 2);
+            Mouse("OnMouseMove");
+            Mouse("OnMouseUp");
+        });
+
+        Call(form, "ImportSessions");
+
+        Assert.Equal(window, Until(() => Tabs(form).SingleOrDefault()?.Host.WindowHandle ?? 0));
+    }
+
     [Fact]
     public void WindowLayoutTilesSavesAndAppliesDesktopSessions()
     {
@@ -329,7 +353,14 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
 
     /// <summary>Answers the next modal dialog the way a person would: typing the text, if given,
     /// into its input box, then choosing <paramref name="result"/>.</summary>
-    private void Answer(DialogResult result, string? text = null)
+    private void Answer(DialogResult result, string? text = null) => Answer(dialog =>
+    {
+        if (text is not null) GuiTests.All(dialog).OfType<TextBox>().Single().Text = text;
+        dialog.DialogResult = result;
+    });
+
+    /// <summary>Does what a person does in the next modal dialog.</summary>
+    private void Answer(Action<Form> person)
     {
         var timer = new System.Windows.Forms.Timer { Interval = 100 };
         _servers.Add(timer);
@@ -338,8 +369,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
             if (Application.OpenForms.Cast<Form>().ToArray().FirstOrDefault(f => f.Modal && f.Visible) is not { } dialog) return;
             timer.Dispose();
             _asked.Add(dialog.Text);
-            if (text is not null) GuiTests.All(dialog).OfType<TextBox>().Single().Text = text;
-            dialog.DialogResult = result;
+            person(dialog);
         };
         timer.Start();
     }
