@@ -127,8 +127,12 @@ public sealed class MmpBridge : IDisposable
         MemoryMappedViewAccessor? view = null;
         try
         {
-            // Local namespace: only a client in this process's own session is found.
-            map = MemoryMappedFile.OpenExisting($@"Local\MMP_Bridge_{pid}");
+            // Local namespace: only a client in this process's own session is found. Mono's named
+            // maps belong to the process that made them, so there the plugin's map is met through
+            // a file of the same name in the temp folder.
+            map = MonoRuntime.Present
+                ? MemoryMappedFile.CreateFromFile(Path.Combine(Path.GetTempPath(), $"MMP_Bridge_{pid}"), FileMode.Open)
+                : MemoryMappedFile.OpenExisting($@"Local\MMP_Bridge_{pid}");
             view = map.CreateViewAccessor();
             var magic = view.ReadUInt32(0);
             var version = view.ReadUInt32(8);
