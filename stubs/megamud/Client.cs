@@ -14,6 +14,12 @@
 // Its File menu's Connect and Hangup, which nothing draws for a person to click: create the file
 // connect.now or hangup.now beside megamud.exe, holding the name of a character file (Bob for
 // Chars/Bob.ini) or nothing for any one running copy, e.g.  echo Bob > connect.now
+//
+// With the session plugin deployed beside it, it plays the plugin's side of the manager's MMP
+// bridge (Bridge.cs): its figures, each line received, and each command the manager queues sent to
+// its BBS. The plugin's in-game Manager menu is the file manager.now beside megamud.exe, holding
+// DOCK, UNDOCK or CMDBAR, then optionally a character file's name as above, e.g.
+//   echo DOCK Bob > manager.now
 using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
@@ -39,6 +45,7 @@ internal sealed class Client
     private const uint Popup = WS_CAPTION | WS_SYSMENU;
     private static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
     private static readonly Regex Noise = new(@"\x1B\[[0-9;?]*[A-Za-z]|\xFF[\xF0-\xFE]|[\x00-\x09\x0B-\x1F\x7F]");
+    private static readonly Regex Prompt = new(@"^(?:\[[^\]]*\]:?\s*)+");
 
     /// <summary>One window the View menu shows and hides. A dialog's rows are label: values.</summary>
     private sealed class Panel(string item, string className, string? posKey, params string[] rows)
@@ -83,6 +90,12 @@ internal sealed class Client
     private TcpClient? _line;
     private string _bbs, _screen = "";
 
+    // The plugin's side of the bridge, when deployed: the line being received, and the room the
+    // game last showed, whose name is the first line since the last prompt or blank line.
+    private readonly Bridge? _bridge;
+    private string _partial = "", _room = "";
+    private string? _roomStart;
+
     // What the figures are made from: running time, bytes and lines received, and the seconds
     // spent connected, split by whether text arrived in them (fighting) or not.
     private readonly DateTime _started = DateTime.UtcNow;
@@ -103,6 +116,7 @@ internal sealed class Client
         _class = Value(_character, "Player", "Class");
         _hpLogoff = int.TryParse(Value(_character, "Health", "HpLogoff%"), out var hp) ? hp : 0;
         _bbs = Value(_character, "BBS", "BbsName") ?? "";
+        _bridge = Bridge.Open(_exeDir);
     }
 
     /// <summary>The character's name where the windows name it, else the configuration's.</summary>
@@ -119,10 +133,14 @@ internal sealed class Client
                 {
                     DropLine();
                     DestroyWindow(_main);
+                    _bridge?.Dispose();
                     return 0;
                 }
 
             Receive();
+            foreach (var command in _bridge?.TakeCommands() ?? [])
+                try { _line?.GetStream().Write(command, 0, command.Length); }
+                catch (IOException) { DropLine("OFFLINE: Connection terminated"); }
             if (DateTime.UtcNow >= nextSecond)
             {
                 nextSecond = DateTime.UtcNow.AddSeconds(1);
@@ -264,6 +282,7 @@ internal sealed class Client
             _line = done.Result;
             _connects++;
             SetState($"ONLINE: {_bbs}");
+            _bridge?.Raise(Bridge.ConnectionChanged, BitConverter.GetBytes(1));
         }
         if (_line is null) return;
 
@@ -280,7 +299,11 @@ internal sealed class Client
             var read = socket.Receive(buffer);
             _bytes += read;
             _lines += buffer.Take(read).Count(b => b == '\n');
-            var lines = (_screen + Noise.Replace(Latin1.GetString(buffer, 0, read), "")).Split('\n');
+            var text = Noise.Replace(Latin1.GetString(buffer, 0, read), "");
+            var received = (_partial + text).Split('\n');
+            _partial = received[received.Length - 1];
+            foreach (var line in received.Take(received.Length - 1)) Received(line);
+            var lines = (_screen + text).Split('\n');
             _screen = string.Join("\n", lines.Skip(Math.Max(0, lines.Length - 24)));
             Show(_ansi, _screen.Replace("\n", "\r\n"));
         }
@@ -290,8 +313,25 @@ internal sealed class Client
         }
     }
 
+    /// <summary>One whole line from the game, for the plugin: the line itself, and the room when
+    /// its exits close a new one.</summary>
+    private void Received(string line)
+    {
+        _bridge?.Raise(Bridge.LineReceived, line);
+        var text = Prompt.Replace(line, "");
+        if (text.Length != line.Length || text.Length == 0) _roomStart = null;
+        if (text.StartsWith("Obvious exits:", StringComparison.OrdinalIgnoreCase))
+        {
+            if (_roomStart is null || _roomStart == _room) return;
+            _room = _roomStart;
+            _bridge?.Raise(Bridge.RoomEntered, _room);
+        }
+        else if (text.Length > 0) _roomStart ??= text;
+    }
+
     private void DropLine(string? state = null)
     {
+        if (_line is not null) _bridge?.Raise(Bridge.ConnectionChanged, BitConverter.GetBytes(0));
         _connecting?.ContinueWith(t => { if (t.Status == TaskStatus.RanToCompletion) t.Result.Close(); });
         _connecting = null;
         _line?.Close();
@@ -305,6 +345,12 @@ internal sealed class Client
     {
         var arrived = _bytes - _bytesLastSecond;
         _bytesLastSecond = _bytes;
+        // A line left unended for a second is the game waiting at its prompt: whole as it stands.
+        if (arrived == 0 && _partial.Length > 0)
+        {
+            Received(_partial);
+            _partial = "";
+        }
         string action = "";
         if (_line is not null)
         {
@@ -387,6 +433,12 @@ internal sealed class Client
 
         SetPart(1, action);
         SetPart(2, $"{rate:N0} exp/hr");
+        // The plugin's figures are the same model's: health on the character's MaxHP (a percentage
+        // without one), mana never spent, a level every levelSize of experience.
+        var maxHp = int.TryParse(Value(_character, "Player", "MaxHP"), out var hp) ? hp : 100;
+        var maxMana = int.TryParse(Value(_character, "Player", "MaxMana"), out var mana) ? mana : 0;
+        _bridge?.Publish(Who, 1 + (int)(_bytes / levelSize), maxHp * _health / 100, maxHp, maxMana, maxMana,
+            (ulong)_bytes, needed, _room, _line is null ? 0 : _fighting ? 2 : 1);
         Drag();
         Dial();
     }
@@ -414,24 +466,28 @@ internal sealed class Client
     }
 
     /// <summary>Connect or Hangup as if chosen in the File menu, asked for through connect.now or
-    /// hangup.now (see the top of this file).</summary>
+    /// hangup.now, and the plugin's Manager menu through manager.now (see the top of this file).</summary>
     private void Dial()
     {
-        foreach (var (file, connect) in new[] { ("connect.now", true), ("hangup.now", false) })
+        foreach (var file in new[] { "connect.now", "hangup.now", "manager.now" })
         {
             var request = Path.Combine(_exeDir, file);
-            if (!File.Exists(request)) continue;
+            if (!File.Exists(request) || (file == "manager.now" && _bridge is null)) continue;
             string wanted;
             try { wanted = File.ReadAllText(request).Trim(); }
             catch (IOException) { continue; }
+            // manager.now names its action first.
+            var action = file == "manager.now" ? wanted.Split(' ')[0] : "";
+            wanted = wanted.Substring(action.Length).Trim();
             if (wanted.Length > 0 && !string.Equals(wanted, Path.GetFileNameWithoutExtension(_ini), StringComparison.OrdinalIgnoreCase)) continue;
             // Renamed first, so only one running copy takes it.
             var taken = request + "." + Environment.TickCount;
             try { File.Move(request, taken); }
             catch (IOException) { continue; }
             File.Delete(taken);
-            if (connect) Connect();
-            else DropLine("OFFLINE: Hung up");
+            if (file == "connect.now") Connect();
+            else if (file == "hangup.now") DropLine("OFFLINE: Hung up");
+            else _bridge!.Raise(Bridge.ManagerAction, action);
         }
     }
 
