@@ -584,6 +584,16 @@ public sealed class ClosableTabControl : TabControl
         get => base.CreateParams;
     }
 
+    /// <summary>
+    /// Mono's tab control, when the selected page goes while a control on it (the command bar)
+    /// has the focus, takes the focus and reads the page it is losing, which is already gone.
+    /// </summary>
+    protected override void OnEnter(EventArgs e)
+    {
+        if (MonoRuntime.Present && SelectedIndex >= TabCount) return;
+        base.OnEnter(e);
+    }
+
     protected override void OnMouseDown(MouseEventArgs e)
     {
         ArgumentNullException.ThrowIfNull(e);
