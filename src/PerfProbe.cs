@@ -83,7 +83,7 @@ internal static class PerfProbe
             var sw = Stopwatch.StartNew();
             MmpBridges.PollAll(null);
             var ms = sw.Elapsed.TotalMilliseconds;
-            Console.WriteLine($"  poll {i + 1}: {ms,7:F1}ms across {instances.Count} bridge(s)" +
+            Console.WriteLine($"  poll {i + 1}: {ms,7:F1}ms across {MmpBridges.AllAlive().Count} bridge(s)" +
                               (i == 0 ? "   (backlog from starting up - ignore)" : ""));
             Thread.Sleep(1500);
         }
