@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using MegaMudManager.Core;
 using MegaMudManager.Gui;
 using MegaMudManager.Native;
@@ -264,6 +265,43 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         window.Close();
     }
 
+    /// <summary>
+    /// With the session plugin deployed, a client started afterwards is bridged: the game's Manager
+    /// menu docks it, and a MUDQOL command from the dashboard reaches the BBS, whose answer becomes
+    /// the command's tile.
+    /// </summary>
+    [Fact]
+    public void ABridgedSessionDocksFromTheGameAndItsMudqolAnswerBecomesATile()
+    {
+        // A manager that deploys the plugin, as one started afresh does; this process's earlier
+        // managers turned the bridges off.
+        Write("settings.json", "{ \"releasesUrl\": \"http://127.0.0.1:9/\" }");
+        MmpBridges.Enabled = true;
+        Bbs("Game", lines: false, answer: typed => typed == "INSIGHT" ? "\r\nLevel : 5\r\n[HP=100/MA=50]:" : "");
+        var folder = Path.GetDirectoryName(_try.Exe)!;
+        _servers.Add(new Stopper(() => Directory.Delete(Path.Combine(folder, "Plugins"), recursive: true)));
+        var form = Open();
+        var window = StartUndocked("Bob", "Game");
+
+        File.WriteAllText(Path.Combine(folder, "manager.now"), "DOCK");
+        var tab = Until(() => Tabs(form).SingleOrDefault(t => t.Host.WindowHandle == window));
+        Connect(tab);
+        Menu(form, "MUD&QOL", "&Dashboard...");
+        var dashboard = Until(() => Application.OpenForms.OfType<MudqolDashboardForm>().FirstOrDefault(f => f.Visible));
+        GuiTests.All(dashboard).OfType<Button>().Single(b => b.Text == "INSIGHT").PerformClick();
+
+        var tiles = GuiTests.All(dashboard).OfType<ListView>().Single();
+        Assert.Equal("INSIGHT", Until(() => tiles.Items.Cast<ListViewItem>().SingleOrDefault()).Text);
+        Assert.Equal("Level : 5", MudqolBoard.For(tab.Host.Process.Id).Single().RawOutput);
+        dashboard.Close();
+
+        // UNDOCK releases it, even with the typing cursor in its command bar.
+        Assert.True(tab.FocusCommandBar());
+        File.WriteAllText(Path.Combine(folder, "manager.now"), "UNDOCK");
+        Until(() => Tabs(form).Count == 0);
+        Assert.Null(TabControl(form).SelectedTab);
+    }
+
     [Fact]
     public void MudqolDashboardOpensAndCommandsSayThereIsNoBridge()
     {
@@ -301,9 +339,9 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     }
 
     /// <summary>Starts a client on its own, left on the desktop, and returns its main window.</summary>
-    private nint StartUndocked(string name)
+    private nint StartUndocked(string name, string? bbs = null)
     {
-        return StandInClientTests.StartClient(_try.Exe, Character(name), title => title.StartsWith(name, StringComparison.Ordinal), _started).Window;
+        return StandInClientTests.StartClient(_try.Exe, Character(name, bbs), title => title.StartsWith(name, StringComparison.Ordinal), _started).Window;
     }
 
     /// <summary>A character file beside the client; Dan logs off at 30% health.</summary>
@@ -316,8 +354,8 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     }
 
     /// <summary>A BBS on this machine that takes every caller and, when told to, sends a line
-    /// every fifth of a second.</summary>
-    private void Bbs(string name, bool lines)
+    /// every fifth of a second, or answers each line typed.</summary>
+    private void Bbs(string name, bool lines, Func<string, string>? answer = null)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -338,6 +376,12 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
                     {
                         await stream.WriteAsync("The orc hits you!\r\n"u8.ToArray(), 0, 19);
                         await Task.Delay(200);
+                    }
+                    // The client sends each line whole, ended by '\r'.
+                    for (var typed = new byte[256]; answer is not null && await stream.ReadAsync(typed, 0, typed.Length) is > 0 and var count;)
+                    {
+                        var reply = Encoding.ASCII.GetBytes(answer(Encoding.ASCII.GetString(typed, 0, count).Trim()));
+                        await stream.WriteAsync(reply, 0, reply.Length);
                     }
                     await Task.Delay(Timeout.Infinite);
                 });
