@@ -279,9 +279,14 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         MmpBridges.Enabled = true;
         Bbs("Game", lines: false, answer: typed => typed == "INSIGHT" ? "\r\nLevel : 5\r\n[HP=100/MA=50]:" : "");
         var folder = Path.GetDirectoryName(_try.Exe)!;
-        _servers.Add(new Stopper(() => Directory.Delete(Path.Combine(folder, "Plugins"), recursive: true)));
         var form = Open();
         var window = StartUndocked("Bob", "Game");
+        // The plugin goes, and the bridge file the client, killed at the end, leaves behind.
+        _servers.Add(new Stopper(() =>
+        {
+            Directory.Delete(Path.Combine(folder, "Plugins"), recursive: true);
+            File.Delete(Path.Combine(Path.GetTempPath(), "MMP_Bridge_" + _started.Last()));
+        }));
 
         File.WriteAllText(Path.Combine(folder, "manager.now"), "DOCK");
         var tab = Until(() => Tabs(form).SingleOrDefault(t => t.Host.WindowHandle == window));
