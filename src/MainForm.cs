@@ -816,9 +816,8 @@ public sealed class MainForm : Form
             arg = TextPrompt.Ask(this, cmd.Name, $"{cmd.Description} — {cmd.Args}:");
             if (arg is null) return;   // cancelled
         }
-        string line = string.IsNullOrWhiteSpace(arg) ? cmd.Name : $"{cmd.Name} {arg!.Trim()}";
-
-        if (!bridge.SendCommand(line))
+        // Through the board, as the dashboard sends, so the answer is kept as the command's tile.
+        if (!MudqolBoard.Send(bridge, cmd.Name, arg ?? ""))
             MessageBox.Show(this, "The command could not be queued — the ring is full or the bridge has gone.",
                 "MUDQOL", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }

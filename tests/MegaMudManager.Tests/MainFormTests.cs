@@ -267,8 +267,8 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
 
     /// <summary>
     /// With the session plugin deployed, a client started afterwards is bridged: the game's Manager
-    /// menu docks it, and a MUDQOL command from the dashboard reaches the BBS, whose answer becomes
-    /// the command's tile.
+    /// menu docks it, and a MUDQOL command reaches the BBS, whose answer becomes the command's tile
+    /// on the dashboard.
     /// </summary>
     [Fact]
     public void ABridgedSessionDocksFromTheGameAndItsMudqolAnswerBecomesATile()
@@ -293,7 +293,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Connect(tab);
         Menu(form, "MUD&QOL", "&Dashboard...");
         var dashboard = Until(() => Application.OpenForms.OfType<MudqolDashboardForm>().FirstOrDefault(f => f.Visible));
-        GuiTests.All(dashboard).OfType<Button>().Single(b => b.Text == "INSIGHT").PerformClick();
+        Menu(form, "MUD&QOL", "INSIGHT");
 
         var tiles = GuiTests.All(dashboard).OfType<ListView>().Single();
         Assert.Equal("INSIGHT", Until(() => tiles.Items.Cast<ListViewItem>().SingleOrDefault()).Text);
