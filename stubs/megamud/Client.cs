@@ -81,6 +81,8 @@ internal sealed class Client
     private readonly Dictionary<string, Dictionary<string, string>> _character;
     private readonly string? _name, _class;
     private readonly int _hpLogoff;
+    /// <summary>The character's MaxHP (a percentage without one) and MaxMana, for the plugin.</summary>
+    private readonly int _maxHp, _maxMana;
     private nint _main, _ansi, _bar, _view, _confirm;
     private readonly string[] _barText = ["", "", ""];
     private readonly Dictionary<nint, string> _shown = new();
@@ -115,6 +117,8 @@ internal sealed class Client
         _name = Value(_character, "Player", "Name");
         _class = Value(_character, "Player", "Class");
         _hpLogoff = int.TryParse(Value(_character, "Health", "HpLogoff%"), out var hp) ? hp : 0;
+        _maxHp = int.TryParse(Value(_character, "Player", "MaxHP"), out var maxHp) ? maxHp : 100;
+        _maxMana = int.TryParse(Value(_character, "Player", "MaxMana"), out var maxMana) ? maxMana : 0;
         _bbs = Value(_character, "BBS", "BbsName") ?? "";
         _bridge = Bridge.Open(_exeDir);
     }
@@ -433,11 +437,9 @@ internal sealed class Client
 
         SetPart(1, action);
         SetPart(2, $"{rate:N0} exp/hr");
-        // The plugin's figures are the same model's: health on the character's MaxHP (a percentage
-        // without one), mana never spent, a level every levelSize of experience.
-        var maxHp = int.TryParse(Value(_character, "Player", "MaxHP"), out var hp) ? hp : 100;
-        var maxMana = int.TryParse(Value(_character, "Player", "MaxMana"), out var mana) ? mana : 0;
-        _bridge?.Publish(Who, 1 + (int)(_bytes / levelSize), maxHp * _health / 100, maxHp, maxMana, maxMana,
+        // The plugin's figures are the same model's: health on the character's MaxHP, mana never
+        // spent, a level every levelSize of experience.
+        _bridge?.Publish(Who, 1 + (int)(_bytes / levelSize), _maxHp * _health / 100, _maxHp, _maxMana, _maxMana,
             (ulong)_bytes, needed, _room, _line is null ? 0 : _fighting ? 2 : 1);
         Drag();
         Dial();
