@@ -60,6 +60,7 @@ public class SessionReportTests
     [InlineData("850 exp/hr", 850d)]
     [InlineData("01:30:00", 5400d)]
     [InlineData("1h 12m", 4320d)]
+    [InlineData("under a minute", 0d)]
     [InlineData("12", 12d)]
     [InlineData("1,234 left", 1234d)]
     [InlineData("n/a", null)]
