@@ -37,6 +37,11 @@ public sealed class MainForm : Form
     private readonly System.Windows.Forms.Timer _titlePoll = new() { Interval = 1500 };
     private readonly System.Windows.Forms.Timer _figurePoll = new() { Interval = 5000 };
     private readonly Dictionary<nint, Watched> _watching = [];
+    /// <summary>
+    /// The windows of tabs taken out of the strip to be quit, until the quit records their end:
+    /// their hosts let go of the windows first, and the watch leaves those windows to the quit.
+    /// </summary>
+    private readonly Dictionary<SessionTab, nint> _quitting = [];
     private readonly DangerWatch _danger = new();
     private readonly TraceWatch _traces = new();
     private readonly DisconnectWatch _drops = new();
@@ -1039,7 +1044,10 @@ public sealed class MainForm : Form
     /// The name a tab's history and events are kept under: the watch's name, as every other
     /// writer and the running-session lookup use, or the tab's text before the watch has seen it.
     /// </summary>
-    private string NameOf(SessionTab tab) => SeenOf(tab.Host.WindowHandle)?.Name ?? tab.Text.TrimStart('*', ' ');
+    private string NameOf(SessionTab tab) => SeenOf(WindowOf(tab))?.Name ?? tab.Text.TrimStart('*', ' ');
+
+    /// <summary>The window a tab's session is watched under, kept for a tab being quit.</summary>
+    private nint WindowOf(SessionTab tab) => _quitting.TryGetValue(tab, out nint held) ? held : tab.Host.WindowHandle;
 
     /// <summary>
     /// Which configuration the session behind a window is running - the name of its character
@@ -1189,23 +1197,26 @@ public sealed class MainForm : Form
 
     private void RecordEndOf(SessionTab tab)
     {
+        nint window = WindowOf(tab);
         try
         {
             SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, NameOf(tab),
                 tab.Profile?.Host, DateTime.UtcNow,
-                MegaMudStatsReader.LastKnown(tab.Host.WindowHandle),
-                SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc,
-                SeenOf(tab.Host.WindowHandle)?.Loop,
-                MegaMudSettings.Player(SeenOf(tab.Host.WindowHandle)?.CharacterFile, SeenOf(tab.Host.WindowHandle)?.FirstSeenUtc ?? DateTime.UtcNow),
-                SeenOf(tab.Host.WindowHandle)?.CharacterFile,
+                MegaMudStatsReader.LastKnown(window),
+                SeenOf(window)?.FirstSeenUtc,
+                SeenOf(window)?.Loop,
+                MegaMudSettings.Player(SeenOf(window)?.CharacterFile, SeenOf(window)?.FirstSeenUtc ?? DateTime.UtcNow),
+                SeenOf(window)?.CharacterFile,
                 tab.FinalSource,
                 tab.FinalDeaths));
         }
         catch (Exception ex) { Log.Warn("Could not record the end of '" + tab.Text + "': " + ex.Message, "history"); }
         finally
         {
+            // Recorded once: the watch finds no entry left to record.
+            _watching.Remove(window);
             // The stats cache is cleared even when writing the history entry failed.
-            MegaMudStatsReader.Forget(tab.Host.WindowHandle);
+            MegaMudStatsReader.Forget(window);
             // Process.Id throws InvalidOperationException when the tab has no process behind it;
             // the bridge entry is then left as it is.
             try { if (tab.Host.Process?.Id is { } pid) _bridge.Forget(pid); } catch (InvalidOperationException) { }
@@ -1763,7 +1774,8 @@ public sealed class MainForm : Form
         {
             _statusLabel.Text = tab.Text + " ended.";
             Log.Info("Session '" + tab.Text + "' ended", "main");
-            RecordEndOf(tab);
+            // A tab taken out of the strip is recorded by its quit, or, released, by the watch.
+            if (_tabs.TabPages.Contains(tab)) RecordEndOf(tab);
         };
         // An exited tab of the same character is replaced in place by the new one.
         int ghost = ExitedGhostIndexFor(tab);
@@ -2402,6 +2414,8 @@ public sealed class MainForm : Form
                 // A bridged session reports its connection through the bridge, where nonzero means
                 // connected, rather than through its status bar.
                 bool connected = bridge is not null ? bridge.Connected != 0 : IsConnected(instance.WindowHandle, status);
+                // The tab's dot shows the same connection, bridged or not.
+                _lastConnected[instance.WindowHandle] = connected;
 
                 // The loop name is taken from the second status-bar part, and only when that part
                 // is non-blank, so the last loop seen is kept otherwise.
@@ -2456,12 +2470,13 @@ public sealed class MainForm : Form
         foreach (nint gone in _watching.Keys.Where(h => !alive.Contains(h)).ToList())
         {
             Watched seen = _watching[gone];
-            _watching.Remove(gone);
             _lastConnected.Remove(gone);
             _danger.Forget(gone);
             _traces.Forget(seen.Trace);
-            // A docked session records its own end.
-            if (TabFor(gone) is not null) continue;
+            // A docked session records its own end, and a quit one's is recorded by its quit, with
+            // what the watch saw of it.
+            if (TabFor(gone) is not null || _quitting.ContainsValue(gone)) continue;
+            _watching.Remove(gone);
             try
             {
                 SessionStats? stats = seen.Pid != 0 ? MmpBridges.FinalStatsFor(seen.Pid) : null;
@@ -2671,15 +2686,23 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Shuts one tab's session down, awaited, and disposes the tab afterwards.
+    /// Shuts one tab's session down, awaited, records the end of a session it quit, and disposes
+    /// the tab afterwards.
     /// Shared by <see cref="QuitSession"/> and <see cref="CloseAllSessions"/>.
     /// </summary>
-    private static async Task ShutDownAsync(SessionTab tab)
+    private async Task ShutDownAsync(SessionTab tab)
     {
         // The tab is disposed even when its shutdown throws.
         try { await tab.ShutdownAsync(); }
         catch (Exception ex) { Log.Error("Shutting down '" + tab.Text + "' failed", ex, "main"); }
-        finally { tab.Dispose(); }
+        finally
+        {
+            // The session the quit ended is recorded once it is over; a window still there was
+            // handed back, and the watch records it when it closes.
+            if (_quitting.TryGetValue(tab, out nint window) && !Win32.IsWindow(window)) RecordEndOf(tab);
+            _quitting.Remove(tab);
+            tab.Dispose();
+        }
     }
 
     /// <summary>
@@ -2708,6 +2731,7 @@ public sealed class MainForm : Form
 
         // The tab is removed before the awaits, so a second close request cannot reach it.
         _tabs.TabPages.Remove(tab);
+        if (!tab.IsExited) _quitting[tab] = hwnd;
         _statusLabel.Text = "Quitting session...";
 
         // Off the UI thread: the close is asked (and awaited) before the shutdown tears the
@@ -2751,7 +2775,11 @@ public sealed class MainForm : Form
         }
 
         // Removed from the UI up front and closed in the background.
-        foreach (var (tab, _) in released) _tabs.TabPages.Remove(tab);
+        foreach (var (tab, instance) in released)
+        {
+            _tabs.TabPages.Remove(tab);
+            if (!tab.IsExited) _quitting[tab] = instance.WindowHandle;
+        }
 
         int total = released.Count;
         int done = 0;
@@ -2859,6 +2887,8 @@ public sealed class MainForm : Form
 
         _zOrderKeeper.Stop();
         _titlePoll.Stop();
+        // The open sessions are recorded above; the watch records no more of them.
+        _figurePoll.Stop();
         _layoutSave.Stop();
         try { if (!_monitor.IsDisposed) _monitor.StopRefreshing(); } catch (Exception ex) { Log.Warn("Could not stop the monitor refresh: " + ex.Message, "main"); }
 

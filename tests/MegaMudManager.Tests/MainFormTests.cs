@@ -95,24 +95,31 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     }
 
     /// <summary>A connected client asks before it exits; quitting answers Yes for the person, and
-    /// the session's history is kept under the configuration it ran.</summary>
+    /// the bridged session is recorded once, under the configuration it ran, with the bridge's kill.</summary>
     [Fact]
     public void QuitSessionAnswersTheClientsExitQuestionAndKeepsItsHistory()
     {
-        Bbs("Quiet", lines: false);
+        Bridged();
+        Bbs("Quiet", lines: false, answer: typed => typed == "kill rat" ? "You have slain the rat.\r\nYou gain 40 experience.\r\n" : "");
         var form = Open();
         var dan = Launch(form, "Dan", "Quiet");
         var process = Process.GetProcessById(dan.Host.Process.Id);
         Connect(dan);
-        // The watch has found the session and its character file.
+        // The watch has found the session and its character file, and the bridge counts a kill.
         Until(() => Call(form, "SeenOf", dan.Host.WindowHandle));
+        Assert.True(Until(() => MmpBridges.For(process.Id)).SendCommand("kill rat"));
+        Until(() => MmpBridges.For(process.Id)?.CountedKills == 1);
 
         Answer(DialogResult.Yes);
         Menu(form, "&Quit Session");
 
         Until(() => process.HasExited && Tabs(form).Count == 0);
+        // Past the watch's next pass, which must leave the quit session to its tab.
+        Pump(6000);
+        var record = Assert.Single(Directory.GetFiles(SessionHistory.Folder, "*.jsonl", SearchOption.AllDirectories)
+            .SelectMany(SessionHistory.Read).Where(r => r.Character.StartsWith("Dan", StringComparison.Ordinal)));
         Assert.Equal("Quit Session", Assert.Single(_asked));
-        Assert.Equal("Dan", Until(() => Core.SessionHistory.ReadFor("Dan", "Dan").SingleOrDefault()).Config);
+        Assert.Equal(("Dan", 1L), (record.Config, record.Kills));
     }
 
     /// <summary>
@@ -273,24 +280,18 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
     [Fact]
     public void ABridgedSessionDocksFromTheGameAndItsMudqolAnswerBecomesATile()
     {
-        // A manager that deploys the plugin, as one started afresh does; this process's earlier
-        // managers turned the bridges off.
-        Write("settings.json", "{ \"releasesUrl\": \"http://127.0.0.1:9/\" }");
-        MmpBridges.Enabled = true;
+        Bridged();
         Bbs("Game", lines: false, answer: typed => typed == "INSIGHT" ? "\r\nLevel : 5\r\n[HP=100/MA=50]:" : "");
         var folder = Path.GetDirectoryName(_try.Exe)!;
         var form = Open();
         var window = StartUndocked("Bob", "Game");
-        // The plugin goes, and the bridge file the client, killed at the end, leaves behind.
-        _servers.Add(new Stopper(() =>
-        {
-            Directory.Delete(Path.Combine(folder, "Plugins"), recursive: true);
-            File.Delete(Path.Combine(Path.GetTempPath(), "MMP_Bridge_" + _started.Last()));
-        }));
 
         File.WriteAllText(Path.Combine(folder, "manager.now"), "DOCK");
         var tab = Until(() => Tabs(form).SingleOrDefault(t => t.Host.WindowHandle == window));
+        // Its dot shows the connection the bridge reports.
+        Until(() => TabControl(form).DotColour!(tab) == Theme.Offline);
         Connect(tab);
+        Until(() => TabControl(form).DotColour!(tab) == Theme.Online);
         Menu(form, "MUD&QOL", "&Dashboard...");
         var dashboard = Until(() => Application.OpenForms.OfType<MudqolDashboardForm>().FirstOrDefault(f => f.Visible));
         Menu(form, "MUD&QOL", "INSIGHT");
@@ -320,6 +321,20 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
 
         Assert.Equal("MUDQOL", Assert.Single(_asked));
         dashboard.Close();
+    }
+
+    /// <summary>The next manager deploys the plugin, as one started afresh does (this process's
+    /// earlier managers turned the bridges off); the plugin goes afterwards, and the bridge file a
+    /// client killed at the end leaves behind.</summary>
+    private void Bridged()
+    {
+        Write("settings.json", "{ \"releasesUrl\": \"http://127.0.0.1:9/\" }");
+        MmpBridges.Enabled = true;
+        _servers.Add(new Stopper(() =>
+        {
+            Directory.Delete(Path.Combine(Path.GetDirectoryName(_try.Exe)!, "Plugins"), recursive: true);
+            File.Delete(Path.Combine(Path.GetTempPath(), "MMP_Bridge_" + _started.Last()));
+        }));
     }
 
     // ---- the person's side ----
