@@ -1790,6 +1790,10 @@ public sealed class MainForm : Form
             old.Dispose();
         }
         else _tabs.TabPages.Add(tab);
+        // The host's exit is posted through its handle, so the handle is made here, on the UI
+        // thread: a page not shown yet has none (a restored set opens in the background, and under
+        // Mono a tab put in an exited one's place is not shown until selected again).
+        _ = tab.Host.Handle;
         tab.Host.SyncPosition();
         // A restored set opens in the background; only an interactive open selects the tab.
         if (_restoringLayout) return;

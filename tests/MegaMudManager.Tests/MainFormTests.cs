@@ -122,6 +122,20 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Assert.Equal(("Dan", 1L), (record.Config, record.Kills));
     }
 
+    /// <summary>A client started in an exited tab's place reaches its tab when it exits in turn.</summary>
+    [Fact]
+    public void ASessionThatTookAnExitedTabsPlaceStillEnds()
+    {
+        var form = Open();
+        StandInClientTests.Kill([Launch(form, "Bob").Host.Process.Id]);
+        Until(() => Tabs(form).Single().IsExited);
+        var bob = Launch(form, "Bob");
+
+        StandInClientTests.Kill([bob.Host.Process.Id]);
+
+        Until(() => bob.IsExited);
+    }
+
     /// <summary>
     /// A session that falls to its character's HpLogoff% and hangs up is recorded as an escape,
     /// under the character and the configuration its command line names.
