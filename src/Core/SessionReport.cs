@@ -386,7 +386,8 @@ public sealed class SessionReport
         }
 
         // The report's own "1h 12m" or "12m" (Describe) reads as seconds as well, so a Ran column
-        // that mixes it with MegaMud's clock sorts in one unit; its "under a minute" reads as 0, below "1m".
+        // that mixes it with MegaMud's clock sorts in one unit; its "under a minute" reads as 0,
+        // below "1m".
         if (figure.Text == "under a minute") return 0;
         if (System.Text.RegularExpressions.Regex.Match(figure.Text, @"^(?:(\d+)h )?(\d+)m$") is { Success: true } ran)
         {
