@@ -1198,15 +1198,16 @@ public sealed class MainForm : Form
     private void RecordEndOf(SessionTab tab)
     {
         nint window = WindowOf(tab);
+        Watched? seen = SeenOf(window);
         try
         {
             SessionHistory.Append(SessionHistory.EntryFor(tab.FinalStats, NameOf(tab),
                 tab.Profile?.Host, DateTime.UtcNow,
                 MegaMudStatsReader.LastKnown(window),
-                SeenOf(window)?.FirstSeenUtc,
-                SeenOf(window)?.Loop,
-                MegaMudSettings.Player(SeenOf(window)?.CharacterFile, SeenOf(window)?.FirstSeenUtc ?? DateTime.UtcNow),
-                SeenOf(window)?.CharacterFile,
+                seen?.FirstSeenUtc,
+                seen?.Loop,
+                MegaMudSettings.Player(seen?.CharacterFile, seen?.FirstSeenUtc ?? DateTime.UtcNow),
+                seen?.CharacterFile,
                 tab.FinalSource,
                 tab.FinalDeaths));
         }
