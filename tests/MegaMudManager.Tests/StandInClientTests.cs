@@ -127,9 +127,9 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
     {
         using var process = Process.Start(new ProcessStartInfo(exe, $"\"{ini}\"") { UseShellExecute = false })!;
         started.Add(process.Id);
-        var window = GuiTests.Until(() => MegaMudHost.FindMainWindow(process.Id) is var found && found != 0
-            && titled(Win32.TitleOf(found)) ? (object)found : null, 20, pump: false);
-        return (process.Id, (nint)window);
+        var window = Until(() => MegaMudHost.FindMainWindow(process.Id) is var found && found != 0
+            && titled(Win32.TitleOf(found)) ? found : 0, pump: false);
+        return (process.Id, window);
     }
 
     public sealed class TryFolder : IDisposable
