@@ -175,9 +175,9 @@ public sealed class MmpActivity
             if (_samples.Count < 2)
                 return null;
             var hours = (_samples[^1].AtUtc - _samples[0].AtUtc).TotalHours;
-            // Subtraction is unsigned: if Exp ever falls below the oldest sample it wraps to a
-            // huge rate instead of going negative.
-            return hours <= 0 ? null : (double)(_samples[^1].Exp - _samples[0].Exp) / hours;
+            // Subtracted as doubles, so Exp that fell below the oldest sample (a loss on death)
+            // gives a negative rate, not an unsigned wrap.
+            return hours <= 0 ? null : ((double)_samples[^1].Exp - _samples[0].Exp) / hours;
         }
     }
 
@@ -205,7 +205,7 @@ public sealed class MmpActivity
             last = exp;
         }
         // A half with a single sample has no second point to divide by either.
-        return seen ? (last - first) / hours : 0;
+        return seen ? ((double)last - first) / hours : 0;
     }
 
     /// <summary>

@@ -98,6 +98,8 @@ public sealed class SessionStats
             TakenCount = TakenCount,
             OtherTotal = OtherTotal,
             OtherCount = OtherCount,
+            _rateBaselineXp = _rateBaselineXp,
+            _rateBaselineUtc = _rateBaselineUtc,
         };
         foreach (var (name, kills) in Kills)
         {

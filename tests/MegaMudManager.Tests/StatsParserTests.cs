@@ -62,6 +62,31 @@ public class StatsParserTests
         finally { File.Delete(file); }
     }
 
+    /// <summary>The copy handed to the UI thread measures its rate from the same mark.</summary>
+    [Fact]
+    public void CopyMeasuresTheRateFromTheMark()
+    {
+        var start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var stats = new SessionStats { StartedUtc = start, XpTotal = 10_000 };
+        stats.MarkRateBaseline(start.AddHours(1));
+        stats.XpTotal = 12_000;
+
+        Assert.Equal(stats.RatePerHour(start.AddHours(1.5)), stats.CopyForReading().RatePerHour(start.AddHours(1.5)));
+    }
+
+    /// <summary>Exp lost on a death makes the bridged rate negative, and gives no time to level.</summary>
+    [Fact]
+    public void ExpLostMakesTheRateNegative()
+    {
+        var start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+        var activity = new MmpActivity();
+        activity.OnExp(5_000, start);
+        activity.OnExp(4_000, start.AddMinutes(6));
+
+        Assert.Equal(-10_000, activity.ExpPerHour(start.AddMinutes(6)));
+        Assert.Null(MmpActivity.TimeToLevel(1_000, activity.ExpPerHour(start.AddMinutes(6))));
+    }
+
     private static string Totals(SessionStats s) =>
         $"dealt {s.DamageTotal}, taken {s.TakenTotal} [{string.Join(",", s.MonsterHits.Select(m => $"{m.Key}:{m.Value.Total}"))}], " +
         $"healed {s.HealingTotal}, xp {s.XpTotal}, kills [{string.Join(",", s.Kills.Select(k => $"{k.Key}:{k.Value}"))}], " +
