@@ -14,8 +14,9 @@ public sealed class MegaMudSnapshot
     [JsonPropertyName("readAt")] public DateTime? ReadAtUtc { get; set; }
 
     /// <summary>Every figure, keyed by its window and its caption, both as MegaMUD spells them.</summary>
-    [JsonPropertyName("figures")] public Dictionary<string, string>
-        Figures { get; set; } = new(StringComparer.OrdinalIgnoreCase);
+    // Loading fills this dictionary rather than replacing it, so loaded keys stay case-insensitive.
+    [JsonPropertyName("figures"), JsonObjectCreationHandling(JsonObjectCreationHandling.Populate)]
+    public Dictionary<string, string> Figures { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
     /// Keys are "window/caption", e.g. ("Stats", "Exp. made") looks up "Stats/Exp. made", ignoring

@@ -18,12 +18,13 @@ public class HistoryTests : DataFolderScope
         var stats = new SessionStats { StartedUtc = T0, DamageTotal = 500, XpTotal = 1200 };
         stats.Kills["orc"] = 3;
 
-        SessionHistory.Append(SessionHistory.EntryFor(stats, "Aragorn", "Omniverse", T0.AddHours(2),
+        var megaMud = new MegaMudSnapshot { Figures = { ["stats/exp. made"] = "1,200" } };
+        SessionHistory.Append(SessionHistory.EntryFor(stats, "Aragorn", "Omniverse", T0.AddHours(2), megaMud,
             characterFile: Path.Combine(Root, "Chars", "strider.ini")));
 
         var read = Assert.Single(SessionHistory.ReadFor("Aragorn", "strider"));
-        Assert.Equal(("strider", "Omniverse", 500L, 3L, 1200L, TimeSpan.FromHours(2)),
-            (read.Config, read.Bbs, read.DamageDealt, read.Kills, read.ExperienceCountedByRelay, read.Duration));
+        Assert.Equal(("strider", "Omniverse", 500L, 3L, 1200L, TimeSpan.FromHours(2), "1,200"),
+            (read.Config, read.Bbs, read.DamageDealt, read.Kills, read.ExperienceCountedByRelay, read.Duration, read.MegaMud?.ExperienceMade));
         Assert.True(File.Exists(Path.Combine(Root, "history", "Aragorn", "strider.jsonl")));
     }
 
