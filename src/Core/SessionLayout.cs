@@ -164,8 +164,9 @@ public sealed class SessionLayout
 
         foreach (var s in Sessions)
         {
-            // A live window is always preferred to relaunching.
-            if (FindMatch(s, available) is { } live)
+            // A live window is always preferred to relaunching. One already reclaimed is not offered
+            // again, so a second entry for the same character is relaunched or reported lost.
+            if (FindMatch(s, available.Where(i => !plan.Reclaimable.Any(r => r.Instance == i)).ToList()) is { } live)
             {
                 plan.Reclaimable.Add((s, live));
             }

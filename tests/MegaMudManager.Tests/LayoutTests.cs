@@ -22,6 +22,7 @@ public class LayoutTests : DataFolderScope
                 new() { Adopted = false, Host = "bbs.test", Port = 23, Config = "pip" },
                 new() { Adopted = true, ExePath = exe, IniPath = ini, Config = "frodo" },
                 new() { Adopted = true, ExePath = exe, IniPath = ini + ".gone", Config = "merry" },
+                new() { Adopted = true, Config = "sam" },
             },
         }.Save();
 
@@ -29,7 +30,7 @@ public class LayoutTests : DataFolderScope
 
         Assert.Equal(("sam", 4242), (plan.Reclaimable.Single().Session.Config, plan.Reclaimable.Single().Instance.ProcessId));
         Assert.Equal(new[] { "pip", "frodo" }, plan.Relaunchable.Select(s => s.Config));
-        Assert.Equal("merry", plan.Lost.Single().Config);
+        Assert.Equal(new[] { "merry", "sam" }, plan.Lost.Select(s => s.Config));
     }
 
     /// <summary>A saved session is found again by process id, then by its ini, then by the title's config.</summary>
