@@ -800,7 +800,13 @@ public sealed class SessionOverview : UserControl
             {
                 // Same rows in the same order (the steady state): update cell and grey
                 // text in place. No Clear, no allocation, selection and scroll untouched.
-                for (var i = 0; i < rows.Count; i++) UpdateRow(_list.Items[i], rows[i]);
+                for (var i = 0; i < rows.Count; i++)
+                {
+                    // The same process can hold another character now, so its row takes this
+                    // scan's session.
+                    if (sessions.TryGetValue(rows[i].ProcessId, out var now)) _list.Items[i].Tag = now;
+                    UpdateRow(_list.Items[i], rows[i]);
+                }
             }
             else
             {
@@ -912,8 +918,10 @@ public sealed class SessionOverview : UserControl
     {
         if (string.IsNullOrWhiteSpace(config)) return "-";
         // Results, including "-" for a failed lookup, are cached for the life of the control, so
-        // an INI edited later is not read again here.
-        if (_bbsCache.TryGetValue(config, out var hit)) return hit;
+        // an INI edited later is not read again here. The scan's worker and the UI thread both
+        // look up, so the cache is locked.
+        var key = exePath + "|" + config;
+        lock (_bbsCache) if (_bbsCache.TryGetValue(key, out var hit)) return hit;
 
         string bbs;
         try
@@ -925,11 +933,11 @@ public sealed class SessionOverview : UserControl
             Log.Debug($"BBS lookup failed for {config}: {ex.Message}", "overview");
             bbs = "-";
         }
-        _bbsCache[config] = bbs;
+        lock (_bbsCache) _bbsCache[key] = bbs;
         return bbs;
     }
 
-    /// <summary>Case-insensitive cache of BBS addresses by config name.</summary>
+    /// <summary>Case-insensitive cache of BBS addresses by install and config name.</summary>
     private readonly Dictionary<string, string> _bbsCache = new(StringComparer.OrdinalIgnoreCase);
     private bool _scanning;
     private readonly DropIndicator _dropIndicator = new();

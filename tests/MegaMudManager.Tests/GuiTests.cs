@@ -49,7 +49,10 @@ public class GuiTests : DataFolderScope
         Assert.Equal("Nothing recorded.", lists[1].Items.Cast<ListViewItem>().Single().Text);
     }
 
-    /// <summary>Docked sessions first in tab order, the rest by name; the summary counts them by state.</summary>
+    /// <summary>
+    /// Docked sessions first in tab order, the rest by name; the summary counts them by state; a row
+    /// stands for whichever character its process holds now.
+    /// </summary>
     [Fact]
     public void SessionOverviewShowsTheSessionsItIsGiven()
     {
@@ -72,6 +75,12 @@ public class GuiTests : DataFolderScope
         Assert.Equal(new[] { "■ Brannoc", "Aldric", "Cadfael" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
         Assert.Equal(Theme.Offline, list.Items[0].ForeColor);
         Assert.Contains("3 sessions - 1 active, 1 online, 1 offline - 1 docked", All(overview).OfType<Label>().Select(l => l.Text));
+
+        // Another character loaded in the same process keeps the row, which now stands for it.
+        facts[0] = Facts(1, "Dunstan", SessionState.Active, docked: false);
+        overview.Refresh(force: true);
+        Until(() => list.Items[2].Text == "Dunstan" ? list : null, 5);
+        Assert.Equal("Dunstan (Warrior)", ((RunningInstance)list.Items[2].Tag!).Title);
     }
 
     /// <summary>Each way the hint can read: nothing found, characters only, sessions only, both.</summary>
