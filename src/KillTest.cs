@@ -95,10 +95,11 @@ static class KillTest
         Ja("still top-level", toplevel);
         Ja("caption restored", caption, $"style=0x{(uint)style:X8}" + (mode == "kill" ? "  (by the watchdog)" : ""));
 
-        // Pass requires every check, so the repair step below never runs while pass holds.
+        // Pass requires every check. A surviving window left without its caption is repaired, so
+        // the next mode starts from a framed window.
         bool pass = mudAlive && alive && menu == menu0 && menu != IntPtr.Zero && toplevel && caption;
 
-        if (pass && !caption)
+        if (alive && !caption)
         {
             MegaMudHost.RepairOrphanedWindow(hwnd);
             Console.WriteLine($"  [PASS] --repair restored the frame        " +

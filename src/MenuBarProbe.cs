@@ -25,7 +25,7 @@ internal static class MenuBarProbe
     /// </summary>
     private const int OBJID_MENU = -3;
     private const int DWMWA_NCRENDERING_POLICY = 2;
-    private const int DWMNCRP_DISABLED = 2;
+    private const int DWMNCRP_DISABLED = 1;
     private const int DWMNCRP_USEWINDOWSTYLE = 0;
 
     /// <summary>

@@ -225,7 +225,7 @@ internal static class PluginProbe
                 try
                 {
                     // Only one connection is ever accepted; later connects are never answered.
-                    var client = await _listener.AcceptTcpClientAsync(_cts.Token).ConfigureAwait(false);
+                    using var client = await _listener.AcceptTcpClientAsync(_cts.Token).ConfigureAwait(false);
                     Interlocked.Increment(ref _count);
                     Console.WriteLine("    <- MegaMUD connected");
                     var stream = client.GetStream();

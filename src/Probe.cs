@@ -66,7 +66,7 @@ internal static class Probe
             settle.Tick += (_, _) =>
             {
                 settle.Stop();
-                Capture(form, outPng);
+                Capture(form, outPng, fromScreen: true);
                 form.Close();
             };
             settle.Start();
@@ -661,7 +661,7 @@ internal static class Probe
     }
 
     // -----------------------------------------------------------------
-    private static void Capture(Form form, string outPng)
+    private static void Capture(Form form, string outPng, bool fromScreen = false)
     {
         try
         {
@@ -672,9 +672,18 @@ internal static class Probe
 
             // DrawToBitmap renders the form including child windows hosted in-process. Mono's
             // renders only the control it is asked for, so there each child is drawn over its
-            // parent in turn.
-            form.DrawToBitmap(bmp, new Rectangle(Point.Empty, size));
-            if (MonoRuntime.Present) DrawChildren(form, bmp, Point.Empty);
+            // parent in turn. A window embedded from another process is drawn by neither, so
+            // that shot is copied from the screen.
+            if (fromScreen)
+            {
+                using var g = Graphics.FromImage(bmp);
+                g.CopyFromScreen(form.PointToScreen(Point.Empty), Point.Empty, size);
+            }
+            else
+            {
+                form.DrawToBitmap(bmp, new Rectangle(Point.Empty, size));
+                if (MonoRuntime.Present) DrawChildren(form, bmp, Point.Empty);
+            }
             bmp.Save(outPng, System.Drawing.Imaging.ImageFormat.Png);
             Console.WriteLine($"\nScreenshot -> {outPng}  ({size.Width}x{size.Height})");
         }

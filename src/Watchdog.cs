@@ -213,7 +213,7 @@ internal static class Watchdog
                 start.ArgumentList.Add(Core.DataFolder.Root);
             }
 
-            Process.Start(start);
+            Process.Start(start)?.Dispose();
 
             Log.Debug($"Watchdog started for pid {managerPid}", "watchdog");
         }
