@@ -998,7 +998,7 @@ public sealed class MainForm : Form
         // A saved layout with the same name, compared without case, is replaced rather than kept
         // alongside the new one.
         var kept = WindowLayouts.Load().Where(p =>
-            !string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).ToList();
+            !string.Equals(p.Name, name.Trim(), StringComparison.OrdinalIgnoreCase)).ToList();
         kept.Add(new LayoutPreset(
             name.Trim(),
             sessions.Select(s => new PlacedWindow(s.Name, s.Bounds.X, s.Bounds.Y,

@@ -58,11 +58,12 @@ public static class MmpBridges
 
         lock (Gate)
         {
-            // A bridge that died is disposed and dropped here, so the same call can go straight on
-            // to reopen it.
+            // A bridge that died is banked, as Prune banks it, then disposed and dropped here, so
+            // the same call can go straight on to reopen it.
             if (Open.TryGetValue(pid, out var bridge))
             {
                 if (bridge.IsAlive) return bridge;
+                Banked[pid] = (bridge.Stats, bridge.Activity.Deaths, DateTime.UtcNow);
                 bridge.Dispose();
                 Open.Remove(pid);
             }

@@ -94,7 +94,7 @@ namespace MegaMudManager.Core
         }
 
         /// <summary>True once a character is actually logged in.</summary>
-        public bool HasCharacter => !string.IsNullOrEmpty(Character);
+        public bool HasCharacter => !string.IsNullOrEmpty(CharacterName);
 
         /// <summary>
         /// The tab label: the character once logged in, otherwise the configuration,

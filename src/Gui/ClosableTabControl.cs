@@ -732,6 +732,7 @@ public sealed class ClosableTabControl : TabControl
         {
             _hoverTimer.Dispose();
             _tip.Dispose();
+            _tabCanvas?.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -486,13 +486,18 @@ public sealed class HistoryPanel : UserControl
             StartPosition = FormStartPosition.CenterParent,
         };
         window.Controls.Add(list);
-        // The label is added only when there are no figures, so it stands in for the empty list.
+        // The label is added only when there are no figures, so it stands in for the empty list. It
+        // is brought to the front, since the list added first would otherwise lie on top of it.
         if (report.Detail.Count == 0)
-            window.Controls.Add(new Label
+        {
+            var nothing = new Label
             {
                 Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter,
                 ForeColor = Theme.Muted, Text = "Nothing kept for this session.",
-            });
+            };
+            window.Controls.Add(nothing);
+            nothing.BringToFront();
+        }
         Theme.Apply(window);
         window.ShowDialog(FindForm()!);
     }
@@ -569,6 +574,8 @@ public sealed class HistoryPanel : UserControl
             ClientSize = new Size(LogicalToDeviceUnits(720), LogicalToDeviceUnits(340)),
             StartPosition = FormStartPosition.CenterParent,
         };
+        // A control leaves its font undisposed, so the window's using disposes this one.
+        using var font = new Font("Consolas", 9f);
         window.Controls.Add(new TextBox
         {
             Dock = DockStyle.Fill,
@@ -576,7 +583,7 @@ public sealed class HistoryPanel : UserControl
             ReadOnly = true,
             ScrollBars = ScrollBars.Vertical,
             WordWrap = false,
-            Font = new Font("Consolas", 9f),
+            Font = font,
             Text = string.Join(Environment.NewLine, e.Lines),
         });
         Theme.Apply(window);

@@ -64,18 +64,14 @@ public sealed class WindowPickerButton : Button
         }
 
         // Only a top-level window whose class is MMMAIN and has no parent counts; anything else
-        // under the cursor leaves the last candidate in place.
+        // under the cursor clears the candidate.
         IntPtr hwnd = TopLevelWindowAt(Cursor.Position);
         bool isMegaMud = hwnd != IntPtr.Zero
             && ClassNameOf(hwnd) == "MMMAIN"
             && GetParent(hwnd) == IntPtr.Zero;
 
-        if (isMegaMud)
-        {
-            // The candidate is not cleared when the cursor moves off, so releasing over the
-            // desktop still returns the last MegaMUD window passed over.
-            _candidate = hwnd;
-        }
+        // Cleared when the cursor moves off, so releasing over the desktop picks nothing.
+        _candidate = isMegaMud ? hwnd : IntPtr.Zero;
 
         // A region around the window's edge, not a fill across its middle - the
         // latter would hide exactly the content being picked.
