@@ -568,14 +568,14 @@ public sealed class HistoryPanel : UserControl
         // one.
         if (_events.SelectedItems[0].Tag is not LoggedEvent e || e.Lines is not { Count: > 0 }) return;
 
+        // A control leaves its font undisposed, so this one is disposed here, after the window.
+        using var font = new Font("Consolas", 9f);
         using var window = new StatsForm
         {
             Text = $"{SessionReport.Name(e.Kind)} - {_character} - {e.AtUtc.ToLocalTime():g}",
             ClientSize = new Size(LogicalToDeviceUnits(720), LogicalToDeviceUnits(340)),
             StartPosition = FormStartPosition.CenterParent,
         };
-        // A control leaves its font undisposed, so the window's using disposes this one.
-        using var font = new Font("Consolas", 9f);
         window.Controls.Add(new TextBox
         {
             Dock = DockStyle.Fill,
