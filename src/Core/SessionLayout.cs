@@ -161,14 +161,17 @@ public sealed class SessionLayout
     public RestorePlan BuildPlan(IReadOnlyList<RunningInstance> available)
     {
         var plan = new RestorePlan();
+        // A window once reclaimed is not offered again, so a second entry for the same character is
+        // relaunched or reported lost.
+        var unclaimed = available.ToList();
 
         foreach (var s in Sessions)
         {
-            // A live window is always preferred to relaunching. One already reclaimed is not offered
-            // again, so a second entry for the same character is relaunched or reported lost.
-            if (FindMatch(s, available.Where(i => !plan.Reclaimable.Any(r => r.Instance == i)).ToList()) is { } live)
+            // A live window is always preferred to relaunching.
+            if (FindMatch(s, unclaimed) is { } live)
             {
                 plan.Reclaimable.Add((s, live));
+                unclaimed.Remove(live);
             }
             else if (s.Adopted ? CanRelaunch(s) : !string.IsNullOrWhiteSpace(s.Host) || CanRelaunch(s))
             {
