@@ -5,6 +5,8 @@ namespace MegaMudManager.Tests;
 
 public class StatsParserTests
 {
+    private static readonly DateTime T0 = new(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc);
+
     [Fact]
     public void FightTranscriptBecomesSessionTotals()
     {
@@ -66,25 +68,23 @@ public class StatsParserTests
     [Fact]
     public void CopyMeasuresTheRateFromTheMark()
     {
-        var start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc);
-        var stats = new SessionStats { StartedUtc = start, XpTotal = 10_000 };
-        stats.MarkRateBaseline(start.AddHours(1));
+        var stats = new SessionStats { StartedUtc = T0, XpTotal = 10_000 };
+        stats.MarkRateBaseline(T0.AddHours(1));
         stats.XpTotal = 12_000;
 
-        Assert.Equal(stats.RatePerHour(start.AddHours(1.5)), stats.CopyForReading().RatePerHour(start.AddHours(1.5)));
+        Assert.Equal(stats.RatePerHour(T0.AddHours(1.5)), stats.CopyForReading().RatePerHour(T0.AddHours(1.5)));
     }
 
     /// <summary>Exp lost on a death makes the bridged rate negative, and gives no time to level.</summary>
     [Fact]
     public void ExpLostMakesTheRateNegative()
     {
-        var start = new DateTime(2024, 3, 1, 12, 0, 0, DateTimeKind.Utc);
         var activity = new MmpActivity();
-        activity.OnExp(5_000, start);
-        activity.OnExp(4_000, start.AddMinutes(6));
+        activity.OnExp(5_000, T0);
+        activity.OnExp(4_000, T0.AddMinutes(6));
 
-        Assert.Equal(-10_000, activity.ExpPerHour(start.AddMinutes(6)));
-        Assert.Null(MmpActivity.TimeToLevel(1_000, activity.ExpPerHour(start.AddMinutes(6))));
+        Assert.Equal(-10_000, activity.ExpPerHour(T0.AddMinutes(6)));
+        Assert.Null(MmpActivity.TimeToLevel(1_000, activity.ExpPerHour(T0.AddMinutes(6))));
     }
 
     private static string Totals(SessionStats s) =>
