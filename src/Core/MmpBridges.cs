@@ -174,7 +174,7 @@ public static class MmpBridges
         foreach (var b in snapshot)
         {
             // 1 means docked, 2 means not docked.
-            if (dockedPids is not null) b.DockState = dockedPids.Contains(b.ProcessId) ? 1 : 2;
+            if (dockedPids is not null) b.DockState = dockedPids.Contains(b.ProcessId) ? MmpBridge.DockDocked : MmpBridge.DockUndocked;
             b.Poll();
         }
     }
