@@ -238,7 +238,7 @@ public sealed class MmpBridge : IDisposable
     {
         // The sequence is the first word of the state block; an unchanged value skips re-reading
         // it.
-        var seq = _view.ReadUInt32(16);
+        var seq = _view.ReadUInt32(StateOffset);
         if (_seenSeq && seq == _lastSeq)
             return false;
         _lastSeq = seq;
