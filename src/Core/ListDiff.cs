@@ -38,9 +38,9 @@ public static class ListDiff
         var removed = have.Where(k => !wantSet.Contains(k)).ToList();
 
         // Only the common keys need agreeing on an order, because only they are present at both ends.
-        var havMine = have.Where(wantSet.Contains).ToList();
-        var wantMine = want.Where(haveSet.Contains).ToList();
-        var orderChanged = !havMine.SequenceEqual(wantMine, comparer);
+        var haveCommon = have.Where(wantSet.Contains).ToList();
+        var wantCommon = want.Where(haveSet.Contains).ToList();
+        var orderChanged = !haveCommon.SequenceEqual(wantCommon, comparer);
 
         return new ListChange<T>(added, removed, orderChanged);
     }
