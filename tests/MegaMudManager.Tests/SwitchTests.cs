@@ -118,7 +118,7 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
         using var shell = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"sleep 3 & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
         var manager = int.Parse(shell.StandardOutput.ReadLine()!);
         DockedState.ReplaceEverything([new DockedWindow { OwnerProcessId = manager, Handle = window, OriginalStyle = style, X = 10, Y = 20, Width = 640, Height = 480, Label = "Bob" }]);
-        Win32.SetWindowStyle(window, Win32.GWL_STYLE, style & ~0x00C00000L);
+        Win32.SetWindowStyle(window, Win32.GWL_STYLE, style & ~Win32.WS_CAPTION);
 
         var watchdog = Task.Run(() => Run("--watchdog", manager.ToString()));
 
