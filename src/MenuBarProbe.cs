@@ -93,7 +93,7 @@ internal static class MenuBarProbe
         // MegaMUD's first paint lands on its own schedule; let it settle before measuring anything.
         Thread.Sleep(3000);
         // Bigger than 640x400, so nothing below is a layout artefact of a cramped window.
-        Win32.SetWindowPos(hwnd, (nint)(-1), 60, 60, 1000, 700, 0x0040u);
+        Win32.SetWindowPos(hwnd, (nint)(-1), 60, 60, 1000, 700, Win32.SWP_SHOWWINDOW);
         Thread.Sleep(800);
 
         // Captured once before any step runs; every step builds from these values and the restore
@@ -133,7 +133,7 @@ internal static class MenuBarProbe
             ("popup, caption KEPT", () =>
                 Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, (orig & ~0x000F0000L) | addStyles)),
             ("caption stripped, nothing else", () =>
-                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, orig & ~0x00C00000L)),
+                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, orig & ~Win32.WS_CAPTION)),
             ("the full dock (strip + popup + owner)", () =>
             {
                 Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64());

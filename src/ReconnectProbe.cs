@@ -240,7 +240,7 @@ internal static class ReconnectProbe
 
         Console.WriteLine($"  posting '{needle}' (id {id})");
         // Posted rather than sent, so the probe does not block inside MegaMUD's command handling.
-        Win32.PostMessage(hwnd, 0x0111 /* WM_COMMAND */, (IntPtr)id, IntPtr.Zero);
+        Win32.PostMessage(hwnd, Win32.WM_COMMAND, (IntPtr)id, IntPtr.Zero);
         return true;
     }
 
