@@ -89,11 +89,11 @@ static class KillTest
         bool toplevel = alive && Win32.GetParent(hwnd) == IntPtr.Zero;
         bool caption = alive && (style & Win32.WS_CAPTION) != 0;
 
-        Ja("MegaMUD process survived", mudAlive);
-        Ja("window survived", alive, $"hwnd valid = {alive}");
-        Ja("menu intact", menu == menu0 && menu != IntPtr.Zero, $"0x{menu0:X} -> 0x{menu:X}");
-        Ja("still top-level", toplevel);
-        Ja("caption restored", caption, $"style=0x{(uint)style:X8}" + (mode == "kill" ? "  (by the watchdog)" : ""));
+        Check("MegaMUD process survived", mudAlive);
+        Check("window survived", alive, $"hwnd valid = {alive}");
+        Check("menu intact", menu == menu0 && menu != IntPtr.Zero, $"0x{menu0:X} -> 0x{menu:X}");
+        Check("still top-level", toplevel);
+        Check("caption restored", caption, $"style=0x{(uint)style:X8}" + (mode == "kill" ? "  (by the watchdog)" : ""));
 
         // Pass requires every check. A surviving window left without its caption is repaired, so
         // the next mode starts from a framed window.
@@ -168,6 +168,6 @@ static class KillTest
     public static int RunVictim(string[] args) =>
         Victim(int.Parse(args[1], CultureInfo.InvariantCulture), args[2]);
 
-    internal static void Ja(string name, bool ok, string detail = "") =>
+    internal static void Check(string name, bool ok, string detail = "") =>
         Console.WriteLine($"  [{(ok ? "PASS" : "FAIL")}] {name,-30} {detail}");
 }
