@@ -133,15 +133,15 @@ internal static class Probe
 
         var settings = AppSettings.Load();
         // The configured game path is always the first root; a null setting is passed on as is.
-        var aroots = new List<string> { settings.MegaMudPath! };
+        var roots = new List<string> { settings.MegaMudPath! };
         
         var running   = MegaMudDiscovery.FindAll();
         
         // Folders of running copies are added so their characters are found as well; entries with
         // no path are dropped.
-        aroots.AddRange(running.Select(i => i.ExePath).Where(p => !string.IsNullOrWhiteSpace(p)));
+        roots.AddRange(running.Select(i => i.ExePath).Where(p => !string.IsNullOrWhiteSpace(p)));
 
-        var characters = CharacterLibrary.Discover(aroots, settings.ExtraCharacterFolders);
+        var characters = CharacterLibrary.Discover(roots, settings.ExtraCharacterFolders);
         var loaded     = CharacterLibrary.RunningConfigNames(running.Select(i => i.Title));
 
         Console.WriteLine($"Library: {characters.Count} character(s), {loaded.Count} running");
