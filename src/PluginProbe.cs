@@ -110,8 +110,8 @@ internal static class PluginProbe
             // Matches any key starting with LastIni; the first one naming an existing file wins.
             if (line.StartsWith("LastIni", StringComparison.OrdinalIgnoreCase) && raw.Contains('='))
             {
-                var v = raw.Split('=', 2)[1].Trim();
-                if (v.Length > 0 && File.Exists(v)) return v;
+                var path = raw.Split('=', 2)[1].Trim();
+                if (path.Length > 0 && File.Exists(path)) return path;
             }
         }
         return null;
@@ -169,8 +169,8 @@ internal static class PluginProbe
         Console.WriteLine("=== dialogs (#32770) up after connect ===");
         Win32.EnumWindows((h, _) =>
         {
-            Win32.GetWindowThreadProcessId(h, out var wp);
-            if (wp == pid && Win32.ClassNameOf(h) == "#32770" && Win32.IsWindowVisible(h))
+            Win32.GetWindowThreadProcessId(h, out var owner);
+            if (owner == pid && Win32.ClassNameOf(h) == "#32770" && Win32.IsWindowVisible(h))
                 Console.WriteLine($"  dialog '{Win32.TitleOf(h)}'");
             return true;
         }, nint.Zero);
@@ -192,11 +192,11 @@ internal static class PluginProbe
                 if (text.Length == 0) continue;
                 if (avoid is not null && text.Contains(avoid, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!text.Contains(needle, StringComparison.OrdinalIgnoreCase)) continue;
-                var raw = Win32.GetMenuItemID(sub, j);
-                Console.WriteLine($"  posting '{text.Trim()}' (id {raw})");
+                var id = Win32.GetMenuItemID(sub, j);
+                Console.WriteLine($"  posting '{text.Trim()}' (id {id})");
                 // The item's command id goes in wParam, as if the user had chosen the item;
                 // PostMessage does not wait for MegaMUD to handle it.
-                Win32.PostMessage(hwnd, Win32.WM_COMMAND, (nint)raw, nint.Zero);
+                Win32.PostMessage(hwnd, Win32.WM_COMMAND, (nint)id, nint.Zero);
                 return true;
             }
         }
