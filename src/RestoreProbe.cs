@@ -57,10 +57,10 @@ internal static class RestoreProbe
         Console.WriteLine();
         // Only lost sessions count as unresolved; relaunchable ones can still be restored after
         // the prompt.
-        var total = plan.Lost.Count;
-        Console.WriteLine(total is 0
+        var unresolved = plan.Lost.Count;
+        Console.WriteLine(unresolved is 0
             ? "ALL SAVED SESSIONS RESOLVED"
-            : $"{total} saved session(s) could not be resolved");
+            : $"{unresolved} saved session(s) could not be resolved");
 
         return 0;
     }
