@@ -299,11 +299,11 @@ public sealed class ClosableTabControl : TabControl
             _tabCanvas?.Dispose();
             _tabCanvas = new Bitmap(Math.Max(r.Width, 1), Math.Max(r.Height, 1));
         }
-        using (var g2 = Graphics.FromImage(_tabCanvas))
+        using (var graphics = Graphics.FromImage(_tabCanvas))
         {
             // The shift moves tab-strip coordinates onto the bitmap's origin, so a tab at X 120
             // draws at X 0 on the canvas.
-            DrawTab(g2, e, new Point(-r.X, -r.Y));
+            DrawTab(graphics, e, new Point(-r.X, -r.Y));
         }
         // Only the tab-sized corner of the canvas is copied, because the canvas may be larger than
         // this tab.
