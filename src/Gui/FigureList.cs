@@ -9,15 +9,15 @@ namespace MegaMudManager.Gui;
 /// </summary>
 public sealed class FigureList : BufferedListView
 {
-    /// <param name="wanted">Width, in logical pixels, the names want.</param>
-    /// <param name="pointWidth">Width, in logical pixels, of the value beside each name.</param>
-    public FigureList(int wanted, int pointWidth)
+    /// <param name="nameWidth">Width, in logical pixels, the names want.</param>
+    /// <param name="valueWidth">Width, in logical pixels, of the value beside each name.</param>
+    public FigureList(int nameWidth, int valueWidth)
     {
         View = View.Details;
         FullRowSelect = true;
         HeaderStyle = ColumnHeaderStyle.None;
-        Columns.Add("Figure", LogicalToDeviceUnits(wanted));
-        Columns.Add("Value", LogicalToDeviceUnits(pointWidth));
+        Columns.Add("Figure", LogicalToDeviceUnits(nameWidth));
+        Columns.Add("Value", LogicalToDeviceUnits(valueWidth));
     }
 
     /// <summary>Show these sections, in their order, in place of whatever was shown.</summary>

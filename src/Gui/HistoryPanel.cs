@@ -476,7 +476,7 @@ public sealed class HistoryPanel : UserControl
         // The tag is checked too, since a row without a session report has nothing to show.
         if (_list.SelectedItems[0].Tag is not SessionReport report) return;
 
-        var list = new FigureList(wanted: 200, pointWidth: 330) { Dock = DockStyle.Fill };
+        var list = new FigureList(nameWidth: 200, valueWidth: 330) { Dock = DockStyle.Fill };
         list.Draw(report.Detail);
 
         using var window = new StatsForm
