@@ -431,7 +431,7 @@ public sealed class HistoryPanel : UserControl
         // the list is filled only when they have changed - refilling a sorted
         // list on every beat is what made it flicker when something else forced
         // a repaint mid-way.
-        var key = string.Join("|", (capped ? events.Take(200) : (IEnumerable<LoggedEvent>)events)
+        var key = string.Join("|", (capped ? events.Take(200) : events)
                                               .Select(e => e.AtUtc.Ticks + ":" + e.Kind));
         // The key starts as "" and so does an empty event list, so the Items.Count check ensures
         // the first call still fills in the "Nothing recorded." row. After any fill the list holds
