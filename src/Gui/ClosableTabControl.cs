@@ -490,8 +490,7 @@ public sealed class ClosableTabControl : TabControl
                 _dropIndex = -1;
                 InvalidateDropSlot(previous);
             }
-            var tearOff = IsTearOff(e.Location);
-            Cursor = tearOff ? Cursors.Hand : Cursors.Default;
+            Cursor = IsTearOff(e.Location) ? Cursors.Hand : Cursors.Default;
         }
     }
 
@@ -722,8 +721,7 @@ public sealed class ClosableTabControl : TabControl
         }
         // Adding the count before the modulo keeps the result non-negative. Going back from index
         // 0 out of 4 gives (0 - 1 + 4) % 4 = 3.
-        var next = (SelectedIndex + (forward ? 1 : -1) + TabCount) % TabCount;
-        SelectedIndex = next;
+        SelectedIndex = (SelectedIndex + (forward ? 1 : -1) + TabCount) % TabCount;
     }
 
     protected override void Dispose(bool disposing)

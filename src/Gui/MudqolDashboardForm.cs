@@ -44,9 +44,8 @@ public sealed class MudqolDashboardForm : Form
         ToolTip tips = new();
         foreach (MudqolCommand command in MudqolCommands.All)
         {
-            MudqolCommand captured = command;
             Button button = new() { Text = command.WantsArgs ? command.Name + "..." : command.Name, AutoSize = true, MinimumSize = new Size(84, 28) };
-            button.Click += (_, _) => Send(captured);
+            button.Click += (_, _) => Send(command);
             tips.SetToolTip(button, command.Description);
             _commands.Controls.Add(button);
         }

@@ -115,8 +115,7 @@ public static class ToolWindowPlacement
 
         if (remembered.HasValue)
         {
-            Rectangle back = remembered.Value;
-            window.Bounds = back;
+            window.Bounds = remembered.Value;
         }
         else
         {
