@@ -2206,7 +2206,7 @@ public sealed class MainForm : Form
             recalc.Dispose();
             if (hwnd != IntPtr.Zero && Win32.IsWindow(hwnd))
                 Win32.SetWindowPos(hwnd, IntPtr.Zero, 0, 0, 0, 0,
-                    0x0037u);   // SWP_NOSIZE | SWP_NOMOVE | SWP_NOZORDER | SWP_NOACTIVATE | SWP_FRAMECHANGED
+                    Win32.SWP_NOSIZE | Win32.SWP_NOMOVE | Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE | Win32.SWP_FRAMECHANGED);
         };
         recalc.Start();
         MmpBridge? bridge = MmpBridges.For(pid);
