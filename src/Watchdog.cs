@@ -26,9 +26,6 @@ using static MegaMudManager.Native.Win32;
 /// </summary>
 internal static class Watchdog
 {
-    // WS_CAPTION
-    private const long CaptionStyle = 0x00C00000L;
-
     /// <summary>Returns 0 when nothing needed restoring.</summary>
     public static int Run(int managerPid)
     {
@@ -124,7 +121,7 @@ internal static class Watchdog
                 // If the caption is still absent after the restore, the
                 // style came back but the non-client frame under it was
                 // baked without one. Put one back.
-                if ((restoredStyle & CaptionStyle) == 0)
+                if ((restoredStyle & WS_CAPTION) == 0)
                 {
                     Log.Warn(
                         $"Watchdog: {DockedState.Describe(w)} still has no caption; " +
@@ -134,7 +131,7 @@ internal static class Watchdog
                     restoredStyle = GetWindowStyle(handle, GWL_STYLE);
                 }
 
-                if ((restoredStyle & CaptionStyle) == 0)
+                if ((restoredStyle & WS_CAPTION) == 0)
                 {
                     Log.Error(
                         $"Watchdog could NOT restore {DockedState.Describe(w)}",
