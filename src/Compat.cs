@@ -95,7 +95,7 @@ internal static class MonoForms
     {
         if (!MonoRuntime.Present || Control.FromHandle(hWnd) is not Form form) return null;
         var was = form.Visible;
-        form.Visible = cmdShow != 0;
+        form.Visible = cmdShow != Native.Win32.SW_HIDE;
         return was;
     }
 }
