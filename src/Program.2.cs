@@ -78,7 +78,7 @@ internal static class Program
         if (args.Length >= 3 && args[0] == "--tabprobe")   return TabProbe.Run(args[1], args[2]);
         if (args.Length >= 1 && args[0] == "--restoreprobe") return RestoreProbe.Run(args.Length >= 2 ? args[1] : null);
         // A missing or non-numeric count falls back to 20.
-        if (args.Length >= 1 && args[0] == "--dragprobe")    return DragProbe.Run(args.Length >= 2 && int.TryParse(args[1], out var p) ? p : 20);
+        if (args.Length >= 1 && args[0] == "--dragprobe")    return DragProbe.Run(args.Length >= 2 && int.TryParse(args[1], out var seconds) ? seconds : 20);
 
         // Every switch above runs without the instance lock, so probes can run next to a live
         // manager; only the interactive manager has to claim it.
