@@ -586,10 +586,9 @@ public sealed class MainForm : Form
             IReadOnlyList<RunningInstance> running = MegaMudDiscovery.FindAll();
             foreach (RestoredSession session in closed)
             {
-                RestoredSession captured = session;
                 bool isRunning = SessionLayout.FindMatch(session, running) is not null;
                 menu.DropDownItems.Add(new ToolStripMenuItem(DescribePreviousSession(session, isRunning), null,
-                    (_, _) => RestoreOne(captured)));
+                    (_, _) => RestoreOne(session)));
             }
         }
     }
@@ -788,10 +787,9 @@ public sealed class MainForm : Form
         ToolStripMenuItem menu = new("MUD&QOL");
         foreach (MudqolCommand cmd in MudqolCommands.All)
         {
-            MudqolCommand captured = cmd;
             ToolStripMenuItem item = new(
                 cmd.WantsArgs ? $"{cmd.Name} {cmd.Args}..." : cmd.Name, null,
-                (_, _) => SendMudqolCommand(captured));
+                (_, _) => SendMudqolCommand(cmd));
             item.ToolTipText = cmd.Description;
             menu.DropDownItems.Add(item);
         }
@@ -862,8 +860,7 @@ public sealed class MainForm : Form
             theme.DropDownItems.Clear();
             foreach (Palette p in Theme.All)
             {
-                Palette captured = p;
-                theme.DropDownItems.Add(new ToolStripMenuItem(p.Name, null, (_, _) => SwitchTheme(captured))
+                theme.DropDownItems.Add(new ToolStripMenuItem(p.Name, null, (_, _) => SwitchTheme(p))
                 {
                     Checked = ReferenceEquals(Theme.Current, p)
                 });
@@ -917,9 +914,8 @@ public sealed class MainForm : Form
                 layouts.DropDownItems.Add(new ToolStripSeparator());
                 foreach (LayoutPreset preset in saved)
                 {
-                    LayoutPreset captured = preset;
                     layouts.DropDownItems.Add(new ToolStripMenuItem(preset.Name, null,
-                        (_, _) => ApplyLayout(captured)));
+                        (_, _) => ApplyLayout(preset)));
                 }
             }
         };
