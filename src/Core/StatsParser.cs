@@ -100,7 +100,7 @@ namespace MegaMudManager.Core
         public static bool Apply(SessionStats stats, string text)
         {
             ArgumentNullException.ThrowIfNull(stats);
-            var unseen = false;
+            var counted = false;
             // Splitting on both '\r' and '\n' turns a CRLF pair into an empty piece, which the
             // length check below skips.
             foreach (var raw in Clean(text).Split(['\n', '\r']))
@@ -116,7 +116,7 @@ namespace MegaMudManager.Core
                     // The regexes only run over lines that could be a count; most
                     // of a burst is prompts and room descriptions.
                     if (CouldCount(line))
-                        unseen |= CountLine(stats, line);
+                        counted |= CountLine(stats, line);
                 }
                 catch (RegexMatchTimeoutException)
                 {
@@ -130,7 +130,7 @@ namespace MegaMudManager.Core
                 stats.LastLine = line;
                 stats.Remember(line);
             }
-            return unseen;
+            return counted;
         }
 
         /// <summary>The cheap test that runs before the regexes: almost every line
@@ -144,18 +144,18 @@ namespace MegaMudManager.Core
         {
             // Experience lines count even when no kill is recorded, so the result is true on the
             // experience alone and a failed kill name cannot turn it false.
-            var unseen = false;
+            var counted = false;
             foreach (Match match in Xp.Matches(line))
                 if (long.TryParse(match.Groups[1].Value, out var xp))
                 {
                     stats.XpTotal += xp;
                     // Experience is handed out at the moment of the kill, so the line
                     // before the one that carries it names what died.
-                    unseen = true;
+                    counted = true;
                     // LastLine still holds the line before this one, because Apply sets it only
                     // after CountLine returns. Moving that assignment above the call would name
                     // the experience line itself as the kill.
-                    unseen |= RecordKill(stats, stats.LastLine);
+                    counted |= RecordKill(stats, stats.LastLine);
                 }
 
             foreach (Match match in Heal.Matches(line))
@@ -170,12 +170,12 @@ namespace MegaMudManager.Core
                 {
                     stats.HealingTotal += amount;
                     stats.HealingCount++;
-                    unseen = true;
+                    counted = true;
                 }
             }
 
-            unseen |= CountDamage(stats, line);
-            return unseen;
+            counted |= CountDamage(stats, line);
+            return counted;
         }
 
         /// <summary>A monster named by the line before its experience, counted once.</summary>
