@@ -297,10 +297,10 @@ namespace MegaMudManager.Core
 
         private static void AddOther(SessionStats stats, string who, long amount)
         {
-            if (!stats.OtherDamage.TryGetValue(who, out var line))
-                stats.OtherDamage[who] = line = new SessionStats.MobDamage();
-            line.Total += amount;
-            line.Count++;
+            if (!stats.OtherDamage.TryGetValue(who, out var tally))
+                stats.OtherDamage[who] = tally = new SessionStats.MobDamage();
+            tally.Total += amount;
+            tally.Count++;
             stats.OtherTotal += amount;
             stats.OtherCount++;
         }
