@@ -360,11 +360,11 @@ public sealed class PluginBridge : IAsyncDisposable
 
 
 
-        var cmdLine = FindIniArg(hello.CommandLine);
+        var iniPath = FindIniArg(hello.CommandLine);
 
         // The character is the ini's file name without extension, for example "Bob.ini" gives
         // "Bob".
-        var character = cmdLine is null ? null : Path.GetFileNameWithoutExtension(cmdLine);
+        var character = iniPath is null ? null : Path.GetFileNameWithoutExtension(iniPath);
 
         string? bbs = null;
 
@@ -372,9 +372,9 @@ public sealed class PluginBridge : IAsyncDisposable
 
         {
 
-            if (cmdLine is not null && File.Exists(cmdLine))
+            if (iniPath is not null && File.Exists(iniPath))
 
-                bbs = ReadBbsName(cmdLine);
+                bbs = ReadBbsName(iniPath);
 
         }
 
