@@ -108,7 +108,7 @@ public sealed class PluginBridge : IAsyncDisposable
 
                 // own frames out of a byte stream and never trusts a read boundary.
 
-                pipe = new NamedPipeServerStream("MegaMudMgr", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                pipe = new NamedPipeServerStream(PluginProtocol.PipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
 
                     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
