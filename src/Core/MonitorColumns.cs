@@ -51,7 +51,7 @@ public static class MonitorColumns
         List<ColumnDef> all =
         [
             new("char_name", "Character", RequiresMmp: false, DefaultVisible: true, Width: 140, RightAlign: false,
-                f => (f.IsDocked ? "■ " : "") + f.Name),
+                f => (f.IsDocked ? SessionRows.DockedMark : "") + f.Name),
 
             new("class", "Class", false, true, 90, false, f => f.ClassName ?? "-"),
 
