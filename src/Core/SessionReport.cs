@@ -160,7 +160,7 @@ public sealed class SessionReport
         var mm = entry.MegaMud;
         var during = During(entry, events);
 
-        var report = new SessionReport(entry)
+        return new SessionReport(entry)
         {
             Ran = Figure.FromMegaMud(mm?.Duration) is { IsKnown: true } megaRan ? megaRan : new(Describe(entry.Duration), FigureSource.Relay),
             Experience = Figure.FromMegaMud(mm?.ExperienceMade) is { IsKnown: true } megaExperience ? megaExperience : Relayed(entry, entry.ExperienceCountedByRelay),
@@ -179,8 +179,6 @@ public sealed class SessionReport
             Events = during,
             Detail = DetailOf(entry, during),
         };
-
-        return report;
     }
 
     /// <summary>The events within the session, latest first.</summary>
