@@ -161,14 +161,14 @@ public sealed class SessionStats
             .ThenBy(n => n, StringComparer.OrdinalIgnoreCase)
             .Select(name =>
             {
-                var mine = MonsterHits.GetValueOrDefault(name);
+                var hits = MonsterHits.GetValueOrDefault(name);
                 var taken = OtherDamage.GetValueOrDefault(name);
                 return new StatsRow(
                     name,
                     Kills.GetValueOrDefault(name),
-                    mine?.Count ?? 0L,
-                    mine?.Total ?? 0L,
-                    mine?.Average,
+                    hits?.Count ?? 0L,
+                    hits?.Total ?? 0L,
+                    hits?.Average,
                     taken?.Total);
             })
             .ToList();
