@@ -628,7 +628,7 @@ public sealed class MegaMudHost : Panel
             var target = new Rectangle(loc.X, loc.Y, bounds.Width, bounds.Height);
 
             // Keep the z-order unless asked to raise.
-            uint flags = (uint)(raise ? 0 : Win32.SWP_NOZORDER)
+            uint flags = (raise ? 0 : Win32.SWP_NOZORDER)
                          | Win32.SWP_SHOWWINDOW | Win32.SWP_FRAMECHANGED | Win32.SWP_NOACTIVATE;
             Win32.SetWindowPos(WindowHandle, Win32.HWND_TOP,
                                target.X, target.Y, target.Width, target.Height, flags);
