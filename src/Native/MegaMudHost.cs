@@ -315,7 +315,7 @@ public sealed class MegaMudHost : Panel
             if (!Win32.IsWindowVisible(child.Handle)) continue;
             // Windows 80 pixels wide or wider count as properly placed. A failed rect read is
             // skipped too, not treated as collapsed.
-            if (!Win32.GetWindowRect(child.Handle, out var rc) || rc.Width >= 80) continue;
+            if (!Win32.GetWindowRect(child.Handle, out var rc) || rc.Width >= MegaMudWindows.Degenerate) continue;
 
             // The command line is read at most once per call, and only when some window actually
             // needs placing.
