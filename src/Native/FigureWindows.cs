@@ -17,9 +17,6 @@ public static class FigureWindows
     private static readonly HashSet<nint> Asked = [];
     private static readonly object Gate = new();
 
-    /// <summary>ShowWindow command that shows a window without activating it.</summary>
-    private const int SwShowNoActivate = 4;
-
     /// <summary>
     /// The panels from <see cref="Wanted"/> that the View menu lists but that are not showing.
     /// Pure: the decision is separated from the clicking so it is testable — an open window is
@@ -92,7 +89,7 @@ public static class FigureWindows
                 if (!Wanted.Any(name => MegaMudMenu.ColumnName(name).Equals(panel, StringComparison.OrdinalIgnoreCase))) continue;
                 // Shown without activation so the restored panel does not take focus from whatever
                 // the player is using.
-                Win32.ShowWindow(window.Handle, SwShowNoActivate);
+                Win32.ShowWindow(window.Handle, Win32.SW_SHOWNOACTIVATE);
                 shown++;
             }
         }
