@@ -7,7 +7,7 @@ public sealed record OwnedWindow(nint Handle, string ClassName, bool Visible, st
 
 /// <summary>One pass over the desktop that works out the owner of every top-level
 /// window, grouped by owner, rather than one
-/// <c>GetWindow(h, GW.Owner)</c> call per window per caller. The pass is reused
+/// <c>GetWindow(h, GW_OWNER)</c> call per window per caller. The pass is reused
 /// for a short while.</summary>
 public static class OwnedWindows
 {
@@ -53,7 +53,7 @@ public static class OwnedWindows
 
             Win32.EnumWindows((hWnd, _) =>
             {
-                var owner = Win32.GetWindow(hWnd, Win32.GW_Owner);
+                var owner = Win32.GetWindow(hWnd, Win32.GW_OWNER);
                 // Unowned top-level windows are skipped, so no entry is ever keyed by zero.
                 if (owner == nint.Zero) return true;
 

@@ -61,7 +61,7 @@ public static class Win32
     public const int GWLP_HWNDPARENT = -8;
 
     public const uint GW_HWNDPREV = 3;
-    public const uint GW_Owner = 4;
+    public const uint GW_OWNER = 4;
 
     public const uint SWP_NOSIZE = 0x0001;
     public const uint SWP_NOMOVE = 0x0002;
