@@ -676,10 +676,10 @@ public sealed class MegaMudHost : Panel
 
         // A recorded handle may now belong to an unrelated window, so the class name is the only
         // guard before restyling it.
-        var imposter = Win32.ClassNameOf(hwnd);
-        if (imposter != MainWindowClass)
+        var className = Win32.ClassNameOf(hwnd);
+        if (className != MainWindowClass)
         {
-            Log.Warn($"Not repairing 0x{hwnd:X}: it is a '{imposter}' window, not {MainWindowClass}", LogSource);
+            Log.Warn($"Not repairing 0x{hwnd:X}: it is a '{className}' window, not {MainWindowClass}", LogSource);
             return false;
         }
 
