@@ -165,13 +165,13 @@ public static class MegaMudStatsReader
                 Last.TryGetValue(sessionWindow, out var lastRemembered);
                 Pending.TryGetValue(sessionWindow, out var pending);
 
-                var (won, remember) = Decide(
+                var (before, remember) = Decide(
                     lastRemembered.Last, pending, snapshot);
 
-                if (won is not null)
+                if (before is not null)
                 {
-                    cleared = won;
-                    reconnected = Reconnected(won, snapshot);
+                    cleared = before;
+                    reconnected = Reconnected(before, snapshot);
                 }
 
                 // While a fall is pending, Last keeps the pre-fall snapshot; it only moves on once
