@@ -144,7 +144,7 @@ static class AdoptProbe
         outside.Refresh();
         Check("process SURVIVED release", !outside.HasExited, "releasing an imported session must not quit MegaMUD");
         Check("window still top-level", Win32.GetParent(hwnd) == IntPtr.Zero, $"parent=0x{Win32.GetParent(hwnd):X}");
-        var style = Win32.GetWindowStyle(hwnd, GwlStyle);
+        var style = Win32.ReadWindowLong(hwnd, GwlStyle);
         Check("caption restored", (style & WsCaption) != 0, $"style=0x{style & 0xFFFFFFFFL:X8}");
         Check("WS_CHILD cleared", (style & WsChild) == 0);
         var menuAfter = Win32.GetMenu(hwnd);

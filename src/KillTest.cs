@@ -85,7 +85,7 @@ static class KillTest
         bool mudAlive = !mud.HasExited;
         bool alive = Win32.IsWindow(hwnd);
         var menu = alive ? Win32.GetMenu(hwnd) : IntPtr.Zero;
-        var style = alive ? Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE) : 0;
+        var style = alive ? Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE) : 0;
         bool toplevel = alive && Win32.GetParent(hwnd) == IntPtr.Zero;
         bool caption = alive && (style & Win32.WS_CAPTION) != 0;
 
@@ -103,7 +103,7 @@ static class KillTest
         {
             MegaMudHost.RepairOrphanedWindow(hwnd);
             Console.WriteLine($"  [PASS] --repair restored the frame        " +
-                $"caption now {(Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE) & Win32.WS_CAPTION) != 0}");
+                $"caption now {(Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE) & Win32.WS_CAPTION) != 0}");
         }
 
         return pass;

@@ -98,8 +98,8 @@ internal static class MenuBarProbe
 
         // Captured once before any step runs; every step builds from these values and the restore
         // puts them back.
-        var orig = Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE);
-        var origOwner = Win32.GetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT);
+        var orig = Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE);
+        var origOwner = Win32.ReadWindowLong(hwnd, Win32.GWLP_HWNDPARENT);
 
         // Parked far off-screen, so the owner exists only to own MegaMUD's window and is never
         // seen.
@@ -129,15 +129,15 @@ internal static class MenuBarProbe
         var steps = new (string name, Action apply)[]
         {
             ("baseline (untouched)", () => { }),
-            ("owner set (styles untouched)", () => Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64())),
+            ("owner set (styles untouched)", () => Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64())),
             ("popup, caption KEPT", () =>
-                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, (orig & ~0x000F0000L) | addStyles)),
+                Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, (orig & ~0x000F0000L) | addStyles)),
             ("caption stripped, nothing else", () =>
-                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, orig & ~Win32.WS_CAPTION)),
+                Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, orig & ~Win32.WS_CAPTION)),
             ("the full dock (strip + popup + owner)", () =>
             {
-                Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64());
-                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, (orig & ~stripStyles) | addStyles);
+                Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64());
+                Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, (orig & ~stripStyles) | addStyles);
             }),
             ("styles intact, caption clipped off by region", () =>
             {
@@ -167,10 +167,10 @@ internal static class MenuBarProbe
                 Win32.GetWindowRect(hwnd, out var w);
                 var p = DWMNCRP_DISABLED;
                 DwmSetWindowAttribute(hwnd, DWMWA_NCRENDERING_POLICY, ref p, 4);
-                Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64());
+                Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, dummyOwner.Handle.ToInt64());
                 // Ends on the same styles as the owner-and-popup recipe, with the region and the
                 // DWM policy layered on top.
-                Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, (orig & ~0x000F0000L) | addStyles);
+                Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, (orig & ~0x000F0000L) | addStyles);
                 SetWindowRgn(hwnd, CreateRectRgn(0, bar.rcBar.Top - w.Top, w.Width, w.Height), true);
             }),
         };
@@ -193,8 +193,8 @@ internal static class MenuBarProbe
             SetWindowRgn(hwnd, nint.Zero, true);
             var off = DWMNCRP_USEWINDOWSTYLE;
             DwmSetWindowAttribute(hwnd, DWMWA_NCRENDERING_POLICY, ref off, 4);
-            Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, origOwner);
-            Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, orig);
+            Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, origOwner);
+            Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, orig);
             Win32.SetWindowPos(hwnd, nint.Zero, 0, 0, 0, 0,
                 Win32.SWP_NOMOVE | Win32.SWP_NOSIZE | Win32.SWP_NOZORDER | Win32.SWP_FRAMECHANGED);
             Thread.Sleep(900);

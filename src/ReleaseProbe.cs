@@ -172,7 +172,7 @@ internal static class ReleaseProbe
             // The actual proof it earned its freedom: the floating style it
             // was wearing, and no longer a WS_CHILD or a captured parent.
             if (Win32.GetParent(hwnd) != IntPtr.Zero) failures.Add("still parented");
-            var style = Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE);
+            var style = Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE);
             if ((style & Win32.WS_CAPTION) == 0) failures.Add("no title bar");
             if ((style & Win32.WS_CHILD) != 0) failures.Add("still a child");
             // The menu is checked after the style because a window can regain its caption while

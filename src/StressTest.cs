@@ -64,7 +64,7 @@ internal static class StressTest
             // total.
             Thread.Sleep(9_000);   // launch + dock all sessions
             // A window with no caption counts as docked.
-            var docked = before.Count(s => (Win32.GetWindowStyle(s.Handle, Win32.GWL_STYLE) & Win32.WS_CAPTION) == 0);
+            var docked = before.Count(s => (Win32.ReadWindowLong(s.Handle, Win32.GWL_STYLE) & Win32.WS_CAPTION) == 0);
             Console.WriteLine($"  docked at time of kill: {docked}/{before.Count}");
 
             // Kill never lets the victim run any shutdown code, so only the watchdog can restore
@@ -90,7 +90,7 @@ internal static class StressTest
                 }
                 else
                 {
-                    var style = Win32.GetWindowStyle(s.Handle, Win32.GWL_STYLE);
+                    var style = Win32.ReadWindowLong(s.Handle, Win32.GWL_STYLE);
                     if ((style & Win32.WS_CAPTION) == 0) problems.Add("no caption");
                     if ((style & Win32.WS_CHILD) != 0) problems.Add("still a child");
                     // Compared against the menu handle captured before docking, not just against
@@ -145,7 +145,7 @@ internal static class StressTest
             // bounds.
             Win32.GetWindowRect(m.WindowHandle, out var r);
             list.Add(new(m.WindowHandle, m.ProcessId, m.Title,
-                Win32.GetWindowStyle(m.WindowHandle, Win32.GWL_STYLE),
+                Win32.ReadWindowLong(m.WindowHandle, Win32.GWL_STYLE),
                 Win32.GetMenu(m.WindowHandle), r));
         }
         return list;

@@ -104,13 +104,13 @@ internal static class Watchdog
                 // The region and owner are cleared before the style is restored, which is the
                 // order the summary above gives.
                 ClearWindowRegion(handle);
-                SetWindowStyle(handle, GWLP_HWNDPARENT, 0);
+                WriteWindowLong(handle, GWLP_HWNDPARENT, 0);
 
-                var wrongStyle = GetWindowStyle(handle, GWL_STYLE);
+                var wrongStyle = ReadWindowLong(handle, GWL_STYLE);
                 // The window is read before and after the restore so the log shows whether the
                 // style actually took.
-                SetWindowStyle(handle, GWL_STYLE, w.OriginalStyle);
-                var restoredStyle = GetWindowStyle(handle, GWL_STYLE);
+                WriteWindowLong(handle, GWL_STYLE, w.OriginalStyle);
+                var restoredStyle = ReadWindowLong(handle, GWL_STYLE);
 
                 Log.Debug(
                     $"Watchdog style 0x{wrongStyle & 0xFFFFFFFFL:X8} -> " +
@@ -128,7 +128,7 @@ internal static class Watchdog
                         "rebuilding its frame",
                         "watchdog");
                     MegaMudHost.RepairOrphanedWindow(handle);
-                    restoredStyle = GetWindowStyle(handle, GWL_STYLE);
+                    restoredStyle = ReadWindowLong(handle, GWL_STYLE);
                 }
 
                 if ((restoredStyle & WS_CAPTION) == 0)

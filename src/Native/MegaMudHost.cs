@@ -352,7 +352,7 @@ public sealed class MegaMudHost : Panel
             return sb.ToString();
         }
 
-        var style = Win32.GetWindowStyle(WindowHandle, Win32.GWL_STYLE);
+        var style = Win32.ReadWindowLong(WindowHandle, Win32.GWL_STYLE);
         Win32.GetWindowRect(WindowHandle, out var rc);
         Win32.GetClientRect(WindowHandle, out var cc);
         var parent = Win32.GetParent(WindowHandle);
@@ -545,7 +545,7 @@ public sealed class MegaMudHost : Panel
         // Parent, style, menu and bounds are read before anything is changed. Detach and
         // ShutdownSession write them back as they are.
         _originalParent = Win32.GetParent(hwnd);
-        _originalStyle = Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE);
+        _originalStyle = Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE);
         // Capture the menu before anything touches it, so Detach can hand it back.
         _originalMenu = Win32.GetMenu(hwnd);
 
@@ -560,7 +560,7 @@ public sealed class MegaMudHost : Panel
         // The frame bits are cleared before WS_POPUP is set. PositionChild then sends
         // SWP_FRAMECHANGED so the new frame takes effect as the window is placed.
         long style = (_originalStyle & ~StripStyles) | AddStyles;
-        Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, style);
+        Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, style);
         Win32.UseDarkBorder(hwnd, true);
 
         PositionChild(hwnd, frameChanged: true, raise: true);
@@ -612,8 +612,8 @@ public sealed class MegaMudHost : Panel
             Win32.UseDarkBorder(WindowHandle, false);
 
             // Drop the manager as owner, then restore the original frame and menu.
-            Win32.SetWindowStyle(WindowHandle, Win32.GWLP_HWNDPARENT, 0);
-            Win32.SetWindowStyle(WindowHandle, Win32.GWL_STYLE, _originalStyle);
+            Win32.WriteWindowLong(WindowHandle, Win32.GWLP_HWNDPARENT, 0);
+            Win32.WriteWindowLong(WindowHandle, Win32.GWL_STYLE, _originalStyle);
 
             // A window captured with no menu is left without one rather than given a null menu.
             if (_originalMenu != IntPtr.Zero)
@@ -683,7 +683,7 @@ public sealed class MegaMudHost : Panel
             return false;
         }
 
-        long style = Win32.GetWindowStyle(hwnd, Win32.GWL_STYLE);
+        long style = Win32.ReadWindowLong(hwnd, Win32.GWL_STYLE);
         bool reparented = Win32.GetParent(hwnd) != IntPtr.Zero;
         bool child = (style & Win32.WS_CHILD) != 0;
         bool frameless = (style & Win32.WS_CAPTION) == 0;
@@ -699,7 +699,7 @@ public sealed class MegaMudHost : Panel
         // Both SetParent and the owner slot are cleared because either one keeps the window tied
         // to a dead manager.
         Win32.SetParent(hwnd, IntPtr.Zero);
-        Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, 0);
+        Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, 0);
 
         // Both WS_CHILD and WS_POPUP are dropped and the full frame is forced on, whatever the
         // window had before. The style it had before docking is not known here, so this rebuilds
@@ -708,7 +708,7 @@ public sealed class MegaMudHost : Panel
                         | Win32.WS_CAPTION | Win32.WS_THICKFRAME
                         | Win32.WS_SYSMENU | Win32.WS_MINIMIZEBOX | Win32.WS_MAXIMIZEBOX
                         | Win32.WS_VISIBLE;
-        Win32.SetWindowStyle(hwnd, Win32.GWL_STYLE, restored);
+        Win32.WriteWindowLong(hwnd, Win32.GWL_STYLE, restored);
 
         // SWP_FRAMECHANGED makes Windows recompute the non-client area for the new style without
         // moving the window.
@@ -745,8 +745,8 @@ public sealed class MegaMudHost : Panel
         }
 
         // Only rewrite the owner when it is actually wrong.
-        if (Win32.GetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT) != owner.Handle.ToInt64())
-            Win32.SetWindowStyle(hwnd, Win32.GWLP_HWNDPARENT, owner.Handle.ToInt64());
+        if (Win32.ReadWindowLong(hwnd, Win32.GWLP_HWNDPARENT) != owner.Handle.ToInt64())
+            Win32.WriteWindowLong(hwnd, Win32.GWLP_HWNDPARENT, owner.Handle.ToInt64());
 
         var area = TargetArea();
 
@@ -1003,8 +1003,8 @@ public sealed class MegaMudHost : Panel
                 Win32.ClearWindowRegion(WindowHandle);
                 // The owner and frame go back before WM_CLOSE, so MegaMUD saves its own window
                 // position as an ordinary desktop window.
-                Win32.SetWindowStyle(WindowHandle, Win32.GWLP_HWNDPARENT, 0);
-                Win32.SetWindowStyle(WindowHandle, Win32.GWL_STYLE, _originalStyle);
+                Win32.WriteWindowLong(WindowHandle, Win32.GWLP_HWNDPARENT, 0);
+                Win32.WriteWindowLong(WindowHandle, Win32.GWL_STYLE, _originalStyle);
                 var bounds = SaneBounds(_originalBounds);
                 Win32.SetWindowPos(WindowHandle, IntPtr.Zero, bounds.X, bounds.Y, bounds.Width, bounds.Height,
                                    Win32.SWP_FRAMECHANGED | Win32.SWP_NOZORDER | Win32.SWP_NOACTIVATE);

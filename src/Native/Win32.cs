@@ -44,7 +44,7 @@ public static class Win32
     //  Constants
     // -----------------------------------------------------------------
 
-    // Window styles are long: they are combined with GetWindowStyle's long result, and WS_POPUP
+    // Window styles are long: they are combined with ReadWindowLong's long result, and WS_POPUP
     // does not fit an int.
     public const long WS_CAPTION = 0x00C00000L;
     public const long WS_CHILD = 0x40000000L;
@@ -202,11 +202,11 @@ public static class Win32
 
     /// <summary>A window long: the style with <see cref="GWL_STYLE"/>, the owner with
     /// <see cref="GWLP_HWNDPARENT"/>.</summary>
-    public static long GetWindowStyle(nint hWnd, int index) => GetWindowLongPtr(hWnd, index);
+    public static long ReadWindowLong(nint hWnd, int index) => GetWindowLongPtr(hWnd, index);
 
     /// <summary>Writes a window long and returns the previous value; with
     /// <see cref="GWLP_HWNDPARENT"/> it sets or clears the owner.</summary>
-    public static long SetWindowStyle(nint hWnd, int index, long value)
+    public static long WriteWindowLong(nint hWnd, int index, long value)
         => SetWindowLongPtr(hWnd, index, (nint)value);
 
     [DllImport("user32.dll")]

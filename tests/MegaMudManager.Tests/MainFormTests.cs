@@ -61,7 +61,7 @@ public sealed class MainFormTests : DataFolderScope, IClassFixture<StandInClient
         Answer(DialogResult.Yes);
         Menu(form, "Release All to &Desktop");
         Until(() => Tabs(form).Count == 0);
-        Assert.Equal(0, Win32.GetWindowStyle(window, Win32.GWLP_HWNDPARENT));
+        Assert.Equal(0, Win32.ReadWindowLong(window, Win32.GWLP_HWNDPARENT));
 
         var previous = Submenu(form, "Previous &Sessions").DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToList();
         Assert.Equal("Recently closed", previous[previous.IndexOf("Bob   · running") - 1]);

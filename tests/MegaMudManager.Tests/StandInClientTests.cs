@@ -30,8 +30,8 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
 
         Until(() => host.IsEmbedded && host.Title.TabLabel == "Bob (Warrior)");
         // Owned by the form rather than made its child, so it outlives a killed manager.
-        Assert.Equal(form.Handle.ToInt64(), Win32.GetWindowStyle(host.WindowHandle, Win32.GWLP_HWNDPARENT));
-        Assert.Equal(0, Win32.GetWindowStyle(host.WindowHandle, Win32.GWL_STYLE) & (Win32.WS_CHILD | Win32.WS_THICKFRAME));
+        Assert.Equal(form.Handle.ToInt64(), Win32.ReadWindowLong(host.WindowHandle, Win32.GWLP_HWNDPARENT));
+        Assert.Equal(0, Win32.ReadWindowLong(host.WindowHandle, Win32.GWL_STYLE) & (Win32.WS_CHILD | Win32.WS_THICKFRAME));
     }
 
     [Fact]
@@ -44,13 +44,13 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
 
         // The embed timer only ticks while messages are pumped, so the window is read undocked first.
         var window = Until(() => MegaMudHost.FindMainWindow(host.Process.Id), pump: false);
-        var before = (Win32.GetWindowStyle(window, Win32.GWL_STYLE), Win32.GetWindowStyle(window, Win32.GWLP_HWNDPARENT));
+        var before = (Win32.ReadWindowLong(window, Win32.GWL_STYLE), Win32.ReadWindowLong(window, Win32.GWLP_HWNDPARENT));
         Until(() => host.IsEmbedded);
-        Assert.NotEqual(before.Item1, Win32.GetWindowStyle(window, Win32.GWL_STYLE));
+        Assert.NotEqual(before.Item1, Win32.ReadWindowLong(window, Win32.GWL_STYLE));
 
         host.Detach();
 
-        Assert.Equal(before, (Win32.GetWindowStyle(window, Win32.GWL_STYLE), Win32.GetWindowStyle(window, Win32.GWLP_HWNDPARENT)));
+        Assert.Equal(before, (Win32.ReadWindowLong(window, Win32.GWL_STYLE), Win32.ReadWindowLong(window, Win32.GWLP_HWNDPARENT)));
         Assert.False(host.IsEmbedded);
     }
 

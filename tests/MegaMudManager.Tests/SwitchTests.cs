@@ -79,13 +79,13 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
     public void RepairGivesADockedLookingWindowItsFrameBack()
     {
         var (pid, window) = Start();
-        Win32.SetWindowStyle(window, Win32.GWL_STYLE, Win32.GetWindowStyle(window, Win32.GWL_STYLE) & ~Win32.WS_CAPTION);
+        Win32.WriteWindowLong(window, Win32.GWL_STYLE, Win32.ReadWindowLong(window, Win32.GWL_STYLE) & ~Win32.WS_CAPTION);
 
         var (code, output) = Run("--repair");
 
         Assert.Equal(0, code);
         Assert.Contains(output.Split('\n'), l => l.Contains("REPAIRED") && l.Contains("PID " + pid + " "));
-        Assert.Equal(Win32.WS_CAPTION, Win32.GetWindowStyle(window, Win32.GWL_STYLE) & Win32.WS_CAPTION);
+        Assert.Equal(Win32.WS_CAPTION, Win32.ReadWindowLong(window, Win32.GWL_STYLE) & Win32.WS_CAPTION);
     }
 
     [Fact]
@@ -113,18 +113,18 @@ public sealed class SwitchTests : DataFolderScope, IClassFixture<StandInClientTe
     public async Task WatchdogWaitsForTheManagerThenRestoresItsWindows()
     {
         var (_, window) = Start();
-        var style = Win32.GetWindowStyle(window, Win32.GWL_STYLE);
+        var style = Win32.ReadWindowLong(window, Win32.GWL_STYLE);
         // A manager this process did not start: a shell's background job, left running on its own.
         using var shell = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"sleep 3 & echo $!\"") { UseShellExecute = false, RedirectStandardOutput = true })!;
         var manager = int.Parse(shell.StandardOutput.ReadLine()!);
         DockedState.ReplaceEverything([new DockedWindow { OwnerProcessId = manager, Handle = window, OriginalStyle = style, X = 10, Y = 20, Width = 640, Height = 480, Label = "Bob" }]);
-        Win32.SetWindowStyle(window, Win32.GWL_STYLE, style & ~Win32.WS_CAPTION);
+        Win32.WriteWindowLong(window, Win32.GWL_STYLE, style & ~Win32.WS_CAPTION);
 
         var watchdog = Task.Run(() => Run("--watchdog", manager.ToString()));
 
         Assert.NotSame(watchdog, await Task.WhenAny(watchdog, Task.Delay(1500)));
         Assert.Same(watchdog, await Task.WhenAny(watchdog, Task.Delay(10_000)));
-        Assert.Equal(style, Win32.GetWindowStyle(window, Win32.GWL_STYLE));
+        Assert.Equal(style, Win32.ReadWindowLong(window, Win32.GWL_STYLE));
     }
 
     /// <summary>Runs the program's Main on these arguments plus this test's --datadir, capturing what it prints.</summary>
