@@ -2206,7 +2206,7 @@ public sealed class MainForm : Form
         };
         recalc.Start();
         MmpBridge? bridge = MmpBridges.For(pid);
-        if (bridge is not null) bridge.DockState = 2;
+        if (bridge is not null) bridge.DockState = MmpBridge.DockUndocked;
     }
 
     private void MenuDock(int pid)
@@ -2227,7 +2227,7 @@ public sealed class MainForm : Form
         }
         Adopt(instance);
         MmpBridge? bridge = MmpBridges.For(pid);
-        if (bridge is not null) bridge.DockState = 1;
+        if (bridge is not null) bridge.DockState = MmpBridge.DockDocked;
     }
 
     /// <summary>
