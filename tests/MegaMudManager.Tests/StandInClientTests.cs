@@ -102,10 +102,6 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
         base.Dispose();
     }
 
-    /// <summary>
-    /// A folder laid out as the client is installed: its build output beside a character file
-    /// for Bob, whose empty BBS keeps him offline.
-    /// </summary>
     /// <summary>Kills the given clients, docked or not; one already gone is passed over.</summary>
     internal static void Kill(IEnumerable<int> started)
     {
@@ -132,6 +128,10 @@ public sealed class StandInClientTests : DataFolderScope, IClassFixture<StandInC
         return (process.Id, window);
     }
 
+    /// <summary>
+    /// A folder laid out as the client is installed: its build output beside a character file
+    /// for Bob, whose empty BBS keeps him offline.
+    /// </summary>
     public sealed class TryFolder : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "mmm-standin-" + Guid.NewGuid().ToString("N"));
