@@ -5,8 +5,6 @@ using System.Runtime.InteropServices;
 
 namespace MegaMudManager;
 
-using System.Runtime.InteropServices;
-
 static class DragProbe
 {
     /// <summary>
